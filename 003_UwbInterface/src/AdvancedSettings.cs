@@ -93,7 +93,7 @@ namespace UwbInterface
         /// <summary>
         /// No initializer, so this is the enum's default value.
         /// </summary>
-        public UwbServiceRunMode UwbServiceRunMode;
+        public UwbServiceRunModes UwbServiceRunMode;
 
         public int MaxSfToWaitBeforeNewDrpReservation = 0;
 

@@ -314,13 +314,13 @@ namespace UWBService
 
                 _ = UwbDevice.CloseHostDevice(false);
 
-                if (UwbDevice.AdvancedSettings.UwbServiceRunMode.HasFlag(UWBSERVICE_RUN_MODE.RUN_MODE_ATTACHALL))
+                if (UwbDevice.AdvancedSettings.UwbServiceRunMode.HasFlag(UwbServiceRunModes.RunServiceAttachAll))
                 {
                     UwbDevice.NotifyRadioEventsHandler -= new NotifyRadioEventsHandler(UwbClientManager.UwbClientManager.NotifyClientsRadio);
                 }
 
                 _ = CloseIpc();
-                _ = AppLauncher.CloseApp();
+                AppLauncher.CloseApp();
 
                 int timeout = UwbDevice.AdvancedSettings.WaitForHostInitializedMsec;
                 bool signaled = UwbDevice.HostUninitializedEvent.WaitOne(timeout, false);
@@ -402,7 +402,7 @@ namespace UWBService
                 int chanNum = -1;
                 chanNum = int.Parse(error.Message.Substring(pos + "UWB channel is busy".Length + 2));
 
-                _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CHANNEL_BUSY, chanNum);
+                _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY, chanNum);
                 return true;
             }
             else if ((pos = error.Message.IndexOf("No more data is available")) != -1)
@@ -444,7 +444,7 @@ namespace UWBService
                     {
                         chanNum = int.Parse(error.Message.Substring(pos + "UWB channel is busy".Length + 2));
                     }
-                    _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CHANNEL_BUSY, chanNum);
+                    _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY, chanNum);
                 }
             }
         }
@@ -462,7 +462,7 @@ namespace UWBService
                     {
                         chanNum = int.Parse(error.Message.Substring(pos + "UWB channel is busy".Length + 2));
                     }
-                    _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CHANNEL_BUSY, chanNum);
+                    _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY, chanNum);
                 }
             }
         }
@@ -653,15 +653,15 @@ namespace UWBService
                 try
                 {
                     UwbDevice.CLIENT_MSG_HDR clntMsgHdr = (UwbDevice.CLIENT_MSG_HDR)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.CLIENT_MSG_HDR));
-                    if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.CLIENT_MSG_REQUEST_INITIATE_SECURE_CONNECTION)
+                    if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.RequestInitiateSecureConnection)
                     {
                         _ = ThreadPool.QueueUserWorkItem(state => ProcessRequestInitiateSecureConnection(hdb));
                     }
-                    else if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.CLIENT_MSG_REPORT_DEVICE_DISCONNECTED)
+                    else if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.ReportDeviceDisconnected)
                     {
                         _ = ThreadPool.QueueUserWorkItem(state => ProcessReportDeviceDisconnected(hdb));
                     }
-                    else if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.CLIENT_MSG_REPORT_DEVICE_ADDRESS_CHANGE)
+                    else if (clntMsgHdr.Msg == UwbDevice.UWB_CLIENT_MSGS.ReportDeviceAddressChange)
                     {
                         _ = ThreadPool.QueueUserWorkItem(state => ProcessReportDeviceAddressChange(hdb));
                     }
@@ -1046,7 +1046,7 @@ namespace UWBService
         {
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_RM_INIT_DONE, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.RmInitDone, hdb.Event_Bytes);
             }
         }
 
@@ -1070,7 +1070,7 @@ namespace UWBService
             UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD evt = (UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD));
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_DEV_ADD, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.DeviceAdded, hdb.Event_Bytes);
             }
         }
 
@@ -1080,7 +1080,7 @@ namespace UWBService
             UwbDevice.ProcessDevRemoveNotify(evt);
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_DEV_REMOVE, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.DeviceRemoved, hdb.Event_Bytes);
             }
         }
 
@@ -1089,7 +1089,7 @@ namespace UWBService
             UwbDevice.RECEIVE_RC_EVENT_DEVICE_ID_CHANGE evt = (UwbDevice.RECEIVE_RC_EVENT_DEVICE_ID_CHANGE)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.RECEIVE_RC_EVENT_DEVICE_ID_CHANGE));
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_DEVICE_ID_CHANGE, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.DeviceIdChanged, hdb.Event_Bytes);
             }
         }
 
@@ -1097,7 +1097,7 @@ namespace UWBService
         {
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_RCVD_INV_TKID, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.ReceivedInvalidTkid, hdb.Event_Bytes);
             }
         }
 
@@ -1105,7 +1105,7 @@ namespace UWBService
         {
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_ENC_FAILED, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.EncriptionFailed, hdb.Event_Bytes);
             }
         }
 
@@ -1113,7 +1113,7 @@ namespace UWBService
         {
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_REPLAY_FAILED, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.ReplayFailed, hdb.Event_Bytes);
             }
         }
 
@@ -1121,7 +1121,7 @@ namespace UWBService
         {
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
-                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.UWB_NOTIFY_DEBUG_MSG, hdb.Event_Bytes);
+                UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.DebugMsgEvent, hdb.Event_Bytes);
             }
         }
 
@@ -1385,7 +1385,7 @@ namespace UWBService
 
             UwbDevice.HostDeviceId = UwbDevice.GUID_DEVINTERFACE_UWBCTRL;
 
-            if (UwbDevice.AdvancedSettings.UwbServiceRunMode.HasFlag(UWBSERVICE_RUN_MODE.RUN_MODE_ATTACHALL))
+            if (UwbDevice.AdvancedSettings.UwbServiceRunMode.HasFlag(UwbServiceRunModes.RunServiceAttachAll))
             {
                 UwbDevice.NotifyRadioEventsHandler += new NotifyRadioEventsHandler(UwbClientManager.UwbClientManager.NotifyClientsRadio);
             }

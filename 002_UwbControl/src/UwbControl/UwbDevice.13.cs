@@ -269,7 +269,7 @@ namespace UwbControl
 
             public new static int SStructSize { get { return 0; } }
             public new int StructSize { get { return SStructSize + base.StructSize + Math.Max(new CABLE_GET_ASSOC_INFO_PARMS(IntPtr.Zero).StructSize,
-                                                         new CABLE_GET_ASSOC_INFO_PARMS(IntPtr.Zero).StructSize); } }
+                                                         new CABLE_GET_ASSOC_REQUEST_PARMS(IntPtr.Zero).StructSize); } }
             public new int offset { get { return base.StructSize + base.offset; } }
 
             /// <summary>
@@ -399,7 +399,7 @@ namespace UwbControl
             /// Embedded by value, so its own layout and packing add directly to this struct's size.
             /// </summary>
             [MarshalAs(UnmanagedType.Struct)]
-            public RHONDA_M_VERSION_STATISTICS versionStatistics;
+            public VERSION_STATISTICS versionStatistics;
         };
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]

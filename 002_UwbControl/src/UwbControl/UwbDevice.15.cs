@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml.Serialization;
+using Microsoft.Win32;
+using UwbInterface;
+using UwbComplianceInterface;
+
+namespace UwbControl
+{
+    public partial class UwbDevice
+    {
+        /// <summary>
+        /// Used as a byte offset by the cable records (HOST_INFO, CC_DATA_SUCCESS).
+        /// </summary>
+        public const int UWB_NO_MORE_DEVICES = 10;
+
+        public static readonly Guid GUID_DEVINTERFACE_UWBCTRL = new Guid("30710ab0-923d-4e43-b1fb-082776bbb9f5");
+        public static readonly Guid GUID_DEVINTERFACE_UWBHWA = new Guid("d4528dff-7345-4e23-b828-753879c881b5");
+        public static readonly Guid GUID_DEVINTERFACE_UWBIP = new Guid("0e188d3e-76d7-464d-b931-0972bd443a56");
+        public static readonly Guid GUID_DEVINTERFACE_UWBCABLE = new Guid("1bfe65a1-f6a1-484e-aee4-ca0cbdaa500e");
+        /// <summary>
+        /// The control driver's custom events: radio control events, and the HWA client's messages.
+        /// </summary>
+        public static readonly Guid UWBCTRL_SOME_UWB_EVENT = new Guid("5c7e1a04-8d0b-4f57-9a6e-2b3f4c1d0e01");
+        public static readonly Guid UWBCTRL_SOME_CLIENT_EVENT = new Guid("5c7e1a04-8d0b-4f57-9a6e-2b3f4c1d0e02");
+
+        const string s_settingsKey = @"SOFTWARE\UWBService";
+
+        static AdvancedSettings s_advancedSettings = new AdvancedSettings();
+        static LocalDeviceParameters s_localDeviceParameters = new LocalDeviceParameters();
+        static LocalProperties s_localProperties = new LocalProperties();
+        static readonly object s_hostLock = new object();
+
+        public static event NotifyClientsHandler NotifyClientsHandler;
+        public static NotifyRadioEventsHandler NotifyRadioEventsHandler;
+
+        public static IntPtr HostDeviceHandle { get; private set; } = IntPtr.Zero;
+        public static bool HostDeviceInitialized { get; private set; }
+        public static IntPtr HostDeviceEventNotification { get; private set; } = IntPtr.Zero;
+        public static Guid HostDeviceId { get; set; }
+        public static ManualResetEvent HostInitializedEvent { get; } = new ManualResetEvent(false);
+        public static ManualResetEvent HostUninitializedEvent { get; } = new ManualResetEvent(false);
+
+        /// <summary>
+        /// The completion of each radio control command: its event bytes (empty when the device
+        /// refused it) and the event that signals it.
+        /// </summary>
+        public static Dictionary<UwbCtrlCmdsEvents, byte[]> UwbCtrlCmdResults { get; } = new Dictionary<UwbCtrlCmdsEvents, byte[]>();
+        public static Dictionary<UwbCtrlCmdsEvents, AutoResetEvent> UwbCtrlAutoResetEvents { get; } = NewAutoResetEvents();
+
+        static Dictionary<UwbCtrlCmdsEvents, AutoResetEvent> NewAutoResetEvents()
+        {
+            Dictionary<UwbCtrlCmdsEvents, AutoResetEvent> events = new Dictionary<UwbCtrlCmdsEvents, AutoResetEvent>();
+            foreach (UwbCtrlCmdsEvents e in Enum.GetValues(typeof(UwbCtrlCmdsEvents)))
+                events[e] = new AutoResetEvent(false);
+            return events;
+        }
+
+        public static AdvancedSettings AdvancedSettings
+        {
+            get { return s_advancedSettings; }
+            set { s_advancedSettings = value; StoreSetting("AdvancedSettings", value); }
+        }
+
+        public static LocalDeviceParameters LocalDeviceParameters
+        {
+            get { return s_localDeviceParameters; }
+            set { s_localDeviceParameters = value; StoreSetting("LocalDeviceParameters", value); }
+        }
+
+        public static LocalProperties LocalProperties
+        {
+            get { return s_localProperties; }
+            set { s_localProperties = value; StoreSetting("LocalProperties", value); }
+        }
+
+        /// <summary>
+        /// Reads the three settings from the registry, each as the XML of its class; an absent
+        /// value leaves the class's own defaults, which are stored when storeDefaults is set.
+        /// </summary>
+        public static void GetDeviceSettingsFromRegistry(bool storeDefaults)
+        {
+            s_advancedSettings = ReadSetting("AdvancedSettings", new AdvancedSettings(), storeDefaults);
+            s_localDeviceParameters = ReadSetting("LocalDeviceParameters", new LocalDeviceParameters(), storeDefaults);
+            s_localProperties = ReadSetting("LocalProperties", new LocalProperties(), storeDefaults);
+        }
+
+        static T ReadSetting<T>(string name, T defaults, bool storeDefaults)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(s_settingsKey))
+            {
+                string xml = (key == null) ? null : key.GetValue(name) as string;
+                if (xml != null)
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
+            }
+            if (storeDefaults)
+                StoreSetting(name, defaults);
+            return defaults;
+        }
+
+        static void StoreSetting<T>(string name, T value)
+        {
+            StringWriter xml = new StringWriter();
+            new XmlSerializer(typeof(T)).Serialize(xml, value);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(s_settingsKey))
+            {
+                key.SetValue(name, xml.ToString());
+            }
+        }
+
+        internal static object NotifyClients(UWB_CLIENT_NOTIFY_EVENT eventMask, object obj)
+        {
+            NotifyClientsHandler handler = NotifyClientsHandler;
+            return (handler == null) ? null : handler(eventMask, obj);
+        }
+
+        /// <summary>
+        /// Opens the first control interface present, registers the service for its custom
+        /// events and initializes the host (a radio reset).
+        /// </summary>
+        public static Exception OpenAndInitHostDevice(IntPtr serviceHandle)
+        {
+            lock (s_hostLock)
+            {
+                if (HostDeviceHandle != IntPtr.Zero)
+                    return null;
+                IntPtr hDevice;
+                Exception error = Win32Methods.OpenDeviceInterface(GUID_DEVINTERFACE_UWBCTRL, out hDevice);
+                if (error != null)
+                    return error;
+                HostDeviceEventNotification = Win32Methods.RegisterDeviceHandle(serviceHandle, hDevice);
+                HostDeviceHandle = hDevice;
+                HostUninitializedEvent.Reset();
+
+                error = SendRcCommand(new SEND_RC_COMMAND_RESET(), UwbCtrlCmdsEvents.UWB_CMD_RESET_COMPLETE);
+                if (error != null)
+                {
+                    _ = CloseHostDevice(true);
+                    return error;
+                }
+                HostDeviceInitialized = true;
+                HostInitializedEvent.Set();
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Closes the control interface; removed says the device is already gone, so nothing is
+        /// sent to it. HostUninitializedEvent is set once the host is closed.
+        /// </summary>
+        public static Exception CloseHostDevice(bool removed)
+        {
+            lock (s_hostLock)
+            {
+                Exception error = null;
+                if (HostDeviceHandle != IntPtr.Zero)
+                {
+                    _ = Win32Methods.UnregisterDeviceInterface(HostDeviceEventNotification);
+                    if (!Win32Methods.CloseHandle(HostDeviceHandle))
+                        error = new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                    HostDeviceEventNotification = IntPtr.Zero;
+                    HostDeviceHandle = IntPtr.Zero;
+                }
+                HostDeviceInitialized = false;
+                HostInitializedEvent.Reset();
+                HostUninitializedEvent.Set();
+                return error;
+            }
+        }
+
+        static uint CtlCode(UWB_IFC_CODES code)
+        {
+            // CTL_CODE(FILE_DEVICE_UNKNOWN, 0x800 + code, METHOD_BUFFERED, FILE_ANY_ACCESS)
+            return (0x22u << 16) | ((0x800u + (uint)code) << 2);
+        }
+
+        /// <summary>
+        /// Sends one buffer to a driver; it answers in the same buffer.
+        /// </summary>
+        internal static Exception Ioctl(IntPtr hDevice, UWB_IFC_CODES code, IntBuffer buffer)
+        {
+            int returned;
+            if (!Win32Methods.DeviceIoControl(hDevice, CtlCode(code), buffer.PBuffer, buffer.AllocatedSize, buffer.PBuffer, buffer.AllocatedSize, out returned, IntPtr.Zero))
+                return new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            return null;
+        }
+
+        internal static Exception SendRcCommand(SEND_RC_COMMAND_BASE cmd, UwbCtrlCmdsEvents completion)
+        {
+            byte[] result;
+            return SendRcCommand(cmd, completion, out result);
+        }
+
+        /// <summary>
+        /// Sends a radio control command and waits, up to WaitForFwResponseMsec, for its
+        /// completion event; result is what the event handler stored for it.
+        /// </summary>
+        internal static Exception SendRcCommand(SEND_RC_COMMAND_BASE cmd, UwbCtrlCmdsEvents completion, out byte[] result)
+        {
+            result = null;
+            if (HostDeviceHandle == IntPtr.Zero)
+                return new Exception("No UWB device present");
+            AutoResetEvent done = UwbCtrlAutoResetEvents[completion];
+            lock (done)
+            {
+                cmd.wCommand = (ushort)completion;
+                done.Reset();
+                UwbCtrlCmdResults[completion] = null;
+                Exception error = Ioctl(HostDeviceHandle, UWB_IFC_CODES.SendExecRCCommand, cmd);
+                if (error != null)
+                    return error;
+                if (!done.WaitOne(AdvancedSettings.WaitForFwResponseMsec))
+                    return new Exception(string.Format("UWB device did not complete {0}", completion));
+                result = UwbCtrlCmdResults[completion];
+                if ((result != null) && (result.Length == 0))
+                    return new Exception(string.Format("UWB device refused {0}", completion));
+                return null;
+            }
+        }
+    }
+}

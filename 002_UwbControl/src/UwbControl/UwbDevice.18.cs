@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using UwbInterface;
+
+namespace UwbControl
+{
+    public partial class UwbDevice
+    {
+        public static List<WUSB_DEVICE_PARAMETERS> DeviceList { get { throw new NotImplementedException(); } }
+        public static bool HostDeviceHMC { get { throw new NotImplementedException(); } }
+
+        public static Exception WusbEnable() { throw new NotImplementedException(); }
+        public static Exception EnableHwa_AfterHostInitialized() { throw new NotImplementedException(); }
+        public static Exception EnableNdis() { throw new NotImplementedException(); }
+        public static Exception EnableNdis_AfterHostInitialized() { throw new NotImplementedException(); }
+        public static void DisableNdis() { throw new NotImplementedException(); }
+        public static Exception UWBAssociateDevice(Guid cdid, Guid ck, string name) { throw new NotImplementedException(); }
+        public static Exception UWBDisassociateDevice(Guid cdid) { throw new NotImplementedException(); }
+        public static Exception UWBSetDeviceName(Guid cdid, string name) { throw new NotImplementedException(); }
+        public static Exception UWBGetDeviceName(Guid cdid, out string name) { throw new NotImplementedException(); }
+        public static Exception UWBDisconnectDevice(Guid cdid) { throw new NotImplementedException(); }
+        public static Exception ProcessReportDeviceAddressChange(Guid cdid, ushort remoteId) { throw new NotImplementedException(); }
+        public static void ProcessReportDeviceDisconnected(Guid cdid) { throw new NotImplementedException(); }
+        public static bool UWBGetConnectionInfo(byte[] macAddr, ushort mboaAddr, out WiMediaConnectionInfo ci) { throw new NotImplementedException(); }
+        public static Exception UWBGetVersion(UWB_CLIENT client, out UwbVersion version) { throw new NotImplementedException(); }
+        public static Exception DoFourWayHandShake(ushort remoteId, IntPtr device, Guid cdid) { throw new NotImplementedException(); }
+        public static int GetDeviceStatus(string device) { throw new NotImplementedException(); }
+        public static void ResetDeviceStatus(string device) { throw new NotImplementedException(); }
+    }
+}

@@ -40,6 +40,7 @@ namespace UwbService.Tests
             List<UwbDevice.MBOA_BEACON_IE> back = cmd.vIe;
             Assert.Equal(2, back.Count);
             Assert.Equal(new byte[] { 0xF1, 2, 4, 5 }, back[1].GetBytes(back[1].StructSize));
+            GC.KeepAlive(cmd);
 
             UwbDevice.SEND_RC_COMMAND_SET_IE small = new UwbDevice.SEND_RC_COMMAND_SET_IE(6);
             small.vIe = ies;
@@ -57,6 +58,7 @@ namespace UwbService.Tests
             List<UwbDevice.DRP_IE> back = parms.vDrpIe;
             Assert.Equal(new[] { 1, 2 }, back.Select(ie => ie.NAllocs));
             Assert.Equal(ies[1].GetBytes(14), back[1].GetBytes(14));
+            GC.KeepAlive(parms);
         }
 
         [Fact]

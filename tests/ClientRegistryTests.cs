@@ -48,11 +48,11 @@ namespace UwbService.Tests
             TestSink a = Register((ulong)UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_NODE_MODIFIED);
             TestSink b = new TestSink();
             Assert.True(m_mw.UWB_RegisterClient(b));
-            Assert.Equal(string.Format("Client {0} registered", b.ClientId), a.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_NODE_MODIFIED).Item2);
+            Assert.True(ServiceHost.Until(() => Got(a, UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_NODE_MODIFIED, string.Format("Client {0} registered", b.ClientId)), 5000));
 
             Assert.False(m_mw.UWB_RegisterClient(b));
             Assert.Equal("Failed to register UWB client: client exists", m_mw.GetLastErrorMessage());
-            Assert.Equal(string.Format("Client {0} exists", b.ClientId), a.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_NODE_MODIFIED).Item2);
+            Assert.True(ServiceHost.Until(() => Got(a, UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_NODE_MODIFIED, string.Format("Client {0} exists", b.ClientId)), 5000));
 
             Assert.False(m_mw.UWB_RegisterClient(new object()));
             Assert.Equal("Failed to register UWB client: does not support interface IUwbClientSink", m_mw.GetLastErrorMessage());

@@ -9,9 +9,23 @@ namespace UwbControl
         public static List<WUSB_DEVICE_PARAMETERS> DeviceList { get { throw new NotImplementedException(); } }
         public static bool HostDeviceHMC { get { throw new NotImplementedException(); } }
 
-        public static Exception WusbEnable() { throw new NotImplementedException(); }
+        public static Exception WusbEnable()
+        {
+            IntPtr hDevice;
+            Exception error = Win32Methods.OpenDeviceInterface(GUID_DEVINTERFACE_UWBHWA, out hDevice);
+            if (error != null)
+                return error;
+            throw new NotImplementedException();
+        }
         public static Exception EnableHwa_AfterHostInitialized() { throw new NotImplementedException(); }
-        public static Exception EnableNdis() { throw new NotImplementedException(); }
+        public static Exception EnableNdis()
+        {
+            IntPtr hDevice;
+            Exception error = Win32Methods.OpenDeviceInterface(GUID_DEVINTERFACE_UWBIP, out hDevice);
+            if (error != null)
+                return error;
+            throw new NotImplementedException();
+        }
         public static Exception EnableNdis_AfterHostInitialized() { throw new NotImplementedException(); }
         public static void DisableNdis() { throw new NotImplementedException(); }
         public static Exception UWBAssociateDevice(Guid cdid, Guid ck, string name) { throw new NotImplementedException(); }

@@ -1,0 +1,591 @@
+/*
+ * uwbstandin.c: a STAND-IN for Windows and the UWB drivers, not a real driver. Under Mono the
+ * dllmap entries of UwbControl.dll.config send the project's kernel32, advapi32, user32 and
+ * setupapi imports here. It plays:
+ *   - the service control manager: RegisterServiceCtrlHandlerExW keeps the HandlerEx,
+ *     SetServiceStatus records the state, SetConsoleCtrlHandler keeps the console handler;
+ *   - plug and play: an interface (ctrl, hwa, ndis, cable) is present while a file of that name
+ *     exists in $UWB_STANDIN_DIR/devices/; registered notifications get DBT_DEVICEARRIVAL and
+ *     DBT_DEVICEREMOVECOMPLETE when the file appears or goes;
+ *   - the control driver and the radio behind it: each radio control command sent through
+ *     DeviceIoControl is carried out on the state kept here and answered with its completion
+ *     custom event (result code 0, or non-zero where the device would refuse it);
+ *   - the world: files dropped into $UWB_STANDIN_DIR/in/ are read in name order, one command a
+ *     line:
+ *       stop                      the SCM's SERVICE_CONTROL_STOP
+ *       shutdown                  SERVICE_CONTROL_SHUTDOWN
+ *       session EVENT             SERVICE_CONTROL_SESSIONCHANGE with that event type
+ *       power PBT                 SERVICE_CONTROL_POWEREVENT with that PBT_ value
+ *       console CTRL              the console handler with that CTRL_ value
+ *   - a log: one line per call received, appended to $UWB_STANDIN_DIR/log.
+ */
+#include <dirent.h>
+#include <errno.h>
+#include <pthread.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+typedef uint32_t (*handler_ex_fn)(uint32_t control, uint32_t event_type, void *data, void *context);
+typedef int32_t (*console_fn)(uint32_t ctrl_type);
+typedef uint16_t char16;
+
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_INVALID_FUNCTION 1
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_NO_MORE_ITEMS 259
+#define SERVICE_CONTROL_STOP 1
+#define SERVICE_CONTROL_SHUTDOWN 5
+#define SERVICE_CONTROL_DEVICEEVENT 11
+#define SERVICE_CONTROL_POWEREVENT 13
+#define SERVICE_CONTROL_SESSIONCHANGE 14
+#define DBT_DEVICEARRIVAL 0x8000
+#define DBT_DEVICEQUERYREMOVE 0x8001
+#define DBT_DEVICEREMOVECOMPLETE 0x8004
+#define DBT_CUSTOMEVENT 0x8006
+#define DBT_DEVTYP_DEVICEINTERFACE 5
+#define DBT_DEVTYP_HANDLE 6
+
+/* UwbDevice.UWB_IFC_CODES */
+#define IFC_SEND_EXEC_RC_COMMAND 10
+
+/* UwbInterface.UwbCtrlCmdsEvents */
+#define CMD_RESET 0x0013
+
+enum { DEV_CTRL, DEV_HWA, DEV_NDIS, DEV_CABLE, DEV_COUNT };
+static const char *dev_names[DEV_COUNT] = { "ctrl", "hwa", "ndis", "cable" };
+static const uint8_t dev_guids[DEV_COUNT][16] = {
+    /* 30710ab0-923d-4e43-b1fb-082776bbb9f5 */
+    { 0xb0, 0x0a, 0x71, 0x30, 0x3d, 0x92, 0x43, 0x4e, 0xb1, 0xfb, 0x08, 0x27, 0x76, 0xbb, 0xb9, 0xf5 },
+    /* d4528dff-7345-4e23-b828-753879c881b5 */
+    { 0xff, 0x8d, 0x52, 0xd4, 0x45, 0x73, 0x23, 0x4e, 0xb8, 0x28, 0x75, 0x38, 0x79, 0xc8, 0x81, 0xb5 },
+    /* 0e188d3e-76d7-464d-b931-0972bd443a56 */
+    { 0x3e, 0x8d, 0x18, 0x0e, 0xd7, 0x76, 0x4d, 0x46, 0xb9, 0x31, 0x09, 0x72, 0xbd, 0x44, 0x3a, 0x56 },
+    /* 1bfe65a1-f6a1-484e-aee4-ca0cbdaa500e */
+    { 0xa1, 0x65, 0xfe, 0x1b, 0xa1, 0xf6, 0x4e, 0x48, 0xae, 0xe4, 0xca, 0x0c, 0xbd, 0xaa, 0x50, 0x0e },
+};
+/* UwbDevice.UWBCTRL_SOME_UWB_EVENT, 5c7e1a04-8d0b-4f57-9a6e-2b3f4c1d0e01 */
+static const uint8_t uwb_event_guid[16] = { 0x04, 0x1a, 0x7e, 0x5c, 0x0b, 0x8d, 0x57, 0x4f, 0x9a, 0x6e, 0x2b, 0x3f, 0x4c, 0x1d, 0x0e, 0x01 };
+
+/* DEV_BROADCAST_HANDLE as Windows lays it out on 64 bits: its data starts at 52. */
+struct dev_broadcast_handle {
+    uint32_t size, devicetype, reserved;
+    void *handle, *hdevnotify;
+    uint8_t eventguid[16];
+    int32_t nameoffset;
+};
+#define DBH_DATA 52
+
+#define MAX_HANDLES 64
+struct handle {
+    int used;
+    int kind;           /* 'n' notification, 'f' open device, 's' device info set */
+    int dev;            /* for a device, a set, or an interface notification: the interface */
+    int by_guid;        /* notification on an interface class */
+    struct handle *device;  /* notification on an open device */
+};
+
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t queue_cond = PTHREAD_COND_INITIALIZER;
+static struct handle handles[MAX_HANDLES];
+static char dir[1024];
+static handler_ex_fn handler_ex;
+static void *handler_context;
+static console_fn console_handler;
+static int present[DEV_COUNT];
+static int started;
+
+struct delivery {
+    uint32_t control, event_type;
+    void *data;
+    int console;
+    struct delivery *next;
+};
+static struct delivery *queue_head, *queue_tail;
+
+/* ---------------------------------------------------------------------------------------- */
+
+static void logf_(const char *fmt, ...)
+{
+    char path[1100];
+    snprintf(path, sizeof path, "%s/log", dir);
+    FILE *f = fopen(path, "a");
+    if (!f)
+        return;
+    va_list ap;
+    va_start(ap, fmt);
+    vfprintf(f, fmt, ap);
+    va_end(ap);
+    fputc('\n', f);
+    fclose(f);
+}
+
+static void to_ascii(const char16 *s, char *out, size_t n)
+{
+    size_t i = 0;
+    for (; s && s[i] && i + 1 < n; i++)
+        out[i] = (char)s[i];
+    out[i] = 0;
+}
+
+static struct handle *new_handle(int kind)
+{
+    for (int i = 0; i < MAX_HANDLES; i++)
+        if (!handles[i].used) {
+            memset(&handles[i], 0, sizeof handles[i]);
+            handles[i].used = 1;
+            handles[i].kind = kind;
+            return &handles[i];
+        }
+    return NULL;
+}
+
+static struct handle *get_handle(void *h, int kind)
+{
+    struct handle *p = h;
+    if (p < handles || p >= handles + MAX_HANDLES || !p->used || p->kind != kind)
+        return NULL;
+    return p;
+}
+
+static int dev_of_guid(const uint8_t *guid)
+{
+    for (int i = 0; i < DEV_COUNT; i++)
+        if (memcmp(guid, dev_guids[i], 16) == 0)
+            return i;
+    return -1;
+}
+
+static int dev_present(int dev)
+{
+    char path[1100];
+    struct stat st;
+    snprintf(path, sizeof path, "%s/devices/%s", dir, dev_names[dev]);
+    return stat(path, &st) == 0;
+}
+
+static void device_path(int dev, char16 *out)
+{
+    char s[64];
+    snprintf(s, sizeof s, "\\\\?\\uwbstandin#%s", dev_names[dev]);
+    size_t i = 0;
+    for (; s[i]; i++)
+        out[i] = (char16)s[i];
+    out[i] = 0;
+}
+
+/* Queues a call of the HandlerEx (or of the console handler) for the dispatcher thread. The
+ * data are never freed: the service reads some of them on threads of its own afterwards. */
+static void enqueue(uint32_t control, uint32_t event_type, void *data, int console)
+{
+    struct delivery *d = calloc(1, sizeof *d);
+    d->control = control;
+    d->event_type = event_type;
+    d->data = data;
+    d->console = console;
+    if (queue_tail)
+        queue_tail->next = d;
+    else
+        queue_head = d;
+    queue_tail = d;
+    pthread_cond_signal(&queue_cond);
+}
+
+static void *dispatcher(void *arg)
+{
+    (void)arg;
+    pthread_mutex_lock(&lock);
+    for (;;) {
+        while (!queue_head)
+            pthread_cond_wait(&queue_cond, &lock);
+        struct delivery *d = queue_head;
+        queue_head = d->next;
+        if (!queue_head)
+            queue_tail = NULL;
+        handler_ex_fn fn = handler_ex;
+        console_fn cfn = console_handler;
+        pthread_mutex_unlock(&lock);
+        if (d->console) {
+            if (cfn)
+                cfn(d->event_type);
+        } else if (fn) {
+            fn(d->control, d->event_type, d->data, handler_context);
+        }
+        free(d);
+        pthread_mutex_lock(&lock);
+    }
+    return NULL;
+}
+
+/* A device interface came or went: every notification on its class hears it. */
+static void interface_event(int dev, uint32_t event_type)
+{
+    for (int i = 0; i < MAX_HANDLES; i++) {
+        struct handle *n = &handles[i];
+        if (!n->used || n->kind != 'n' || !n->by_guid || n->dev != dev)
+            continue;
+        uint32_t size = 28 + 2 * 64;
+        uint8_t *b = calloc(1, size);
+        memcpy(b, &size, 4);
+        uint32_t type = DBT_DEVTYP_DEVICEINTERFACE;
+        memcpy(b + 4, &type, 4);
+        memcpy(b + 12, dev_guids[dev], 16);
+        device_path(dev, (char16 *)(b + 28));
+        logf_("PnP %s %s", event_type == DBT_DEVICEARRIVAL ? "arrival" : "removecomplete", dev_names[dev]);
+        enqueue(SERVICE_CONTROL_DEVICEEVENT, event_type, b, 0);
+    }
+}
+
+/* An event of an open device: every notification on its handle gets it. */
+static void handle_event(int dev, uint32_t event_type, const uint8_t *guid, const void *data, uint32_t len)
+{
+    for (int i = 0; i < MAX_HANDLES; i++) {
+        struct handle *n = &handles[i];
+        if (!n->used || n->kind != 'n' || n->by_guid || !n->device || n->device->dev != dev)
+            continue;
+        uint32_t size = DBH_DATA + len;
+        uint8_t *b = calloc(1, size + 4);
+        struct dev_broadcast_handle *h = (struct dev_broadcast_handle *)b;
+        h->size = size;
+        h->devicetype = DBT_DEVTYP_HANDLE;
+        h->handle = n->device;
+        h->hdevnotify = n;
+        if (guid)
+            memcpy(h->eventguid, guid, 16);
+        h->nameoffset = -1;
+        if (len)
+            memcpy(b + DBH_DATA, data, len);
+        enqueue(SERVICE_CONTROL_DEVICEEVENT, event_type, b, 0);
+    }
+}
+
+/* A radio control event: bEventType, wEvent, bEventContext, then body. */
+static void rc_event(uint8_t type, uint16_t event, uint8_t context, const uint8_t *body, uint32_t len)
+{
+    uint8_t b[512];
+    b[0] = type;
+    memcpy(b + 1, &event, 2);
+    b[3] = context;
+    if (len)
+        memcpy(b + 4, body, len);
+    logf_("event type=%u wEvent=0x%04x", type, event);
+    handle_event(DEV_CTRL, DBT_CUSTOMEVENT, uwb_event_guid, b, 4 + len);
+}
+
+/* ---------------------------------------------------------------------------------------- */
+/* The radio behind the control driver. */
+
+static int rc_command(const uint8_t *buf, int size)
+{
+    if (size < 12)
+        return ERROR_INVALID_FUNCTION;
+    uint8_t type = buf[8], context = buf[11];
+    uint16_t command;
+    memcpy(&command, buf + 9, 2);
+    uint8_t result = 0;
+    switch (command) {
+    case CMD_RESET:
+        logf_("RC reset");
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    default:
+        logf_("RC unknown command 0x%04x", command);
+        return ERROR_INVALID_FUNCTION;
+    }
+}
+
+/* ---------------------------------------------------------------------------------------- */
+/* The world. */
+
+static void world_command(char *line)
+{
+    char word[64];
+    unsigned long a = 0;
+    if (sscanf(line, "%63s %lu", word, &a) < 1)
+        return;
+    logf_("world %s", line);
+    if (!strcmp(word, "stop"))
+        enqueue(SERVICE_CONTROL_STOP, 0, NULL, 0);
+    else if (!strcmp(word, "shutdown"))
+        enqueue(SERVICE_CONTROL_SHUTDOWN, 0, NULL, 0);
+    else if (!strcmp(word, "session"))
+        enqueue(SERVICE_CONTROL_SESSIONCHANGE, (uint32_t)a, NULL, 0);
+    else if (!strcmp(word, "power"))
+        enqueue(SERVICE_CONTROL_POWEREVENT, (uint32_t)a, NULL, 0);
+    else if (!strcmp(word, "console"))
+        enqueue(0, (uint32_t)a, NULL, 1);
+}
+
+static int by_name(const struct dirent **a, const struct dirent **b)
+{
+    return strcmp((*a)->d_name, (*b)->d_name);
+}
+
+static void read_world(void)
+{
+    char path[1100];
+    snprintf(path, sizeof path, "%s/in", dir);
+    struct dirent **names;
+    int n = scandir(path, &names, NULL, by_name);
+    for (int i = 0; i < n; i++) {
+        char file[1400];
+        snprintf(file, sizeof file, "%s/%s", path, names[i]->d_name);
+        struct stat st;
+        if (names[i]->d_name[0] != '.' && stat(file, &st) == 0 && S_ISREG(st.st_mode)) {
+            FILE *f = fopen(file, "r");
+            char line[2048];
+            while (f && fgets(line, sizeof line, f)) {
+                line[strcspn(line, "\r\n")] = 0;
+                world_command(line);
+            }
+            if (f)
+                fclose(f);
+            unlink(file);
+        }
+        free(names[i]);
+    }
+    if (n >= 0)
+        free(names);
+}
+
+static void *world(void *arg)
+{
+    (void)arg;
+    for (;;) {
+        usleep(100 * 1000);
+        pthread_mutex_lock(&lock);
+        for (int d = 0; d < DEV_COUNT; d++) {
+            int now = dev_present(d);
+            if (now != present[d])
+                interface_event(d, now ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE);
+            present[d] = now;
+        }
+        read_world();
+        pthread_mutex_unlock(&lock);
+    }
+    return NULL;
+}
+
+/* ---------------------------------------------------------------------------------------- */
+/* advapi32: the service control manager. */
+
+void *RegisterServiceCtrlHandlerExW(const char16 *name, handler_ex_fn fn, void *context)
+{
+    pthread_mutex_lock(&lock);
+    const char *d = getenv("UWB_STANDIN_DIR");
+    snprintf(dir, sizeof dir, "%s", d ? d : ".");
+    char sub[1100];
+    snprintf(sub, sizeof sub, "%s/in", dir);
+    mkdir(sub, 0755);
+    snprintf(sub, sizeof sub, "%s/devices", dir);
+    mkdir(sub, 0755);
+    char service[256];
+    to_ascii(name, service, sizeof service);
+    logf_("RegisterServiceCtrlHandlerEx %s", service);
+    handler_ex = fn;
+    handler_context = context;
+    if (!started) {
+        started = 1;
+        for (int i = 0; i < DEV_COUNT; i++)
+            present[i] = dev_present(i);
+        pthread_t t;
+        pthread_create(&t, NULL, dispatcher, NULL);
+        pthread_create(&t, NULL, world, NULL);
+    }
+    pthread_mutex_unlock(&lock);
+    return (void *)&handler_ex;
+}
+
+int SetServiceStatus(void *h, const uint32_t *status)
+{
+    (void)h;
+    pthread_mutex_lock(&lock);
+    logf_("SetServiceStatus state=%u", status[1]);
+    pthread_mutex_unlock(&lock);
+    return 1;
+}
+
+/* kernel32 */
+
+int SetConsoleCtrlHandler(console_fn fn, int add)
+{
+    pthread_mutex_lock(&lock);
+    console_handler = add ? fn : NULL;
+    pthread_mutex_unlock(&lock);
+    return 1;
+}
+
+/* user32: device notifications. */
+
+void *RegisterDeviceNotificationW(void *recipient, const uint8_t *filter, int flags)
+{
+    (void)recipient;
+    (void)flags;
+    pthread_mutex_lock(&lock);
+    struct handle *n = NULL;
+    uint32_t type;
+    memcpy(&type, filter + 4, 4);
+    if (type == DBT_DEVTYP_DEVICEINTERFACE) {
+        int dev = dev_of_guid(filter + 12);
+        if (dev >= 0 && (n = new_handle('n'))) {
+            n->by_guid = 1;
+            n->dev = dev;
+            logf_("RegisterDeviceNotification interface %s", dev_names[dev]);
+        }
+    } else if (type == DBT_DEVTYP_HANDLE) {
+        struct handle *device = get_handle(((const struct dev_broadcast_handle *)filter)->handle, 'f');
+        if (device && (n = new_handle('n'))) {
+            n->device = device;
+            n->dev = device->dev;
+            logf_("RegisterDeviceNotification handle %s", dev_names[device->dev]);
+        }
+    }
+    if (!n)
+        errno = ERROR_INVALID_HANDLE;
+    pthread_mutex_unlock(&lock);
+    return n;
+}
+
+int UnregisterDeviceNotification(void *h)
+{
+    pthread_mutex_lock(&lock);
+    struct handle *n = get_handle(h, 'n');
+    if (n) {
+        logf_("UnregisterDeviceNotification %s %s", n->by_guid ? "interface" : "handle", dev_names[n->dev]);
+        n->used = 0;
+    } else {
+        errno = ERROR_INVALID_HANDLE;
+    }
+    pthread_mutex_unlock(&lock);
+    return n != NULL;
+}
+
+/* setupapi: enumeration of the present interfaces. */
+
+void *SetupDiGetClassDevsW(const uint8_t *guid, void *enumerator, void *parent, int flags)
+{
+    (void)enumerator;
+    (void)parent;
+    (void)flags;
+    pthread_mutex_lock(&lock);
+    struct handle *s = new_handle('s');
+    if (s)
+        s->dev = dev_of_guid(guid);
+    pthread_mutex_unlock(&lock);
+    return s ? (void *)s : (void *)-1;
+}
+
+int SetupDiEnumDeviceInterfaces(void *set, void *info, const uint8_t *guid, int index, uint8_t *data)
+{
+    (void)info;
+    pthread_mutex_lock(&lock);
+    struct handle *s = get_handle(set, 's');
+    int ok = s && s->dev >= 0 && index == 0 && dev_present(s->dev) && memcmp(guid, dev_guids[s->dev], 16) == 0;
+    if (ok)
+        memcpy(data + 4, guid, 16);
+    else
+        errno = ERROR_NO_MORE_ITEMS;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+int SetupDiGetDeviceInterfaceDetailW(void *set, void *data, uint8_t *detail, int size, int *required, void *info)
+{
+    (void)data;
+    (void)info;
+    pthread_mutex_lock(&lock);
+    struct handle *s = get_handle(set, 's');
+    char16 path[64];
+    int ok = 0;
+    if (s && s->dev >= 0) {
+        device_path(s->dev, path);
+        int n = 0;
+        while (path[n])
+            n++;
+        *required = 4 + 2 * (n + 1);
+        if (detail && size >= *required) {
+            memcpy(detail + 4, path, 2 * (n + 1));
+            ok = 1;
+        } else {
+            errno = ERROR_INSUFFICIENT_BUFFER;
+        }
+    } else {
+        errno = ERROR_INVALID_HANDLE;
+    }
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+int SetupDiDestroyDeviceInfoList(void *set)
+{
+    pthread_mutex_lock(&lock);
+    struct handle *s = get_handle(set, 's');
+    if (s)
+        s->used = 0;
+    pthread_mutex_unlock(&lock);
+    return s != NULL;
+}
+
+/* kernel32: the drivers' files. */
+
+void *CreateFileW(const char16 *name, uint32_t access, uint32_t share, void *security, uint32_t creation, uint32_t flags, void *template_)
+{
+    (void)access; (void)share; (void)security; (void)creation; (void)flags; (void)template_;
+    char path[256];
+    to_ascii(name, path, sizeof path);
+    pthread_mutex_lock(&lock);
+    struct handle *f = NULL;
+    const char *hash = strrchr(path, '#');
+    for (int d = 0; hash && d < DEV_COUNT; d++)
+        if (!strcmp(hash + 1, dev_names[d]) && dev_present(d) && (f = new_handle('f')))
+            f->dev = d;
+    logf_("CreateFile %s%s", path, f ? "" : " failed");
+    if (!f)
+        errno = ERROR_FILE_NOT_FOUND;
+    pthread_mutex_unlock(&lock);
+    return f ? (void *)f : (void *)-1;
+}
+
+int CloseHandle(void *h)
+{
+    pthread_mutex_lock(&lock);
+    struct handle *f = get_handle(h, 'f');
+    if (f) {
+        logf_("CloseHandle %s", dev_names[f->dev]);
+        for (int i = 0; i < MAX_HANDLES; i++)
+            if (handles[i].used && handles[i].device == f)
+                handles[i].used = 0;
+        f->used = 0;
+    } else {
+        errno = ERROR_INVALID_HANDLE;
+    }
+    pthread_mutex_unlock(&lock);
+    return f != NULL;
+}
+
+int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *out, int out_size, int *returned, void *overlapped)
+{
+    (void)out; (void)overlapped;
+    pthread_mutex_lock(&lock);
+    struct handle *f = get_handle(h, 'f');
+    int function = (int)((code >> 2) & 0xfff) - 0x800;
+    int error = ERROR_INVALID_HANDLE;
+    if (f && dev_present(f->dev)) {
+        logf_("DeviceIoControl %s function=%d size=%d", dev_names[f->dev], function, in_size);
+        error = ERROR_INVALID_FUNCTION;
+        if (f->dev == DEV_CTRL && function == IFC_SEND_EXEC_RC_COMMAND)
+            error = rc_command(in, in_size);
+    }
+    if (!error) {
+        memset(in, 0, 4);
+        *returned = out_size;
+    }
+    errno = error;
+    pthread_mutex_unlock(&lock);
+    return error == 0;
+}

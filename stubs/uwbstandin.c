@@ -17,6 +17,8 @@
  *       session EVENT             SERVICE_CONTROL_SESSIONCHANGE with that event type
  *       power PBT                 SERVICE_CONTROL_POWEREVENT with that PBT_ value
  *       console CTRL              the console handler with that CTRL_ value
+ *       busy N / free N           channel N busy (the radio will not beacon there) or free again
+ *       battery / mains           the power source GetSystemPowerStatus reports
  *   - a log: one line per call received, appended to $UWB_STANDIN_DIR/log.
  */
 #include <dirent.h>
@@ -54,8 +56,23 @@ typedef uint16_t char16;
 /* UwbDevice.UWB_IFC_CODES */
 #define IFC_SEND_EXEC_RC_COMMAND 10
 
-/* UwbInterface.UwbCtrlCmdsEvents */
+/* UwbInterface.UwbCtrlCmdsEvents, UwbCmdEvtType and UwbIndEvents */
+#define CMD_CHANNEL_CHANGE 0x0010
 #define CMD_RESET 0x0013
+#define CMD_SET_DRP_IE 0x0016
+#define CMD_SET_NOTIFICATION_FILTER 0x0018
+#define CMD_SET_TX_POWER 0x0019
+#define CMD_START_BEACON 0x001b
+#define CMD_STOP_BEACON 0x001c
+#define EVT_CHIP 0
+#define EVT_RM 1
+#define RM_GET_RADIO 2
+#define RM_RADIO_ON 3
+#define RM_RADIO_OFF 4
+/* UwbDevice.UwbCtrlResults */
+#define RESULT_NO_SLOTS 3
+#define RESULT_INVALID_PARAM 5
+#define RESULT_UNSUPPORTED_POWER_LEVEL 6
 
 enum { DEV_CTRL, DEV_HWA, DEV_NDIS, DEV_CABLE, DEV_COUNT };
 static const char *dev_names[DEV_COUNT] = { "ctrl", "hwa", "ndis", "cable" };
@@ -280,17 +297,107 @@ static void rc_event(uint8_t type, uint16_t event, uint8_t context, const uint8_
 /* ---------------------------------------------------------------------------------------- */
 /* The radio behind the control driver. */
 
+static int channel = 9, beaconing, tx_power, on_battery;
+static uint8_t busy[256], filtered[256];
+
+static int channel_supported(int c)
+{
+    return c >= 9 && c <= 15;
+}
+
+/* DRP IEs, as the radio got them: each IE's control, target and allocations. */
+static void log_drp_ies(const uint8_t *p, int len)
+{
+    char line[1024];
+    int n = snprintf(line, sizeof line, "RC set DRP IEs:");
+    for (int i = 0; i + 6 <= len && p[i + 1] >= 4 && n < 900; i += 2 + p[i + 1]) {
+        uint16_t control, target;
+        memcpy(&control, p + i + 2, 2);
+        memcpy(&target, p + i + 4, 2);
+        n += snprintf(line + n, sizeof line - n, " [id=%u control=0x%04x target=0x%04x allocs=", p[i], control, target);
+        for (int a = i + 6; a + 4 <= i + 2 + p[i + 1] && n < 900; a += 4) {
+            uint16_t zone, mas;
+            memcpy(&zone, p + a, 2);
+            memcpy(&mas, p + a + 2, 2);
+            n += snprintf(line + n, sizeof line - n, "%s%04x:%04x", a == i + 6 ? "" : ",", zone, mas);
+        }
+        n += snprintf(line + n, sizeof line - n, "]");
+    }
+    logf_("%s", line);
+}
+
 static int rc_command(const uint8_t *buf, int size)
 {
     if (size < 12)
         return ERROR_INVALID_FUNCTION;
     uint8_t type = buf[8], context = buf[11];
-    uint16_t command;
+    uint16_t command, u16;
     memcpy(&command, buf + 9, 2);
-    uint8_t result = 0;
+    const uint8_t *p = buf + 12;
+    uint8_t result = 0, answer[8] = { 0 };
+    if (type == EVT_RM && command == RM_GET_RADIO) {
+        logf_("RM get radio: %s", beaconing ? "on" : "off");
+        answer[0] = (uint8_t)beaconing;
+        rc_event(EVT_RM, RM_GET_RADIO, context, answer, 1);
+        return 0;
+    }
     switch (command) {
     case CMD_RESET:
         logf_("RC reset");
+        beaconing = 0;
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    case CMD_CHANNEL_CHANGE:
+        if (channel_supported(p[1]))
+            channel = p[1];
+        else
+            result = RESULT_INVALID_PARAM;
+        logf_("RC channel change %u result=%u", p[1], result);
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    case CMD_SET_TX_POWER:
+        if (p[0] <= 7)
+            tx_power = p[0];
+        else
+            result = RESULT_UNSUPPORTED_POWER_LEVEL;
+        logf_("RC set tx power %u result=%u", p[0], result);
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    case CMD_START_BEACON:
+        memcpy(&u16, p, 2);
+        if (!channel_supported(p[2]))
+            result = RESULT_INVALID_PARAM;
+        else if (busy[p[2]])
+            result = RESULT_NO_SLOTS;
+        logf_("RC start beacon channel=%u bpst=%u result=%u", p[2], u16, result);
+        rc_event(type, command, context, &result, 1);
+        if (!result) {
+            channel = p[2];
+            beaconing = 1;
+            rc_event(EVT_RM, RM_RADIO_ON, 0, NULL, 0);
+        }
+        return 0;
+    case CMD_STOP_BEACON:
+        logf_("RC stop beacon");
+        rc_event(type, command, context, &result, 1);
+        beaconing = 0;
+        rc_event(EVT_RM, RM_RADIO_OFF, 0, NULL, 0);
+        return 0;
+    case CMD_SET_DRP_IE:
+        memcpy(&u16, p, 2);
+        if (12 + 2 + u16 > size)
+            return ERROR_INVALID_FUNCTION;
+        log_drp_ies(p + 2, u16);
+        answer[2] = result;
+        rc_event(type, command, context, answer, 3);
+        return 0;
+    case CMD_SET_NOTIFICATION_FILTER:
+        memcpy(&u16, p, 2);
+        if (u16 < 256)
+            filtered[u16] = p[2] != 0;
+        else
+            result = RESULT_INVALID_PARAM;
+        logf_("RC notification filter 0x%04x %s result=%u", u16, p[2] ? "on" : "off", result);
         rc_event(type, command, context, &result, 1);
         return 0;
     default:
@@ -319,6 +426,10 @@ static void world_command(char *line)
         enqueue(SERVICE_CONTROL_POWEREVENT, (uint32_t)a, NULL, 0);
     else if (!strcmp(word, "console"))
         enqueue(0, (uint32_t)a, NULL, 1);
+    else if (!strcmp(word, "busy") || !strcmp(word, "free"))
+        busy[a & 0xff] = word[0] == 'b';
+    else if (!strcmp(word, "battery") || !strcmp(word, "mains"))
+        on_battery = word[0] == 'b';
 }
 
 static int by_name(const struct dirent **a, const struct dirent **b)
@@ -416,6 +527,16 @@ int SetConsoleCtrlHandler(console_fn fn, int add)
 {
     pthread_mutex_lock(&lock);
     console_handler = add ? fn : NULL;
+    pthread_mutex_unlock(&lock);
+    return 1;
+}
+
+int GetSystemPowerStatus(uint8_t *status)
+{
+    pthread_mutex_lock(&lock);
+    memset(status, 0, 12);
+    status[0] = on_battery ? 0 : 1;
+    logf_("GetSystemPowerStatus %s", on_battery ? "battery" : "mains");
     pthread_mutex_unlock(&lock);
     return 1;
 }

@@ -54,6 +54,17 @@ namespace UwbService.Tests
             Until(() => { try { UWB_HOST_STATE s; return Client.UWB_GetHostState(out s); } catch (Exception) { return false; } }, 30000);
         }
 
+        /// <summary>
+        /// Shortens the wait for a completion the device never sends (a refused command).
+        /// </summary>
+        public void ShortFirmwareWait()
+        {
+            AdvancedSettings settings;
+            Client.UWB_GetAdvancedSettings(out settings);
+            settings.WaitForFwResponseMsec = 1000;
+            Client.UWB_SetAdvancedSettings(settings);
+        }
+
         public T As<T>()
         {
             return (T)Client;

@@ -1185,6 +1185,8 @@ namespace UWBService
         static void ProcessStopBeaconCmd(Win32Methods.DEV_BROADCAST_HANDLE hdb)
         {
             UwbDevice.RECEIVE_RC_EVENT_STOP_BEACONING_COMPLETE evt = (UwbDevice.RECEIVE_RC_EVENT_STOP_BEACONING_COMPLETE)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.RECEIVE_RC_EVENT_STOP_BEACONING_COMPLETE));
+            UwbDevice.UwbCtrlCmdResults[UwbCtrlCmdsEvents.UWB_CMD_STOP_BEACON_COMPLETE] = (evt.bResultCode == 0) ? hdb.Event_Bytes : new byte[0];
+            UwbDevice.UwbCtrlAutoResetEvents[UwbCtrlCmdsEvents.UWB_CMD_STOP_BEACON_COMPLETE].Set();
         }
 
         static void ProcessGetIeCmd(Win32Methods.DEV_BROADCAST_HANDLE hdb)

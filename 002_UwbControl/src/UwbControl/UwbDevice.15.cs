@@ -118,7 +118,7 @@ namespace UwbControl
 
         /// <summary>
         /// Opens the first control interface present, registers the service for its custom
-        /// events and initializes the host (a radio reset).
+        /// events and initializes the host: a radio reset, then the stored channel and radio state.
         /// </summary>
         public static Exception OpenAndInitHostDevice(IntPtr serviceHandle)
         {
@@ -135,14 +135,16 @@ namespace UwbControl
                 HostUninitializedEvent.Reset();
 
                 error = SendRcCommand(new SEND_RC_COMMAND_RESET(), UwbCtrlCmdsEvents.UWB_CMD_RESET_COMPLETE);
-                if (error != null)
+                if (error == null)
                 {
-                    _ = CloseHostDevice(true);
-                    return error;
+                    HostDeviceInitialized = true;
+                    HostInitializedEvent.Set();
+                    error = ApplyLocalProperties();
                 }
-                HostDeviceInitialized = true;
-                HostInitializedEvent.Set();
-                return null;
+                // A busy channel leaves the host initialized with its radio off.
+                if ((error != null) && !error.Message.StartsWith("UWB channel is busy"))
+                    _ = CloseHostDevice(true);
+                return error;
             }
         }
 
@@ -190,14 +192,15 @@ namespace UwbControl
         internal static Exception SendRcCommand(SEND_RC_COMMAND_BASE cmd, UwbCtrlCmdsEvents completion)
         {
             byte[] result;
-            return SendRcCommand(cmd, completion, out result);
+            return SendRcCommand(cmd, completion, true, out result);
         }
 
         /// <summary>
-        /// Sends a radio control command and waits, up to WaitForFwResponseMsec, for its
-        /// completion event; result is what the event handler stored for it.
+        /// Sends a radio control command and, when wait is set, waits up to
+        /// WaitForFwResponseMsec for its completion event; result is what the event handler
+        /// stored for it.
         /// </summary>
-        internal static Exception SendRcCommand(SEND_RC_COMMAND_BASE cmd, UwbCtrlCmdsEvents completion, out byte[] result)
+        internal static Exception SendRcCommand(SEND_RC_COMMAND_BASE cmd, UwbCtrlCmdsEvents completion, bool wait, out byte[] result)
         {
             result = null;
             if (HostDeviceHandle == IntPtr.Zero)
@@ -209,7 +212,7 @@ namespace UwbControl
                 done.Reset();
                 UwbCtrlCmdResults[completion] = null;
                 Exception error = Ioctl(HostDeviceHandle, UWB_IFC_CODES.SendExecRCCommand, cmd);
-                if (error != null)
+                if ((error != null) || !wait)
                     return error;
                 if (!done.WaitOne(AdvancedSettings.WaitForFwResponseMsec))
                     return new Exception(string.Format("UWB device did not complete {0}", completion));

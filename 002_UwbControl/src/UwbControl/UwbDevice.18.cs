@@ -6,6 +6,9 @@ namespace UwbControl
 {
     public partial class UwbDevice
     {
+        static bool s_hwaEnabled;
+        static bool s_ndisEnabled;
+
         public static List<WUSB_DEVICE_PARAMETERS> DeviceList { get { throw new NotImplementedException(); } }
         public static bool HostDeviceHMC { get { throw new NotImplementedException(); } }
 

@@ -19,6 +19,9 @@
  *       console CTRL              the console handler with that CTRL_ value
  *       busy N / free N           channel N busy (the radio will not beacon there) or free again
  *       battery / mains           the power source GetSystemPowerStatus reports
+ *       notify TYPE EVENT [HEX]   a radio notification (TYPE 0) or radio manager indication
+ *                                 (TYPE 1) with that wEvent and body; one the host filtered
+ *                                 out is dropped
  *   - a log: one line per call received, appended to $UWB_STANDIN_DIR/log.
  */
 #include <dirent.h>
@@ -58,7 +61,14 @@ typedef uint16_t char16;
 
 /* UwbInterface.UwbCtrlCmdsEvents, UwbCmdEvtType and UwbIndEvents */
 #define CMD_CHANNEL_CHANGE 0x0010
+#define CMD_DEV_ADDR 0x0011
+#define CMD_GET_IE 0x0012
 #define CMD_RESET 0x0013
+#define CMD_SCAN 0x0014
+#define CMD_SET_BEACON_FILTER 0x0015
+#define CMD_SET_IE 0x0017
+#define CMD_SLEEP 0x001a
+#define CMD_VENDOR 0x0101
 #define CMD_SET_DRP_IE 0x0016
 #define CMD_SET_NOTIFICATION_FILTER 0x0018
 #define CMD_SET_TX_POWER 0x0019
@@ -299,6 +309,16 @@ static void rc_event(uint8_t type, uint16_t event, uint8_t context, const uint8_
 
 static int channel = 9, beaconing, tx_power, on_battery;
 static uint8_t busy[256], filtered[256];
+static uint8_t mac[6] = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x01 }, dev_addr[2] = { 0x01, 0x00 };
+static uint8_t ies[256];
+static int ies_len;
+
+static void hex(const uint8_t *p, int n, char *out)
+{
+    for (int i = 0; i < n; i++)
+        sprintf(out + 2 * i, "%02x", p[i]);
+    out[2 * n] = 0;
+}
 
 static int channel_supported(int c)
 {
@@ -391,6 +411,90 @@ static int rc_command(const uint8_t *buf, int size)
         answer[2] = result;
         rc_event(type, command, context, answer, 3);
         return 0;
+    case CMD_DEV_ADDR: {
+        int wide = p[0] & 2, len = wide ? 6 : 2;
+        uint8_t *addr = wide ? mac : dev_addr;
+        char text[16];
+        if (size < 13)
+            return ERROR_INVALID_FUNCTION;
+        if ((p[0] & 1) && size >= 13 + len) {
+            if (!wide && p[1] == 0xff && p[2] == 0xff)
+                result = RESULT_INVALID_PARAM;
+            else
+                memcpy(addr, p + 1, len);
+        }
+        hex(addr, len, text);
+        logf_("RC %s %s address %s result=%u", (p[0] & 1) ? "set" : "get", wide ? "mac" : "dev", text, result);
+        memcpy(answer, addr, len);
+        uint8_t body[7] = { 0 };
+        memcpy(body, answer, 6);
+        body[6] = result;
+        rc_event(type, command, context, body, 7);
+        return 0;
+    }
+    case CMD_GET_IE: {
+        uint8_t body[258];
+        memcpy(body, &ies_len, 2);
+        memcpy(body + 2, ies, ies_len);
+        logf_("RC get IEs length=%d", ies_len);
+        rc_event(type, command, context, body, 2 + ies_len);
+        return 0;
+    }
+    case CMD_SET_IE: {
+        char text[520];
+        memcpy(&u16, p, 2);
+        if (12 + 2 + u16 > size || u16 > (int)sizeof ies)
+            return ERROR_INVALID_FUNCTION;
+        int i = 0;
+        while (i + 2 <= u16 && i + 2 + p[2 + i + 1] <= u16)
+            i += 2 + p[2 + i + 1];
+        if (i != u16) {
+            result = RESULT_INVALID_PARAM;
+        } else {
+            memcpy(ies, p + 2, u16);
+            ies_len = u16;
+        }
+        hex(p + 2, u16, text);
+        logf_("RC set IEs %s result=%u", text, result);
+        uint16_t remaining = (uint16_t)(sizeof ies - ies_len);
+        memcpy(answer, &remaining, 2);
+        answer[2] = result;
+        rc_event(type, command, context, answer, 3);
+        return 0;
+    }
+    case CMD_SCAN:
+        memcpy(&u16, p + 2, 2);
+        if (p[1] != 3 && !channel_supported(p[0]))
+            result = RESULT_INVALID_PARAM;
+        logf_("RC scan channel=%u state=%u start=%u result=%u", p[0], p[1], u16, result);
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    case CMD_SET_BEACON_FILTER: {
+        char text[16];
+        hex(p, 6, text);
+        logf_("RC beacon filter slots=%s enable=%u", text, p[6]);
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    }
+    case CMD_SLEEP:
+        if (p[1] == 0)
+            result = RESULT_INVALID_PARAM;
+        logf_("RC sleep count=%u duration=%u enable=%u result=%u", p[0], p[1], p[2], result);
+        rc_event(type, command, context, &result, 1);
+        return 0;
+    case CMD_VENDOR: {
+        char text[520];
+        uint8_t body[258];
+        memcpy(&u16, p, 2);
+        if (12 + 2 + u16 > size || u16 > 256)
+            return ERROR_INVALID_FUNCTION;
+        hex(p + 2, u16, text);
+        logf_("RC vendor type=%u command=0x%04x data=%s", type, command, text);
+        body[0] = result;
+        memcpy(body + 1, p + 2, u16);
+        rc_event(type, CMD_VENDOR, context, body, 1 + u16);
+        return 0;
+    }
     case CMD_SET_NOTIFICATION_FILTER:
         memcpy(&u16, p, 2);
         if (u16 < 256)
@@ -411,11 +515,22 @@ static int rc_command(const uint8_t *buf, int size)
 
 static void world_command(char *line)
 {
-    char word[64];
-    unsigned long a = 0;
+    char word[64], data[1024] = "";
+    unsigned long a = 0, b = 0;
     if (sscanf(line, "%63s %lu", word, &a) < 1)
         return;
     logf_("world %s", line);
+    if (!strcmp(word, "notify") && sscanf(line, "%*s %lu %li %1023s", &a, (long *)&b, data) >= 2) {
+        uint8_t body[512];
+        int n = 0;
+        for (; data[2 * n] && data[2 * n + 1] && n < (int)sizeof body; n++)
+            sscanf(data + 2 * n, "%2hhx", &body[n]);
+        if (a == EVT_CHIP && b < sizeof filtered && filtered[b])
+            logf_("notification 0x%04lx filtered out", b);
+        else
+            rc_event((uint8_t)a, (uint16_t)b, 0, body, n);
+        return;
+    }
     if (!strcmp(word, "stop"))
         enqueue(SERVICE_CONTROL_STOP, 0, NULL, 0);
     else if (!strcmp(word, "shutdown"))

@@ -208,7 +208,8 @@ namespace UwbControl
             AutoResetEvent done = UwbCtrlAutoResetEvents[completion];
             lock (done)
             {
-                cmd.wCommand = (ushort)completion;
+                if (!(cmd is SEND_RC_GENERIC_VNDR_CMD))
+                    cmd.wCommand = (ushort)completion;
                 done.Reset();
                 UwbCtrlCmdResults[completion] = null;
                 Exception error = Ioctl(HostDeviceHandle, UWB_IFC_CODES.SendExecRCCommand, cmd);

@@ -53,10 +53,7 @@ namespace UwbControl
         /// </summary>
         public static Exception UWBSetChannel(int channel)
         {
-            SEND_RC_COMMAND_CHANNEL_CHANGE cmd = new SEND_RC_COMMAND_CHANNEL_CHANGE();
-            cmd.bCountdown = 0;
-            cmd.bChannelNumber = (byte)channel;
-            Exception error = SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_CHAN_CHANGE_COMPLETE);
+            Exception error = ioctlSetChannel((uint)channel);
             if (error != null)
                 return new Exception(string.Format("Cant set UWB channel {0}: {1}", channel, error.Message));
             s_channel = channel;
@@ -88,10 +85,7 @@ namespace UwbControl
             Exception error;
             if (radioStatus == UWB_RADIO_STATE.ENABLED)
             {
-                SEND_RC_COMMAND_START_BEACON cmd = new SEND_RC_COMMAND_START_BEACON();
-                cmd.bChannelNumber = (byte)s_channel;
-                cmd.wBPSTOffset = 0;
-                error = SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_START_BEACON_COMPLETE);
+                error = ioctlStartBeaconing(s_channel, 0);
                 if ((error != null) && error.Message.StartsWith("UWB device refused"))
                     error = new Exception(string.Format("UWB channel is busy: {0}", s_channel));
             }

@@ -15,6 +15,7 @@ namespace UwbControl
         static int s_txPower;
         static UWB_RADIO_STATE s_radioState = UWB_RADIO_STATE.DISABLED;
         static readonly AutoResetEvent s_radioStatusEvent = new AutoResetEvent(false);
+        static UWB_RADIO_STATE s_radioStatusAnswer;
         static COMPUTER_STATUS s_computerStatus = COMPUTER_STATUS.RUNNING;
 
         public static uint[] SupportedChannels
@@ -126,14 +127,14 @@ namespace UwbControl
                     return error;
                 if (!s_radioStatusEvent.WaitOne(AdvancedSettings.WaitForFwResponseMsec))
                     return new Exception("UWB device did not report the radio status");
-                radioStatus = s_radioState;
+                radioStatus = s_radioStatusAnswer;
                 return null;
             }
         }
 
         public static void ProcessGetRadioStatusCmd(Win32Methods.DEV_BROADCAST_HANDLE hdb)
         {
-            s_radioState = (hdb.Event_Bytes[4] == 0) ? UWB_RADIO_STATE.DISABLED : UWB_RADIO_STATE.ENABLED;
+            s_radioStatusAnswer = (hdb.Event_Bytes[4] == 0) ? UWB_RADIO_STATE.DISABLED : UWB_RADIO_STATE.ENABLED;
             s_radioStatusEvent.Set();
         }
 

@@ -19,6 +19,13 @@
  *       console CTRL              the console handler with that CTRL_ value
  *       busy N / free N           channel N busy (the radio will not beacon there) or free again
  *       battery / mains           the power source GetSystemPowerStatus reports
+ *       device CDID CK MAC MBOA RSSI LQI
+ *                                 a Wireless USB device in range: its CDID and connection key
+ *                                 (Guids), MAC (12 hex digits), MBOA address and link figures
+ *       leave CDID                that device out of range
+ *       disconnected CDID         the HWA driver reports the device disconnected
+ *       addresschange CDID ID     the HWA driver reports the device's new address
+ *       queryremove ctrl          plug and play asks whether the controller may go
  *       notify TYPE EVENT [HEX]   a radio notification (TYPE 0) or radio manager indication
  *                                 (TYPE 1) with that wEvent and body; one the host filtered
  *                                 out is dropped
@@ -58,6 +65,13 @@ typedef uint16_t char16;
 
 /* UwbDevice.UWB_IFC_CODES */
 #define IFC_SEND_EXEC_RC_COMMAND 10
+#define IFC_GET_DEVICE_REMOTE_ADDRESS_PARAMS 14
+#define IFC_START_CLIENT 34
+#define IFC_DISCONNECT_DEVICE 38
+#define IFC_GET_VERSION 39
+/* UwbDevice.UWB_CLIENT_MSGS */
+#define MSG_REPORT_DEVICE_DISCONNECTED 3
+#define MSG_REPORT_DEVICE_ADDRESS_CHANGE 4
 
 /* UwbInterface.UwbCtrlCmdsEvents, UwbCmdEvtType and UwbIndEvents */
 #define CMD_CHANNEL_CHANGE 0x0010
@@ -96,8 +110,9 @@ static const uint8_t dev_guids[DEV_COUNT][16] = {
     /* 1bfe65a1-f6a1-484e-aee4-ca0cbdaa500e */
     { 0xa1, 0x65, 0xfe, 0x1b, 0xa1, 0xf6, 0x4e, 0x48, 0xae, 0xe4, 0xca, 0x0c, 0xbd, 0xaa, 0x50, 0x0e },
 };
-/* UwbDevice.UWBCTRL_SOME_UWB_EVENT, 5c7e1a04-8d0b-4f57-9a6e-2b3f4c1d0e01 */
+/* UwbDevice.UWBCTRL_SOME_UWB_EVENT and _CLIENT_EVENT, 5c7e1a04-8d0b-4f57-9a6e-2b3f4c1d0e01 and 02 */
 static const uint8_t uwb_event_guid[16] = { 0x04, 0x1a, 0x7e, 0x5c, 0x0b, 0x8d, 0x57, 0x4f, 0x9a, 0x6e, 0x2b, 0x3f, 0x4c, 0x1d, 0x0e, 0x01 };
+static const uint8_t client_event_guid[16] = { 0x04, 0x1a, 0x7e, 0x5c, 0x0b, 0x8d, 0x57, 0x4f, 0x9a, 0x6e, 0x2b, 0x3f, 0x4c, 0x1d, 0x0e, 0x02 };
 
 /* DEV_BROADCAST_HANDLE as Windows lays it out on 64 bits: its data starts at 52. */
 struct dev_broadcast_handle {
@@ -313,6 +328,66 @@ static uint8_t mac[6] = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x01 }, dev_addr[2] = { 
 static uint8_t ies[256];
 static int ies_len;
 
+/* Clients of the HWA and NDIS drivers, started by StartClient: their handles and versions. */
+static void *client_handle[DEV_COUNT];
+static const uint16_t versions[DEV_COUNT][4] = { { 1, 2, 3, 4 }, { 2, 0, 5, 1 }, { 3, 1, 0, 7 }, { 0 } };
+
+/* Remote Wireless USB devices in range. */
+#define MAX_REMOTES 16
+struct remote {
+    int used;
+    uint8_t cdid[16], ck[16], mac[6];
+    uint16_t mboa;
+    int32_t rssi, lqi;
+};
+static struct remote remotes[MAX_REMOTES];
+
+/* A Guid's text into the byte order .NET and Windows keep it in. */
+static int parse_guid(const char *s, uint8_t *g)
+{
+    unsigned int d1, d2, d3, b[8];
+    if (sscanf(s, "%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x", &d1, &d2, &d3, &b[0], &b[1], &b[2], &b[3], &b[4], &b[5], &b[6], &b[7]) != 11)
+        return 0;
+    memcpy(g, &d1, 4);
+    uint16_t w2 = (uint16_t)d2, w3 = (uint16_t)d3;
+    memcpy(g + 4, &w2, 2);
+    memcpy(g + 6, &w3, 2);
+    for (int i = 0; i < 8; i++)
+        g[8 + i] = (uint8_t)b[i];
+    return 1;
+}
+
+static void guid_text(const uint8_t *g, char *out)
+{
+    uint32_t d1;
+    uint16_t d2, d3;
+    memcpy(&d1, g, 4);
+    memcpy(&d2, g + 4, 2);
+    memcpy(&d3, g + 6, 2);
+    sprintf(out, "%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x", d1, d2, d3, g[8], g[9], g[10], g[11], g[12], g[13], g[14], g[15]);
+}
+
+static struct remote *find_remote(const uint8_t *cdid)
+{
+    for (int i = 0; i < MAX_REMOTES; i++)
+        if (remotes[i].used && memcmp(remotes[i].cdid, cdid, 16) == 0)
+            return &remotes[i];
+    return NULL;
+}
+
+/* A message of the HWA driver's client: CLIENT_MSG_HDR (Msg, Device) then the request parms
+ * (remote's Guid, local and remote IDs, initiator, status, one byte); an address change comes
+ * with 8 bytes of header. */
+static void client_message(uint32_t msg, const uint8_t *cdid, uint16_t remote_id)
+{
+    uint8_t b[64] = { 0 };
+    int at = (msg == MSG_REPORT_DEVICE_ADDRESS_CHANGE) ? 8 : 4 + (int)sizeof(void *);
+    memcpy(b, &msg, 4);
+    memcpy(b + at, cdid, 16);
+    memcpy(b + at + 18, &remote_id, 2);
+    handle_event(DEV_HWA, DBT_CUSTOMEVENT, client_event_guid, b, at + 29);
+}
+
 static void hex(const uint8_t *p, int n, char *out)
 {
     for (int i = 0; i < n; i++)
@@ -511,6 +586,78 @@ static int rc_command(const uint8_t *buf, int size)
 }
 
 /* ---------------------------------------------------------------------------------------- */
+/* The HWA and NDIS drivers, and what the control driver knows of them and of the remotes. */
+
+/* CLIENT_START_PARMS: Status, Size, hClient, a byte, the host's Guid, two parameter bytes. */
+static int start_client(int dev, uint8_t *buf, int size)
+{
+    int at = 8 + (int)sizeof(void *);
+    char host[40];
+    if (size < at + 1 + 16 + 2)
+        return ERROR_INVALID_FUNCTION;
+    client_handle[dev] = (void *)(uintptr_t)(0x1000 + dev);
+    memcpy(buf + 8, &client_handle[dev], sizeof(void *));
+    guid_text(buf + at + 1, host);
+    logf_("%s start client host=%s", dev_names[dev], host);
+    return 0;
+}
+
+/* REMOTE_CONNECT_DISCONNECT_PARMS: Status, Size, hClient, bConnect, bDisconnectAll, Guid, ... */
+static int disconnect_device(uint8_t *buf, int size)
+{
+    int at = 8 + (int)sizeof(void *);
+    char cdid[40];
+    if (size < at + 2 + 16)
+        return ERROR_INVALID_FUNCTION;
+    guid_text(buf + at + 2, cdid);
+    logf_("hwa %s %s all=%u", buf[at] ? "connect" : "disconnect", cdid, buf[at + 1]);
+    return 0;
+}
+
+/* UWB_GET_VERSIONS_PARMS: Status, Size, HciType, usNumClients, the host's four numbers, then
+ * each client's handle and four numbers. */
+static int get_versions(uint8_t *buf, int size)
+{
+    int entry = (int)sizeof(void *) + 8, n = 0;
+    uint32_t hci = 1;
+    memcpy(buf + 8, &hci, 4);
+    memcpy(buf + 14, versions[DEV_CTRL], 8);
+    for (int d = DEV_HWA; d <= DEV_NDIS; d++) {
+        if (!client_handle[d] || 22 + (n + 1) * entry > size)
+            continue;
+        memcpy(buf + 22 + n * entry, &client_handle[d], sizeof(void *));
+        memcpy(buf + 22 + n * entry + sizeof(void *), versions[d], 8);
+        n++;
+    }
+    uint16_t count = (uint16_t)n;
+    memcpy(buf + 12, &count, 2);
+    logf_("ctrl versions clients=%d", n);
+    return 0;
+}
+
+/* REMOTE_LINK_PARMS: Status, MAC, MBOA address, RSSI, LQI of a remote in range. */
+static int remote_link(uint8_t *buf, int size)
+{
+    uint16_t mboa;
+    if (size < 20)
+        return ERROR_INVALID_FUNCTION;
+    memcpy(&mboa, buf + 10, 2);
+    for (int i = 0; i < MAX_REMOTES; i++) {
+        struct remote *r = &remotes[i];
+        if (r->used && (memcmp(r->mac, buf + 4, 6) == 0 || r->mboa == mboa)) {
+            memcpy(buf + 4, r->mac, 6);
+            memcpy(buf + 10, &r->mboa, 2);
+            memcpy(buf + 12, &r->rssi, 4);
+            memcpy(buf + 16, &r->lqi, 4);
+            logf_("ctrl link 0x%04x rssi=%d lqi=%d", r->mboa, r->rssi, r->lqi);
+            return 0;
+        }
+    }
+    logf_("ctrl link 0x%04x not in range", mboa);
+    return ERROR_FILE_NOT_FOUND;
+}
+
+/* ---------------------------------------------------------------------------------------- */
 /* The world. */
 
 static void world_command(char *line)
@@ -541,6 +688,40 @@ static void world_command(char *line)
         enqueue(SERVICE_CONTROL_POWEREVENT, (uint32_t)a, NULL, 0);
     else if (!strcmp(word, "console"))
         enqueue(0, (uint32_t)a, NULL, 1);
+    else if (!strcmp(word, "device")) {
+        char cdid[64], ck[64], mac_text[32];
+        struct remote r;
+        unsigned int mboa;
+        memset(&r, 0, sizeof r);
+        r.used = 1;
+        if (sscanf(line, "%*s %63s %63s %31s %x %d %d", cdid, ck, mac_text, &mboa, &r.rssi, &r.lqi) == 6
+            && parse_guid(cdid, r.cdid) && parse_guid(ck, r.ck)) {
+            for (int i = 0; i < 6; i++)
+                sscanf(mac_text + 2 * i, "%2hhx", &r.mac[i]);
+            r.mboa = (uint16_t)mboa;
+            struct remote *slot = find_remote(r.cdid);
+            for (int i = 0; !slot && i < MAX_REMOTES; i++)
+                if (!remotes[i].used)
+                    slot = &remotes[i];
+            if (slot)
+                *slot = r;
+        }
+    } else if (!strcmp(word, "leave") || !strcmp(word, "disconnected") || !strcmp(word, "addresschange")) {
+        char cdid[64];
+        uint8_t g[16];
+        unsigned int id = 0;
+        if (sscanf(line, "%*s %63s %x", cdid, &id) >= 1 && parse_guid(cdid, g)) {
+            struct remote *r = find_remote(g);
+            if (word[0] == 'l' && r)
+                r->used = 0;
+            else if (word[0] == 'd')
+                client_message(MSG_REPORT_DEVICE_DISCONNECTED, g, 0);
+            else if (word[0] == 'a')
+                client_message(MSG_REPORT_DEVICE_ADDRESS_CHANGE, g, (uint16_t)id);
+        }
+    } else if (!strcmp(word, "queryremove")) {
+        handle_event(DEV_CTRL, DBT_DEVICEQUERYREMOVE, NULL, NULL, 0);
+    }
     else if (!strcmp(word, "busy") || !strcmp(word, "free"))
         busy[a & 0xff] = word[0] == 'b';
     else if (!strcmp(word, "battery") || !strcmp(word, "mains"))
@@ -793,6 +974,7 @@ int CloseHandle(void *h)
     struct handle *f = get_handle(h, 'f');
     if (f) {
         logf_("CloseHandle %s", dev_names[f->dev]);
+        client_handle[f->dev] = NULL;
         for (int i = 0; i < MAX_HANDLES; i++)
             if (handles[i].used && handles[i].device == f)
                 handles[i].used = 0;
@@ -816,6 +998,14 @@ int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *o
         error = ERROR_INVALID_FUNCTION;
         if (f->dev == DEV_CTRL && function == IFC_SEND_EXEC_RC_COMMAND)
             error = rc_command(in, in_size);
+        else if (f->dev == DEV_CTRL && function == IFC_GET_VERSION)
+            error = get_versions(in, in_size);
+        else if (f->dev == DEV_CTRL && function == IFC_GET_DEVICE_REMOTE_ADDRESS_PARAMS)
+            error = remote_link(in, in_size);
+        else if ((f->dev == DEV_HWA || f->dev == DEV_NDIS) && function == IFC_START_CLIENT)
+            error = start_client(f->dev, in, in_size);
+        else if (f->dev == DEV_HWA && function == IFC_DISCONNECT_DEVICE)
+            error = disconnect_device(in, in_size);
     }
     if (!error) {
         memset(in, 0, 4);

@@ -32,6 +32,7 @@ namespace UwbControl
         static LocalDeviceParameters s_localDeviceParameters = new LocalDeviceParameters();
         static LocalProperties s_localProperties = new LocalProperties();
         static readonly object s_hostLock = new object();
+        static IntPtr s_serviceHandle = IntPtr.Zero;
 
         public static event NotifyClientsHandler NotifyClientsHandler;
         public static NotifyRadioEventsHandler NotifyRadioEventsHandler;
@@ -78,13 +79,15 @@ namespace UwbControl
 
         /// <summary>
         /// Reads the three settings from the registry, each as the XML of its class; an absent
-        /// value leaves the class's own defaults, which are stored when storeDefaults is set.
+        /// value leaves the class's own defaults, which are stored when storeDefaults is set. The
+        /// associated devices are read with them.
         /// </summary>
         public static void GetDeviceSettingsFromRegistry(bool storeDefaults)
         {
             s_advancedSettings = ReadSetting("AdvancedSettings", new AdvancedSettings(), storeDefaults);
             s_localDeviceParameters = ReadSetting("LocalDeviceParameters", new LocalDeviceParameters(), storeDefaults);
             s_localProperties = ReadSetting("LocalProperties", new LocalProperties(), storeDefaults);
+            LoadDevices();
         }
 
         static T ReadSetting<T>(string name, T defaults, bool storeDefaults)
@@ -127,6 +130,7 @@ namespace UwbControl
                 if (HostDeviceHandle != IntPtr.Zero)
                     return null;
                 IntPtr hDevice;
+                s_serviceHandle = serviceHandle;
                 Exception error = Win32Methods.OpenDeviceInterface(GUID_DEVINTERFACE_UWBCTRL, out hDevice);
                 if (error != null)
                     return error;

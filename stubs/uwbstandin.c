@@ -4,9 +4,10 @@
  * setupapi imports here. It plays:
  *   - the service control manager: RegisterServiceCtrlHandlerExW keeps the HandlerEx,
  *     SetServiceStatus records the state, SetConsoleCtrlHandler keeps the console handler;
- *   - plug and play: an interface (ctrl, hwa, ndis, cable) is present while a file of that name
- *     exists in $UWB_STANDIN_DIR/devices/; registered notifications get DBT_DEVICEARRIVAL and
- *     DBT_DEVICEREMOVECOMPLETE when the file appears or goes;
+ *   - plug and play: a device of an interface (ctrl, hwa, ndis, cable) is present while a file
+ *     whose name starts with the interface's exists in $UWB_STANDIN_DIR/devices/ (cable, cable2);
+ *     registered notifications get DBT_DEVICEARRIVAL and DBT_DEVICEREMOVECOMPLETE when the file
+ *     appears or goes. A cable device's file holds its CDID and its name: "CDID NAME";
  *   - the control driver and the radio behind it: each radio control command sent through
  *     DeviceIoControl is carried out on the state kept here and answered with its completion
  *     custom event (result code 0, or non-zero where the device would refuse it);
@@ -130,6 +131,7 @@ struct handle {
     int dev;            /* for a device, a set, or an interface notification: the interface */
     int by_guid;        /* notification on an interface class */
     struct handle *device;  /* notification on an open device */
+    char name[64];      /* an open device's file */
 };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -139,7 +141,8 @@ static char dir[1024];
 static handler_ex_fn handler_ex;
 static void *handler_context;
 static console_fn console_handler;
-static int present[DEV_COUNT];
+#define MAX_FILES 32
+static char present[MAX_FILES][64];
 static int started;
 
 struct delivery {
@@ -203,18 +206,48 @@ static int dev_of_guid(const uint8_t *guid)
     return -1;
 }
 
-static int dev_present(int dev)
+static int dev_of_name(const char *name)
+{
+    for (int i = 0; i < DEV_COUNT; i++)
+        if (!strncmp(name, dev_names[i], strlen(dev_names[i])))
+            return i;
+    return -1;
+}
+
+static int file_present(const char *name)
 {
     char path[1100];
     struct stat st;
-    snprintf(path, sizeof path, "%s/devices/%s", dir, dev_names[dev]);
-    return stat(path, &st) == 0;
+    snprintf(path, sizeof path, "%s/devices/%s", dir, name);
+    return name[0] && stat(path, &st) == 0;
 }
 
-static void device_path(int dev, char16 *out)
+static int by_name(const struct dirent **a, const struct dirent **b)
 {
-    char s[64];
-    snprintf(s, sizeof s, "\\\\?\\uwbstandin#%s", dev_names[dev]);
+    return strcmp((*a)->d_name, (*b)->d_name);
+}
+
+/* The device files present, in name order; returns how many. */
+static int device_files(char files[MAX_FILES][64])
+{
+    char path[1100];
+    struct dirent **names;
+    snprintf(path, sizeof path, "%s/devices", dir);
+    int n = scandir(path, &names, NULL, by_name), count = 0;
+    for (int i = 0; i < n; i++) {
+        if (dev_of_name(names[i]->d_name) >= 0 && count < MAX_FILES)
+            snprintf(files[count++], 64, "%.63s", names[i]->d_name);
+        free(names[i]);
+    }
+    if (n >= 0)
+        free(names);
+    return count;
+}
+
+static void device_path(const char *name, char16 *out)
+{
+    char s[96];
+    snprintf(s, sizeof s, "\\\\?\\uwbstandin#%s", name);
     size_t i = 0;
     for (; s[i]; i++)
         out[i] = (char16)s[i];
@@ -264,9 +297,10 @@ static void *dispatcher(void *arg)
     return NULL;
 }
 
-/* A device interface came or went: every notification on its class hears it. */
-static void interface_event(int dev, uint32_t event_type)
+/* A device came or went: every notification on its interface class hears it. */
+static void interface_event(const char *name, uint32_t event_type)
 {
+    int dev = dev_of_name(name);
     for (int i = 0; i < MAX_HANDLES; i++) {
         struct handle *n = &handles[i];
         if (!n->used || n->kind != 'n' || !n->by_guid || n->dev != dev)
@@ -277,8 +311,8 @@ static void interface_event(int dev, uint32_t event_type)
         uint32_t type = DBT_DEVTYP_DEVICEINTERFACE;
         memcpy(b + 4, &type, 4);
         memcpy(b + 12, dev_guids[dev], 16);
-        device_path(dev, (char16 *)(b + 28));
-        logf_("PnP %s %s", event_type == DBT_DEVICEARRIVAL ? "arrival" : "removecomplete", dev_names[dev]);
+        device_path(name, (char16 *)(b + 28));
+        logf_("PnP %s %s", event_type == DBT_DEVICEARRIVAL ? "arrival" : "removecomplete", name);
         enqueue(SERVICE_CONTROL_DEVICEEVENT, event_type, b, 0);
     }
 }
@@ -657,6 +691,91 @@ static int remote_link(uint8_t *buf, int size)
     return ERROR_FILE_NOT_FOUND;
 }
 
+/* The cable-association driver and the cable device behind it. Its buffers: Status, dataLen,
+ * then the parameters at 10 (out) or an index byte at 10 and the parameters at 11 (in). */
+#define CABLE_GET_ASSOC_INFO 1
+#define CABLE_SET_ASSOC_RESPONSE 2
+#define CABLE_GET_ASSOC_REQUEST 3
+#define CABLE_SET_CC_DATA_SUCCESS 4
+
+static int cable(const char *name, int function, uint8_t *buf, int size)
+{
+    char path[1100], cdid_text[64] = "", device_name[64] = "", chid[40], cdid[40], ck[40];
+    snprintf(path, sizeof path, "%s/devices/%s", dir, name);
+    FILE *f = fopen(path, "r");
+    if (f) {
+        if (fscanf(f, "%63s %63[^\n]", cdid_text, device_name) < 1)
+            cdid_text[0] = 0;
+        fclose(f);
+    }
+    switch (function) {
+    case CABLE_GET_ASSOC_INFO: {
+        /* ASSOCIATION_INFORMATION: length, one request (index 0, cable type 1, 120 bytes) */
+        if (size < 10 + 15)
+            return ERROR_INVALID_FUNCTION;
+        uint16_t length = 15, type = 1;
+        uint32_t info_size = 120;
+        memset(buf + 10, 0, 15);
+        memcpy(buf + 10, &length, 2);
+        buf[12] = 1;
+        memcpy(buf + 17, &type, 2);
+        memcpy(buf + 21, &info_size, 4);
+        logf_("cable %s association info", name);
+        return 0;
+    }
+    case CABLE_GET_ASSOC_REQUEST: {
+        /* DEVICE_INFO: the CDID at 24, the name's length at 54 and its UTF-16 at 56 */
+        uint8_t *d = buf + 10;
+        if (size < 10 + 120 || !parse_guid(cdid_text, d + 24))
+            return ERROR_INVALID_FUNCTION;
+        uint16_t n = (uint16_t)(2 * strlen(device_name) > 64 ? 64 : 2 * strlen(device_name));
+        memcpy(d + 54, &n, 2);
+        for (int i = 0; i < n / 2; i++) {
+            d[56 + 2 * i] = (uint8_t)device_name[i];
+            d[57 + 2 * i] = 0;
+        }
+        logf_("cable %s request cdid=%s name=%s", name, cdid_text, device_name);
+        return 0;
+    }
+    case CABLE_SET_ASSOC_RESPONSE: {
+        /* HOST_INFO: the CHID at 16, the name's length at 40 and its UTF-16 at 42 */
+        const uint8_t *h = buf + 11;
+        char host[40] = "";
+        if (size < 11 + 42)
+            return ERROR_INVALID_FUNCTION;
+        uint16_t n;
+        memcpy(&n, h + 40, 2);
+        for (int i = 0; i < n / 2 && i < 32 && 11 + 42 + 2 * i < size; i++)
+            host[i] = (char)h[42 + 2 * i];
+        guid_text(h + 16, chid);
+        logf_("cable %s host chid=%s name=%s", name, chid, host);
+        return 0;
+    }
+    case CABLE_SET_CC_DATA_SUCCESS: {
+        /* CC_DATA_SUCCESS: the connection context (CHID, CDID, CK) at 24 */
+        const uint8_t *c = buf + 11 + 24;
+        if (size < 11 + 72)
+            return ERROR_INVALID_FUNCTION;
+        guid_text(c, chid);
+        guid_text(c + 16, cdid);
+        guid_text(c + 32, ck);
+        logf_("cable %s CC chid=%s cdid=%s ck=%s", name, chid, cdid, ck);
+        struct remote *r = find_remote(c + 16);
+        for (int i = 0; !r && i < MAX_REMOTES; i++)
+            if (!remotes[i].used) {
+                r = &remotes[i];
+                memset(r, 0, sizeof *r);
+                r->used = 1;
+                memcpy(r->cdid, c + 16, 16);
+            }
+        if (r)
+            memcpy(r->ck, c + 32, 16);
+        return 0;
+    }
+    }
+    return ERROR_INVALID_FUNCTION;
+}
+
 /* ---------------------------------------------------------------------------------------- */
 /* The world. */
 
@@ -728,11 +847,6 @@ static void world_command(char *line)
         on_battery = word[0] == 'b';
 }
 
-static int by_name(const struct dirent **a, const struct dirent **b)
-{
-    return strcmp((*a)->d_name, (*b)->d_name);
-}
-
 static void read_world(void)
 {
     char path[1100];
@@ -766,12 +880,24 @@ static void *world(void *arg)
     for (;;) {
         usleep(100 * 1000);
         pthread_mutex_lock(&lock);
-        for (int d = 0; d < DEV_COUNT; d++) {
-            int now = dev_present(d);
-            if (now != present[d])
-                interface_event(d, now ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE);
-            present[d] = now;
+        char now[MAX_FILES][64];
+        int n = device_files(now);
+        for (int i = 0; i < MAX_FILES; i++) {
+            int found = 0;
+            for (int j = 0; j < n; j++)
+                found |= !strcmp(present[i], now[j]);
+            if (present[i][0] && !found)
+                interface_event(present[i], DBT_DEVICEREMOVECOMPLETE);
         }
+        for (int j = 0; j < n; j++) {
+            int found = 0;
+            for (int i = 0; i < MAX_FILES; i++)
+                found |= !strcmp(present[i], now[j]);
+            if (!found)
+                interface_event(now[j], DBT_DEVICEARRIVAL);
+        }
+        memset(present, 0, sizeof present);
+        memcpy(present, now, n * sizeof now[0]);
         read_world();
         pthread_mutex_unlock(&lock);
     }
@@ -798,8 +924,7 @@ void *RegisterServiceCtrlHandlerExW(const char16 *name, handler_ex_fn fn, void *
     handler_context = context;
     if (!started) {
         started = 1;
-        for (int i = 0; i < DEV_COUNT; i++)
-            present[i] = dev_present(i);
+        device_files(present);
         pthread_t t;
         pthread_create(&t, NULL, dispatcher, NULL);
         pthread_create(&t, NULL, world, NULL);
@@ -902,7 +1027,13 @@ int SetupDiEnumDeviceInterfaces(void *set, void *info, const uint8_t *guid, int 
     (void)info;
     pthread_mutex_lock(&lock);
     struct handle *s = get_handle(set, 's');
-    int ok = s && s->dev >= 0 && index == 0 && dev_present(s->dev) && memcmp(guid, dev_guids[s->dev], 16) == 0;
+    char files[MAX_FILES][64];
+    int n = device_files(files), ok = 0;
+    for (int i = 0; s && s->dev >= 0 && i < n && !ok; i++)
+        if (dev_of_name(files[i]) == s->dev && index == 0 && memcmp(guid, dev_guids[s->dev], 16) == 0) {
+            snprintf(s->name, sizeof s->name, "%.63s", files[i]);
+            ok = 1;
+        }
     if (ok)
         memcpy(data + 4, guid, 16);
     else
@@ -919,8 +1050,8 @@ int SetupDiGetDeviceInterfaceDetailW(void *set, void *data, uint8_t *detail, int
     struct handle *s = get_handle(set, 's');
     char16 path[64];
     int ok = 0;
-    if (s && s->dev >= 0) {
-        device_path(s->dev, path);
+    if (s && s->name[0]) {
+        device_path(s->name, path);
         int n = 0;
         while (path[n])
             n++;
@@ -958,9 +1089,10 @@ void *CreateFileW(const char16 *name, uint32_t access, uint32_t share, void *sec
     pthread_mutex_lock(&lock);
     struct handle *f = NULL;
     const char *hash = strrchr(path, '#');
-    for (int d = 0; hash && d < DEV_COUNT; d++)
-        if (!strcmp(hash + 1, dev_names[d]) && dev_present(d) && (f = new_handle('f')))
-            f->dev = d;
+    if (hash && file_present(hash + 1) && (f = new_handle('f'))) {
+        f->dev = dev_of_name(hash + 1);
+        snprintf(f->name, sizeof f->name, "%s", hash + 1);
+    }
     logf_("CreateFile %s%s", path, f ? "" : " failed");
     if (!f)
         errno = ERROR_FILE_NOT_FOUND;
@@ -993,7 +1125,7 @@ int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *o
     struct handle *f = get_handle(h, 'f');
     int function = (int)((code >> 2) & 0xfff) - 0x800;
     int error = ERROR_INVALID_HANDLE;
-    if (f && dev_present(f->dev)) {
+    if (f && file_present(f->name)) {
         logf_("DeviceIoControl %s function=%d size=%d", dev_names[f->dev], function, in_size);
         error = ERROR_INVALID_FUNCTION;
         if (f->dev == DEV_CTRL && function == IFC_SEND_EXEC_RC_COMMAND)
@@ -1006,6 +1138,8 @@ int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *o
             error = start_client(f->dev, in, in_size);
         else if (f->dev == DEV_HWA && function == IFC_DISCONNECT_DEVICE)
             error = disconnect_device(in, in_size);
+        else if (f->dev == DEV_CABLE)
+            error = cable(f->name, function, in, in_size);
     }
     if (!error) {
         memset(in, 0, 4);

@@ -59,9 +59,14 @@ namespace UwbService.Tests
         /// </summary>
         public void ShortFirmwareWait()
         {
+            Settings(s => s.WaitForFwResponseMsec = 1000);
+        }
+
+        public void Settings(Action<AdvancedSettings> change)
+        {
             AdvancedSettings settings;
             Client.UWB_GetAdvancedSettings(out settings);
-            settings.WaitForFwResponseMsec = 1000;
+            change(settings);
             Client.UWB_SetAdvancedSettings(settings);
         }
 
@@ -83,9 +88,9 @@ namespace UwbService.Tests
             get { UWB_HOST_STATE s; Client.UWB_GetHostState(out s); return s; }
         }
 
-        public void Plug(string device)
+        public void Plug(string device, string content = "")
         {
-            File.WriteAllText(Path.Combine(Dir, "devices", device), "");
+            File.WriteAllText(Path.Combine(Dir, "devices", device), content);
         }
 
         public void Unplug(string device)

@@ -49,6 +49,8 @@ namespace UWBService
         static Win32Methods.SERVICE_STATUS s_ss = new Win32Methods.SERVICE_STATUS();
         static Dictionary<string, UwbCableDevice> s_devicesUnderAssociation = new Dictionary<string, UwbCableDevice>();
         static List<Guid> s_devicesUnderHandshake = new List<Guid>();
+        static string s_cableDeviceName = null;
+        static AutoResetEvent s_cableDeviceNamed = new AutoResetEvent(false);
         static IntPtr s_hUWBCtrlInterfaceNotification = IntPtr.Zero;
         static IntPtr s_hUWBHwaInterfaceNotification = IntPtr.Zero;
         static IntPtr s_hUWBNdisInterfaceNotification = IntPtr.Zero;
@@ -92,6 +94,11 @@ namespace UWBService
 
         static void UWBClientManager_ThreadFunctionDone(UWB_CLIENT_NOTIFY_EVENT eventMask, Object res)
         {
+            if (eventMask == UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATE_DEVICE)
+            {
+                s_cableDeviceName = res as string;
+                s_cableDeviceNamed.Set();
+            }
         }
 
         static bool ControlHandler(Win32Methods.ControlEventType controlEvent)
@@ -907,7 +914,10 @@ namespace UWBService
                 s_devicesUnderAssociation.Add(dbcc_name, cableDevice);
             }
 
+            s_cableDeviceNamed.Reset();
             object ret = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATE_DEVICE, cableDevice.DeviceParemeters);
+            if (s_cableDeviceNamed.WaitOne(UwbDevice.AdvancedSettings.CableAssociationTimeoutMsec))
+                ret = s_cableDeviceName;
             string name = (ret == null) ? "" : (string)ret;
             if (name != "")
             {

@@ -176,19 +176,20 @@ namespace UwbControl
             }
         }
 
-        static uint CtlCode(UWB_IFC_CODES code)
+        internal static Exception Ioctl(IntPtr hDevice, UWB_IFC_CODES code, IntBuffer buffer)
         {
-            // CTL_CODE(FILE_DEVICE_UNKNOWN, 0x800 + code, METHOD_BUFFERED, FILE_ANY_ACCESS)
-            return (0x22u << 16) | ((0x800u + (uint)code) << 2);
+            return Ioctl(hDevice, (uint)code, buffer);
         }
 
         /// <summary>
-        /// Sends one buffer to a driver; it answers in the same buffer.
+        /// Sends one buffer to a driver, the function code of the driver's interface made into
+        /// CTL_CODE(FILE_DEVICE_UNKNOWN, 0x800 + code, METHOD_BUFFERED, FILE_ANY_ACCESS); the
+        /// driver answers in the same buffer.
         /// </summary>
-        internal static Exception Ioctl(IntPtr hDevice, UWB_IFC_CODES code, IntBuffer buffer)
+        internal static Exception Ioctl(IntPtr hDevice, uint code, IntBuffer buffer)
         {
             int returned;
-            if (!Win32Methods.DeviceIoControl(hDevice, CtlCode(code), buffer.PBuffer, buffer.AllocatedSize, buffer.PBuffer, buffer.AllocatedSize, out returned, IntPtr.Zero))
+            if (!Win32Methods.DeviceIoControl(hDevice, (0x22u << 16) | ((0x800u + code) << 2), buffer.PBuffer, buffer.AllocatedSize, buffer.PBuffer, buffer.AllocatedSize, out returned, IntPtr.Zero))
                 return new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
             return null;
         }

@@ -24,6 +24,8 @@
  *                                 a Wireless USB device in range: its CDID and connection key
  *                                 (Guids), MAC (12 hex digits), MBOA address and link figures
  *       leave CDID                that device out of range
+ *       connect CDID              the device asks to connect: the HWA driver reports it, and the
+ *                                 device answers the four-way handshake with its own key
  *       disconnected CDID         the HWA driver reports the device disconnected
  *       addresschange CDID ID     the HWA driver reports the device's new address
  *       queryremove ctrl          plug and play asks whether the controller may go
@@ -42,6 +44,8 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <openssl/evp.h>
+#include <openssl/rand.h>
 
 typedef uint32_t (*handler_ex_fn)(uint32_t control, uint32_t event_type, void *data, void *context);
 typedef int32_t (*console_fn)(uint32_t ctrl_type);
@@ -67,10 +71,13 @@ typedef uint16_t char16;
 /* UwbDevice.UWB_IFC_CODES */
 #define IFC_SEND_EXEC_RC_COMMAND 10
 #define IFC_GET_DEVICE_REMOTE_ADDRESS_PARAMS 14
+#define IFC_SEND_HANDSHAKE 25
+#define IFC_SEND_PTK_KEY 29
 #define IFC_START_CLIENT 34
 #define IFC_DISCONNECT_DEVICE 38
 #define IFC_GET_VERSION 39
 /* UwbDevice.UWB_CLIENT_MSGS */
+#define MSG_REQUEST_INITIATE_SECURE_CONNECTION 1
 #define MSG_REPORT_DEVICE_DISCONNECTED 3
 #define MSG_REPORT_DEVICE_ADDRESS_CHANGE 4
 
@@ -417,6 +424,8 @@ static void client_message(uint32_t msg, const uint8_t *cdid, uint16_t remote_id
     uint8_t b[64] = { 0 };
     int at = (msg == MSG_REPORT_DEVICE_ADDRESS_CHANGE) ? 8 : 4 + (int)sizeof(void *);
     memcpy(b, &msg, 4);
+    if (at > 8)
+        memcpy(b + 4, &client_handle[DEV_HWA], sizeof(void *));
     memcpy(b + at, cdid, 16);
     memcpy(b + at + 18, &remote_id, 2);
     handle_event(DEV_HWA, DBT_CUSTOMEVENT, client_event_guid, b, at + 29);
@@ -636,6 +645,99 @@ static int start_client(int dev, uint8_t *buf, int size)
     return 0;
 }
 
+/* The handshake's crypto, on the rules of the device layer's Handshake.cs: a CBC-MAC of AES-128
+ * over a header block (0x59, the 13-byte nonce), a block of the length and the 14-byte label and
+ * the message, encrypted with the counter block (0x01, the nonce); 8 bytes of it each time. */
+static void aes128(const uint8_t *key, const uint8_t *in, uint8_t *out)
+{
+    EVP_CIPHER_CTX *ctx = EVP_CIPHER_CTX_new();
+    int n;
+    EVP_EncryptInit_ex(ctx, EVP_aes_128_ecb(), NULL, key, NULL);
+    EVP_CIPHER_CTX_set_padding(ctx, 0);
+    EVP_EncryptUpdate(ctx, out, &n, in, 16);
+    EVP_CIPHER_CTX_free(ctx);
+}
+
+static void ccm_mac(const uint8_t *nonce, const char *label, const uint8_t *msg, int len, const uint8_t *key, uint8_t *mac)
+{
+    uint8_t b[8][16], x[16] = { 0 }, a[16] = { 0 };
+    memset(b, 0, sizeof b);
+    b[0][0] = 0x59;
+    memcpy(&b[0][1], nonce, 13);
+    b[1][0] = (uint8_t)((len + 14) >> 8);
+    b[1][1] = (uint8_t)(len + 14);
+    memcpy(&b[1][2], label, 14);
+    memcpy(&b[2][0], msg, len);
+    for (int i = 0; i < (len + 15) / 16 + 2; i++) {
+        for (int j = 0; j < 16; j++)
+            x[j] ^= b[i][j];
+        aes128(key, x, x);
+    }
+    a[0] = 0x01;
+    memcpy(a + 1, nonce, 13);
+    aes128(key, a, a);
+    for (int j = 0; j < 8; j++)
+        mac[j] = a[j] ^ x[j];
+}
+
+static void prf(uint8_t *nonce, const char *label, const uint8_t *msg, int len, int bits, const uint8_t *key, uint8_t *out)
+{
+    for (int i = 0; i < (bits + 63) / 64; i++) {
+        ccm_mac(nonce, label, msg, len, key, out + 8 * i);
+        nonce[0]++;
+    }
+    nonce[0] = 0;
+}
+
+/* HANDSHAKE_PARMS: Status, Size, hClient, usRemoteID, then the 46-byte frame (number, status,
+ * TKID, a byte, CDID, nonce, MIC). The remote device answers message 1 with message 2 in the
+ * same buffer and checks message 3; SendPTKKey gives it the key (TKID, key in the CDID's place). */
+static uint8_t handshake_keys[32];
+
+static int handshake(int function, uint8_t *buf, int size)
+{
+    int at = 8 + (int)sizeof(void *) + 2;
+    uint8_t *m = buf + at, nonce[13] = { 0 }, mic[8], pair[32];
+    char cdid[40], key[40];
+    if (size < at + 46)
+        return ERROR_INVALID_FUNCTION;
+    if (function == IFC_SEND_PTK_KEY) {
+        hex(m + 6, 16, key);
+        logf_("hwa install key %s", key);
+        return 0;
+    }
+    struct remote *r = find_remote(m + 6);
+    guid_text(m + 6, cdid);
+    if (!r)
+        return ERROR_FILE_NOT_FOUND;
+    memcpy(nonce + 6, m + 2, 3);
+    memcpy(nonce + 9, buf + at - 2, 2);
+    if (m[0] == 1) {
+        uint8_t dnonce[16];
+        logf_("hwa handshake 1 %s", cdid);
+        pthread_mutex_unlock(&lock);
+        usleep(500 * 1000);     /* the air between host and device */
+        pthread_mutex_lock(&lock);
+        RAND_bytes(dnonce, 16);
+        memcpy(pair, m + 22, 16);
+        memcpy(pair + 16, dnonce, 16);
+        prf(nonce, "Pair-wise keys", pair, 32, 256, r->ck, handshake_keys);
+        m[0] = 2;
+        m[1] = 0;
+        memcpy(m + 22, dnonce, 16);
+        prf(nonce, "out-of-bandMIC", m, 38, 64, handshake_keys, m + 38);
+        return 0;
+    }
+    prf(nonce, "out-of-bandMIC", m, 38, 64, handshake_keys, mic);
+    if (m[0] != 3 || memcmp(mic, m + 38, 8)) {
+        logf_("hwa handshake 3 %s MIC wrong", cdid);
+        return ERROR_INVALID_FUNCTION;
+    }
+    hex(handshake_keys + 16, 16, key);
+    logf_("hwa handshake 3 %s device key %s", cdid, key);
+    return 0;
+}
+
 /* REMOTE_CONNECT_DISCONNECT_PARMS: Status, Size, hClient, bConnect, bDisconnectAll, Guid, ... */
 static int disconnect_device(uint8_t *buf, int size)
 {
@@ -825,7 +927,7 @@ static void world_command(char *line)
             if (slot)
                 *slot = r;
         }
-    } else if (!strcmp(word, "leave") || !strcmp(word, "disconnected") || !strcmp(word, "addresschange")) {
+    } else if (!strcmp(word, "leave") || !strcmp(word, "disconnected") || !strcmp(word, "addresschange") || !strcmp(word, "connect")) {
         char cdid[64];
         uint8_t g[16];
         unsigned int id = 0;
@@ -835,6 +937,8 @@ static void world_command(char *line)
                 r->used = 0;
             else if (word[0] == 'd')
                 client_message(MSG_REPORT_DEVICE_DISCONNECTED, g, 0);
+            else if (word[0] == 'c' && r)
+                client_message(MSG_REQUEST_INITIATE_SECURE_CONNECTION, g, r->mboa);
             else if (word[0] == 'a')
                 client_message(MSG_REPORT_DEVICE_ADDRESS_CHANGE, g, (uint16_t)id);
         }
@@ -1136,6 +1240,8 @@ int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *o
             error = remote_link(in, in_size);
         else if ((f->dev == DEV_HWA || f->dev == DEV_NDIS) && function == IFC_START_CLIENT)
             error = start_client(f->dev, in, in_size);
+        else if (f->dev == DEV_HWA && (function == IFC_SEND_HANDSHAKE || function == IFC_SEND_PTK_KEY))
+            error = handshake(function, in, in_size);
         else if (f->dev == DEV_HWA && function == IFC_DISCONNECT_DEVICE)
             error = disconnect_device(in, in_size);
         else if (f->dev == DEV_CABLE)

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using Microsoft.Win32;
 using UwbInterface;
+using Utility.Handshake;
 
 namespace UwbControl
 {
@@ -341,7 +343,83 @@ namespace UwbControl
             }
         }
 
-        public static Exception DoFourWayHandShake(ushort remoteId, IntPtr device, Guid cdid) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The CCM nonce of a handshake's key derivation and MICs: six zero bytes, the TKID and
+        /// the remote's device address, two zero bytes.
+        /// </summary>
+        static byte[] HandshakeNonce(byte[] tkid, ushort remoteId)
+        {
+            byte[] nonce = new byte[13];
+            tkid.CopyTo(nonce, 6);
+            BitConverter.GetBytes(remoteId).CopyTo(nonce, 9);
+            return nonce;
+        }
+
+        /// <summary>
+        /// The four-way handshake with an associated device that asked the HWA client (device)
+        /// to connect: message 1 carries the host's nonce, the driver answers message 2 with the
+        /// device's nonce and MIC; the session keys come from the stored connection key, the
+        /// device's MIC is checked, message 3 carries the host's MIC, and the pair-wise key
+        /// (the second half of the session keys) is installed for the device.
+        /// </summary>
+        public static Exception DoFourWayHandShake(ushort remoteId, IntPtr device, Guid cdid)
+        {
+            WUSB_DEVICE_PARAMETERS d;
+            lock (s_devices)
+            {
+                d = FindDevice(cdid);
+            }
+            if (d == null)
+                return NotAssociated(cdid);
+            RNGCryptoServiceProvider random = new RNGCryptoServiceProvider();
+            byte[] tkid = new byte[3];
+            byte[] hNonce = new byte[16];
+            random.GetBytes(tkid);
+            random.GetBytes(hNonce);
+            byte[] nonce = HandshakeNonce(tkid, remoteId);
+
+            HANDSHAKE_PARMS parms = new HANDSHAKE_PARMS();
+            parms.hClient = device;
+            parms.usRemoteID = remoteId;
+            PTK_HWA_FRAME_PAYLOAD msg = parms.pktData;
+            msg.ucMsgNum = (char)1;
+            msg.ucAr3PTKID = tkid;
+            msg.ucAr16MKID = cdid.ToByteArray();
+            msg.ucAr16Nonce = hNonce;
+            Exception error = Ioctl(s_hwaHandle, UWB_IFC_CODES.SendHandshake, parms);
+            if (error != null)
+                return error;
+            if ((msg.ucMsgNum != (char)2) || (msg.ucStatus != (char)0))
+                return new Exception(string.Format("UWB device {0} did not answer the handshake", cdid));
+            byte[] keys = Handshake.CreateSessionKey("Pair-wise keys".ToCharArray(), nonce, hNonce, msg.ucAr16Nonce, d.CK.ToByteArray());
+            byte[] mic = Handshake.OobMic("out-of-bandMIC", keys, nonce, msg.GetBytes(0, 38), 38);
+            if (!Conversions.ByteArraysEqual(mic, msg.ucAr8MIC))
+                return new Exception(string.Format("Handshake MIC of UWB device {0} is wrong", cdid));
+
+            msg.ucMsgNum = (char)3;
+            msg.ucStatus = (char)0;
+            msg.ucAr16Nonce = hNonce;
+            msg.ucAr8MIC = Handshake.OobMic("out-of-bandMIC", keys, nonce, msg.GetBytes(0, 38), 38);
+            error = Ioctl(s_hwaHandle, UWB_IFC_CODES.SendHandshake, parms);
+            if (error != null)
+                return error;
+
+            HANDSHAKE_PARMS key = new HANDSHAKE_PARMS();
+            key.hClient = device;
+            key.usRemoteID = remoteId;
+            key.pktData.ucAr3PTKID = tkid;
+            key.pktData.ucAr16MKID = new List<byte>(keys).GetRange(16, 16).ToArray();
+            error = Ioctl(s_hwaHandle, UWB_IFC_CODES.SendPTKKey, key);
+            GC.KeepAlive(parms);
+            if (error != null)
+                return error;
+            lock (s_devices)
+            {
+                d.Connected = true;
+                d.DeviceAddress = remoteId;
+            }
+            return null;
+        }
         public static int GetDeviceStatus(string device) { throw new NotImplementedException(); }
         public static void ResetDeviceStatus(string device) { throw new NotImplementedException(); }
     }

@@ -51,7 +51,8 @@ namespace UwbService.Tests
             File.Delete(Path.Combine(Dir, "lock"));
             m_process = Process.Start(psi);
             Client = (IUWBClientMW)Activator.GetObject(typeof(IUWBClientMW), "ipc://UWBExecIPCX/UWBExecRemoteObjX");
-            Until(() => { try { UWB_HOST_STATE s; return Client.UWB_GetHostState(out s); } catch (Exception) { return false; } }, 30000);
+            bool controller = File.Exists(Path.Combine(Dir, "devices", "ctrl"));
+            Until(() => { try { UWB_HOST_STATE s; return Client.UWB_GetHostState(out s) && (!controller || s == UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED); } catch (Exception) { return false; } }, 30000);
         }
 
         /// <summary>

@@ -140,14 +140,17 @@ namespace UwbControl
 
                 error = SendRcCommand(new SEND_RC_COMMAND_RESET(), UwbCtrlCmdsEvents.UWB_CMD_RESET_COMPLETE);
                 if (error == null)
+                    error = ApplyLocalProperties();
+                // A busy channel leaves the host initialized with its radio off.
+                if ((error == null) || error.Message.StartsWith("UWB channel is busy"))
                 {
                     HostDeviceInitialized = true;
                     HostInitializedEvent.Set();
-                    error = ApplyLocalProperties();
                 }
-                // A busy channel leaves the host initialized with its radio off.
-                if ((error != null) && !error.Message.StartsWith("UWB channel is busy"))
+                else
+                {
                     _ = CloseHostDevice(true);
+                }
                 return error;
             }
         }

@@ -72,6 +72,7 @@ typedef uint16_t char16;
 #define IFC_SEND_EXEC_RC_COMMAND 10
 #define IFC_GET_DEVICE_REMOTE_ADDRESS_PARAMS 14
 #define IFC_SEND_HANDSHAKE 25
+#define IFC_SET_CLIENT_DATA 26
 #define IFC_SEND_PTK_KEY 29
 #define IFC_START_CLIENT 34
 #define IFC_DISCONNECT_DEVICE 38
@@ -738,6 +739,44 @@ static int handshake(int function, uint8_t *buf, int size)
     return 0;
 }
 
+/* The NDIS driver's address map, changed by SetClientData: Status, hClient, the data's size,
+ * then a UWB_NDIS_CMD (type, size, MAC, MBOA address, data rate). */
+#define MAX_MAPS 16
+static struct { int used; uint8_t mac[6]; uint16_t mboa; } maps[MAX_MAPS];
+
+static int ndis_command(uint8_t *buf, int size)
+{
+    int at = 4 + (int)sizeof(void *) + 2;
+    uint16_t type, mboa;
+    char mac[16];
+    if (size < at + 16)
+        return ERROR_INVALID_FUNCTION;
+    memcpy(&type, buf + at, 2);
+    memcpy(&mboa, buf + at + 10, 2);
+    hex(buf + at + 4, 6, mac);
+    int i = 0;
+    while (i < MAX_MAPS && !(maps[i].used && memcmp(maps[i].mac, buf + at + 4, 6) == 0))
+        i++;
+    if (type == 0) {
+        for (int j = 0; i == MAX_MAPS && j < MAX_MAPS; j++)
+            if (!maps[j].used)
+                i = j;
+        if (i == MAX_MAPS)
+            return ERROR_INVALID_FUNCTION;
+        maps[i].used = 1;
+        memcpy(maps[i].mac, buf + at + 4, 6);
+        maps[i].mboa = mboa;
+        logf_("ndis map add %s -> 0x%04x", mac, mboa);
+        return 0;
+    }
+    if (type == 1 && i < MAX_MAPS) {
+        maps[i].used = 0;
+        logf_("ndis map delete %s", mac);
+        return 0;
+    }
+    return ERROR_INVALID_FUNCTION;
+}
+
 /* REMOTE_CONNECT_DISCONNECT_PARMS: Status, Size, hClient, bConnect, bDisconnectAll, Guid, ... */
 static int disconnect_device(uint8_t *buf, int size)
 {
@@ -1244,6 +1283,8 @@ int DeviceIoControl(void *h, uint32_t code, uint8_t *in, int in_size, uint8_t *o
             error = handshake(function, in, in_size);
         else if (f->dev == DEV_HWA && function == IFC_DISCONNECT_DEVICE)
             error = disconnect_device(in, in_size);
+        else if (f->dev == DEV_NDIS && function == IFC_SET_CLIENT_DATA)
+            error = ndis_command(in, in_size);
         else if (f->dev == DEV_CABLE)
             error = cable(f->name, function, in, in_size);
     }

@@ -1078,6 +1078,7 @@ namespace UWBService
         static void ProcessDevAddNotify(Win32Methods.DEV_BROADCAST_HANDLE hdb)
         {
             UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD evt = (UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.RECEIVE_RC_EVENT_DEVICE_ADD));
+            UwbDevice.ProcessDevAddNotify(evt);
             if (UwbDevice.NotifyRadioEventsHandler != null)
             {
                 UwbDevice.NotifyRadioEventsHandler(UWB_RADIO_NOTIFY_EVENT.DeviceAdded, hdb.Event_Bytes);

@@ -138,14 +138,24 @@ namespace UwbControl
             s_radioStatusEvent.Set();
         }
 
+        /// <summary>
+        /// The radio is on: the UWB IP favourites are connected again, as
+        /// AlwaysConnectFavoritesOnRadioOn says.
+        /// </summary>
         public static void ProcessRadioOnNotify()
         {
             s_radioState = UWB_RADIO_STATE.ENABLED;
+            if (AdvancedSettings.AlwaysConnectFavoritesOnRadioOn)
+                UwbNdis.ConnectFavorites();
         }
 
+        /// <summary>
+        /// The radio is off: its UWB IP links are gone.
+        /// </summary>
         public static void ProcessRadioOffNotify()
         {
             s_radioState = UWB_RADIO_STATE.DISABLED;
+            _ = UwbNdis.UWBDisconnectAllWiNet(false, true, false);
         }
 
         public static Exception UWBSetTxPower(int power)

@@ -189,6 +189,14 @@ namespace UwbControl
         }
 
         /// <summary>
+        /// A device came into the radio's range: it is a UWB IP peer.
+        /// </summary>
+        public static void ProcessDevAddNotify(RECEIVE_RC_EVENT_DEVICE_ADD evt)
+        {
+            UwbNdis.AddPeer(evt.baAddressArray48, evt.wMBOAMac);
+        }
+
+        /// <summary>
         /// A device left the radio's range: it is no longer a UWB IP peer.
         /// </summary>
         public static void ProcessDevRemoveNotify(RECEIVE_RC_EVENT_DEVICE_REMOVE evt)

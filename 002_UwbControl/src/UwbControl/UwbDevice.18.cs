@@ -106,6 +106,27 @@ namespace UwbControl
             s_ndisEnabled = false;
         }
 
+        /// <summary>
+        /// An address map command to the NDIS driver: the NDIS client's SetClientData with the
+        /// client's handle, the command's size and the UWB_NDIS_CMD.
+        /// </summary>
+        internal static Exception NdisCommand(UWB_NDIS_COMMANDS command, byte[] macAddr, ushort mboaAddr)
+        {
+            if (!s_ndisEnabled)
+                return new Exception("UWB IP (NDIS) driver is not running");
+            UWB_NDIS_CMD cmd = new UWB_NDIS_CMD();
+            cmd.usNdisCmdType = (ushort)command;
+            cmd.usNdisCmdSize = (ushort)Marshal.SizeOf(cmd);
+            cmd.AddrMapping.ucAr6MACAddr = macAddr;
+            cmd.AddrMapping.usMboaAddr = mboaAddr;
+            cmd.DataRate.usMboaAddr = mboaAddr;
+            IOCTL_COMMAND_BASE parms = new IOCTL_COMMAND_BASE(IntPtr.Size + 2 + cmd.usNdisCmdSize);
+            Marshal.WriteIntPtr(parms.PBuffer, parms.StructSize, s_ndisClient);
+            Marshal.WriteInt16(parms.PBuffer, parms.StructSize + IntPtr.Size, (short)cmd.usNdisCmdSize);
+            Marshal.StructureToPtr(cmd, new IntPtr(parms.PBuffer.ToInt64() + parms.StructSize + IntPtr.Size + 2), false);
+            return Ioctl(s_ndisHandle, UWB_IFC_CODES.SetClientData, parms);
+        }
+
         static void CloseClient(ref IntPtr hDevice, ref IntPtr hClient)
         {
             if (hDevice != IntPtr.Zero)

@@ -29,6 +29,8 @@
  *       disconnected CDID         the HWA driver reports the device disconnected
  *       addresschange CDID ID     the HWA driver reports the device's new address
  *       queryremove ctrl          plug and play asks whether the controller may go
+ *       pnp off / pnp on          plug and play stops (or goes on) telling of devices that
+ *                                 come and go
  *       notify TYPE EVENT [HEX]   a radio notification (TYPE 0) or radio manager indication
  *                                 (TYPE 1) with that wEvent and body; one the host filtered
  *                                 out is dropped
@@ -151,7 +153,7 @@ static void *handler_context;
 static console_fn console_handler;
 #define MAX_FILES 32
 static char present[MAX_FILES][64];
-static int started;
+static int started, pnp_off;
 
 struct delivery {
     uint32_t control, event_type;
@@ -309,6 +311,8 @@ static void *dispatcher(void *arg)
 static void interface_event(const char *name, uint32_t event_type)
 {
     int dev = dev_of_name(name);
+    if (pnp_off)
+        return;
     for (int i = 0; i < MAX_HANDLES; i++) {
         struct handle *n = &handles[i];
         if (!n->used || n->kind != 'n' || !n->by_guid || n->dev != dev)
@@ -981,6 +985,8 @@ static void world_command(char *line)
             else if (word[0] == 'a')
                 client_message(MSG_REPORT_DEVICE_ADDRESS_CHANGE, g, (uint16_t)id);
         }
+    } else if (!strcmp(word, "pnp")) {
+        pnp_off = strstr(line, "off") != NULL;
     } else if (!strcmp(word, "queryremove")) {
         handle_event(DEV_CTRL, DBT_DEVICEQUERYREMOVE, NULL, NULL, 0);
     }

@@ -340,6 +340,9 @@ namespace UWBService
                     s_hUWBNdisInterfaceNotification = IntPtr.Zero;
                 if (Win32Methods.UnregisterDeviceInterface(s_hCableInterfaceNotification) == true)
                     s_hCableInterfaceNotification = IntPtr.Zero;
+
+                s_usbArrivalWatcher.Stop();
+                s_usbRemovalWatcher.Stop();
             }
             catch (Exception)
             {
@@ -1395,6 +1398,11 @@ namespace UWBService
             s_hCableInterfaceNotification = notificationInterfaceUwbCable;
 
             UwbDevice.NotifyClientsHandler += new NotifyClientsHandler(UwbClientManager.UwbClientManager.NotifyClients);
+
+            s_usbArrivalWatcher = new UsbArrivalWatcher(s_usbArrivalWatcher_EventArrived);
+            s_usbArrivalWatcher.Start();
+            s_usbRemovalWatcher = new UsbRemovalWatcher(s_usbRemovalWatcher_EventArrived);
+            s_usbRemovalWatcher.Start();
 
             UwbDevice.HostDeviceId = UwbDevice.GUID_DEVINTERFACE_UWBCTRL;
 

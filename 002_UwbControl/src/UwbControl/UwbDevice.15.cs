@@ -179,6 +179,58 @@ namespace UwbControl
             }
         }
 
+        /// <summary>
+        /// Whether the host controller sits on PCI (its driver's HCI type), where the USB
+        /// watchers have nothing to see.
+        /// </summary>
+        public static bool HostDeviceHMC
+        {
+            get
+            {
+                UWB_GET_VERSIONS_PARMS parms = new UWB_GET_VERSIONS_PARMS(0);
+                return (HostDeviceHandle != IntPtr.Zero) && (Ioctl(HostDeviceHandle, UWB_IFC_CODES.UWBGetVersion, parms) == null)
+                    && (parms.HciType == UWB_HCI_TYPE.UwbHciPci);
+            }
+        }
+
+        static Dictionary<string, bool> s_devicePresent = new Dictionary<string, bool>();
+
+        /// <summary>
+        /// Whether a device ("CTRL", the controller, or "CBAF", a cable device) is present now.
+        /// </summary>
+        static bool DevicePresent(string device)
+        {
+            IntPtr hDevice;
+            if (Win32Methods.OpenDeviceInterface((device == "CTRL") ? GUID_DEVINTERFACE_UWBCTRL : GUID_DEVINTERFACE_UWBCABLE, out hDevice) != null)
+                return false;
+            _ = Win32Methods.CloseHandle(hDevice);
+            return true;
+        }
+
+        /// <summary>
+        /// What became of a device since its status was last reset: 1 it arrived, 2 it went,
+        /// 0 neither.
+        /// </summary>
+        public static int GetDeviceStatus(string device)
+        {
+            bool present = DevicePresent(device);
+            bool was;
+            lock (s_devicePresent)
+            {
+                _ = s_devicePresent.TryGetValue(device, out was);
+            }
+            return (present == was) ? 0 : present ? 1 : 2;
+        }
+
+        public static void ResetDeviceStatus(string device)
+        {
+            bool present = DevicePresent(device);
+            lock (s_devicePresent)
+            {
+                s_devicePresent[device] = present;
+            }
+        }
+
         internal static Exception Ioctl(IntPtr hDevice, UWB_IFC_CODES code, IntBuffer buffer)
         {
             return Ioctl(hDevice, (uint)code, buffer);

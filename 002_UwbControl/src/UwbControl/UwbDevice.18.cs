@@ -28,8 +28,6 @@ namespace UwbControl
             get { lock (s_devices) { return new List<WUSB_DEVICE_PARAMETERS>(s_devices); } }
         }
 
-        public static bool HostDeviceHMC { get { throw new NotImplementedException(); } }
-
         /// <summary>
         /// Opens a client driver's interface and starts the host's client on it: StartClient with
         /// the host's CHID; the driver answers the client's handle.
@@ -441,7 +439,5 @@ namespace UwbControl
             }
             return null;
         }
-        public static int GetDeviceStatus(string device) { throw new NotImplementedException(); }
-        public static void ResetDeviceStatus(string device) { throw new NotImplementedException(); }
     }
 }

@@ -1,0 +1,39 @@
+using System;
+using Xunit;
+using UwbInterface;
+
+namespace UwbService.Tests
+{
+    /// <summary>
+    /// The USB watchers, seeing devices come and go where plug and play does not tell.
+    /// </summary>
+    public class WatcherTests
+    {
+        [Fact]
+        public void WatchersOpenAndCloseTheControllerAndStartACableAssociation()
+        {
+            using (ServiceHost host = new ServiceHost())
+            {
+                host.Settings(s => s.CableAssociationTimeoutMsec = 500);
+                TestSink sink = host.Subscribe(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_INITIALIZE_SUCCEED | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CONTROLLER_REMOVED |
+                    UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_PRESENT | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED);
+                host.World("pnp off");
+                Assert.True(host.WaitLog("world pnp off"));
+
+                host.Plug("ctrl");
+                Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_INITIALIZE_SUCCEED));
+                Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED, host.HostState);
+                host.Plug("cable", WusbTests.Cdid1 + " Camera X");
+                Assert.Equal("FAKE", sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_PRESENT).Item2);
+                Assert.True(host.WaitLog("cable cable request cdid=" + WusbTests.Cdid1 + " name=Camera X"));
+
+                host.Unplug("ctrl");
+                Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CONTROLLER_REMOVED));
+                Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_NOT_READY, host.HostState);
+                host.Unplug("cable");
+                Assert.Equal("FAKE", sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED).Item2);
+                Assert.DoesNotContain(host.Log, l => l.StartsWith("PnP "));
+            }
+        }
+    }
+}

@@ -48,11 +48,11 @@ namespace UwbControl
         }
 
         /// <summary>
-        /// A DRP IE: element ID, length, DRP control, target or owner address, then NAllocs
-        /// allocations of a zone bitmap and a MAS bitmap, 4 bytes each.
+        /// A DRP IE, a beacon IE whose body is the DRP control, the target or owner address, then
+        /// NAllocs allocations of a zone bitmap and a MAS bitmap, 4 bytes each.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        public class DRP_IE : IntBuffer
+        public class DRP_IE : MBOA_BEACON_IE
         {
             public DRP_IE(int size) : base(size) { }
             public DRP_IE(IntPtr pBuffer) : base(pBuffer) { }
@@ -61,20 +61,7 @@ namespace UwbControl
             /// </summary>
             public DRP_IE(int nAllocs, IntPtr pBuffer) : base(pBuffer) { this.bLength = (byte)(4 + 4 * nAllocs); }
 
-            public int StructSize { get { return 2 + this.bLength; } }
             public int NAllocs { get { return (this.bLength - 4) / 4; } }
-
-            public byte bElementID
-            {
-                get { return Marshal.ReadByte(this.PBuffer, 0); }
-                set { Marshal.WriteByte(this.PBuffer, 0, value); }
-            }
-            public byte bLength
-            {
-                get { return Marshal.ReadByte(this.PBuffer, 1); }
-                set { Marshal.WriteByte(this.PBuffer, 1, value); }
-            }
-            public byte[] GetBytes(int length) { return GetBytes(0, length); }
         }
 
         /// <summary>

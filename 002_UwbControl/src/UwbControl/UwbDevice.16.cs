@@ -61,7 +61,7 @@ namespace UwbControl
             if (LocalProperties.Channel != channel)
             {
                 LocalProperties.Channel = channel;
-                LocalProperties = LocalProperties;
+                StoreSetting("LocalProperties", LocalProperties);
             }
             return null;
         }
@@ -103,7 +103,7 @@ namespace UwbControl
             if (store)
             {
                 LocalProperties.RadioState = radioStatus;
-                LocalProperties = LocalProperties;
+                StoreSetting("LocalProperties", LocalProperties);
             }
             return null;
         }

@@ -70,11 +70,20 @@ namespace UwbControl
             }
         }
 
-        public static Exception EnableHwa_AfterHostInitialized()
+        /// <summary>
+        /// Enables a client driver once the host is initialized, waiting for it up to
+        /// WaitForHostInitializedMsec.
+        /// </summary>
+        static Exception AfterHostInitialized(Func<Exception> enable)
         {
             if (!HostInitializedEvent.WaitOne(AdvancedSettings.WaitForHostInitializedMsec))
                 return new Exception("UWB host was not initialized");
-            return WusbEnable();
+            return enable();
+        }
+
+        public static Exception EnableHwa_AfterHostInitialized()
+        {
+            return AfterHostInitialized(WusbEnable);
         }
 
         public static Exception EnableNdis()
@@ -90,9 +99,7 @@ namespace UwbControl
 
         public static Exception EnableNdis_AfterHostInitialized()
         {
-            if (!HostInitializedEvent.WaitOne(AdvancedSettings.WaitForHostInitializedMsec))
-                return new Exception("UWB host was not initialized");
-            return EnableNdis();
+            return AfterHostInitialized(EnableNdis);
         }
 
         /// <summary>

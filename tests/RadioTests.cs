@@ -61,6 +61,38 @@ namespace UwbService.Tests
         }
 
         [Fact]
+        public void ABusyChannelAtInitializationLeavesTheHostInitializedWithItsRadioOff()
+        {
+            using (ServiceHost host = new ServiceHost())
+            {
+                TestSink sink = host.Subscribe(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_INITIALIZE_SUCCEED);
+                host.World("busy 9");
+                Assert.True(host.WaitLog("world busy 9"));
+                host.Plug("ctrl");
+                Assert.Equal(9, sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY).Item2);
+                Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED, host.HostState);
+                Assert.Equal(UWB_RADIO_STATE.DISABLED, Radio(host));
+            }
+        }
+
+        [Fact]
+        public void WithoutTheControllerRadioCallsFail()
+        {
+            using (ServiceHost host = new ServiceHost())
+            {
+                int channel;
+                UWB_RADIO_STATE state;
+                Assert.False(host.Client.UWB_SetChannel(10));
+                Assert.Equal("Cant set UWB channel 10: No UWB device present", host.Client.GetLastErrorMessage());
+                Assert.False(host.Client.UWB_GetChannel(out channel, false));
+                Assert.True(host.Client.UWB_GetChannel(out channel, true));
+                Assert.Equal(9, channel);
+                Assert.False(host.Client.UWB_GetRadioStatus(out state));
+                Assert.Equal("No UWB device present", host.Client.GetLastErrorMessage());
+            }
+        }
+
+        [Fact]
         public void TxPowerIsSetAndARefusedLevelFails()
         {
             using (ServiceHost host = new ServiceHost("ctrl"))

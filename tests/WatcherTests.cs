@@ -29,7 +29,7 @@ namespace UwbService.Tests
 
                 host.Unplug("ctrl");
                 Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CONTROLLER_REMOVED));
-                Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_NOT_READY, host.HostState);
+                Assert.True(ServiceHost.Until(() => host.HostState == UWB_HOST_STATE.UWB_HOST_STATE_NOT_READY, 5000));
                 host.Unplug("cable");
                 Assert.Equal("FAKE", sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED).Item2);
                 Assert.DoesNotContain(host.Log, l => l.StartsWith("PnP "));

@@ -29,6 +29,7 @@
  *       disconnected CDID         the HWA driver reports the device disconnected
  *       addresschange CDID ID     the HWA driver reports the device's new address
  *       queryremove ctrl          plug and play asks whether the controller may go
+ *       queryremovefailed ctrl    plug and play calls that removal off
  *       pnp off / pnp on          plug and play stops (or goes on) telling of devices that
  *                                 come and go
  *       notify TYPE EVENT [HEX]   a radio notification (TYPE 0) or radio manager indication
@@ -65,6 +66,7 @@ typedef uint16_t char16;
 #define SERVICE_CONTROL_SESSIONCHANGE 14
 #define DBT_DEVICEARRIVAL 0x8000
 #define DBT_DEVICEQUERYREMOVE 0x8001
+#define DBT_DEVICEQUERYREMOVEFAILED 0x8002
 #define DBT_DEVICEREMOVECOMPLETE 0x8004
 #define DBT_CUSTOMEVENT 0x8006
 #define DBT_DEVTYP_DEVICEINTERFACE 5
@@ -140,7 +142,7 @@ struct handle {
     int kind;           /* 'n' notification, 'f' open device, 's' device info set */
     int dev;            /* for a device, a set, or an interface notification: the interface */
     int by_guid;        /* notification on an interface class */
-    struct handle *device;  /* notification on an open device */
+    struct handle *device;  /* notification on a device's handle */
     char name[64];      /* an open device's file */
 };
 
@@ -334,7 +336,7 @@ static void handle_event(int dev, uint32_t event_type, const uint8_t *guid, cons
 {
     for (int i = 0; i < MAX_HANDLES; i++) {
         struct handle *n = &handles[i];
-        if (!n->used || n->kind != 'n' || n->by_guid || !n->device || n->device->dev != dev)
+        if (!n->used || n->kind != 'n' || n->by_guid || !n->device || n->dev != dev)
             continue;
         uint32_t size = DBH_DATA + len;
         uint8_t *b = calloc(1, size + 4);
@@ -989,6 +991,8 @@ static void world_command(char *line)
         pnp_off = strstr(line, "off") != NULL;
     } else if (!strcmp(word, "queryremove")) {
         handle_event(DEV_CTRL, DBT_DEVICEQUERYREMOVE, NULL, NULL, 0);
+    } else if (!strcmp(word, "queryremovefailed")) {
+        handle_event(DEV_CTRL, DBT_DEVICEQUERYREMOVEFAILED, NULL, NULL, 0);
     }
     else if (!strcmp(word, "busy") || !strcmp(word, "free"))
         busy[a & 0xff] = word[0] == 'b';
@@ -1027,7 +1031,7 @@ static void *world(void *arg)
 {
     (void)arg;
     for (;;) {
-        usleep(100 * 1000);
+        usleep(20 * 1000);
         pthread_mutex_lock(&lock);
         char now[MAX_FILES][64];
         int n = device_files(now);
@@ -1256,9 +1260,6 @@ int CloseHandle(void *h)
     if (f) {
         logf_("CloseHandle %s", dev_names[f->dev]);
         client_handle[f->dev] = NULL;
-        for (int i = 0; i < MAX_HANDLES; i++)
-            if (handles[i].used && handles[i].device == f)
-                handles[i].used = 0;
         f->used = 0;
     } else {
         errno = ERROR_INVALID_HANDLE;

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using Xunit;
 using UwbInterface;
 
@@ -33,6 +35,30 @@ namespace UwbService.Tests
                 host.Unplug("cable");
                 Assert.Equal("FAKE", sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED).Item2);
                 Assert.DoesNotContain(host.Log, l => l.StartsWith("PnP "));
+            }
+        }
+
+        [Fact]
+        public void WhatPlugAndPlayAnnouncedTheWatchersDoNotTakeAgain()
+        {
+            using (ServiceHost host = new ServiceHost())
+            {
+                host.Settings(s => s.CableAssociationTimeoutMsec = 500);
+                UWB_CLIENT_NOTIFY_EVENT[] kinds = { UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_INITIALIZE_SUCCEED, UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CONTROLLER_REMOVED,
+                    UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_PRESENT, UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATE_DEVICE,
+                    UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATION_COMPLETE, UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED };
+                TestSink sink = host.Subscribe(kinds.Aggregate((a, b) => a | b));
+                sink.Reply = "my cam";
+
+                host.Plug("ctrl");
+                Thread.Sleep(7000);
+                host.Plug("cable", WusbTests.Cdid1 + " Camera Z");
+                Thread.Sleep(7000);
+                host.Unplug("cable");
+                host.Unplug("ctrl");
+                Thread.Sleep(7000);
+                foreach (UWB_CLIENT_NOTIFY_EVENT kind in kinds)
+                    Assert.Equal(1, sink.Events.Count(t => t.Item1 == (ulong)kind));
             }
         }
     }

@@ -125,7 +125,7 @@ namespace UwbService.Tests
         }
 
         [Fact]
-        public void QueryRemoveOfTheControllerClosesTheHost()
+        public void QueryRemoveOfTheControllerClosesTheHostAndItsCallingOffOpensItAgain()
         {
             using (ServiceHost host = new ServiceHost("ctrl"))
             {
@@ -133,6 +133,10 @@ namespace UwbService.Tests
                 host.World("queryremove ctrl");
                 Assert.True(ServiceHost.Until(() => host.HostState == UWB_HOST_STATE.UWB_HOST_STATE_NOT_READY, 5000));
                 Assert.Contains("CloseHandle ctrl", host.Log);
+
+                host.World("queryremovefailed ctrl");
+                Assert.True(ServiceHost.Until(() => host.HostState == UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED, 5000));
+                Assert.True(host.Client.UWB_SetChannel(11));
             }
         }
     }

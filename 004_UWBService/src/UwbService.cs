@@ -685,6 +685,7 @@ namespace UWBService
         static Exception ProcessDeviceArrival_Cable(string dbcc_name)
         {
             Exception error = null;
+            UwbDevice.ResetDeviceStatus("CBAF");
 
             _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_PRESENT, dbcc_name);
 
@@ -712,6 +713,7 @@ namespace UWBService
         static Exception ProcessDeviceRemoveComplete_Cable(string dbcc_name)
         {
             Exception error = null;
+            UwbDevice.ResetDeviceStatus("CBAF");
             UwbCableDevice cableDevice;
             lock (s_devicesUnderAssociation)
             {
@@ -733,6 +735,7 @@ namespace UWBService
         static Exception ProcessDeviceArrival_Control(string dbcc_name)
         {
             Exception error = null;
+            UwbDevice.ResetDeviceStatus("CTRL");
 
             UwbDevice.HostInitializedEvent.Reset();
 
@@ -745,6 +748,7 @@ namespace UWBService
         static Exception ProcessDeviceRemoveComplete_Control(string dbcc_name)
         {
             Exception error = null;
+            UwbDevice.ResetDeviceStatus("CTRL");
 
             _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CONTROLLER_REMOVED, dbcc_name);
 
@@ -1005,7 +1009,11 @@ namespace UWBService
 
         static void ProcessDeviceQueryRemoveFailed(IntPtr eventData)
         {
-
+            Win32Methods.DEV_BROADCAST_HANDLE hdb = new Win32Methods.DEV_BROADCAST_HANDLE(eventData);
+            if (hdb.dbch_hdevnotify == UwbDevice.HostDeviceEventNotification)
+            {
+                new Thread(() => ProcessDeviceArrival_Control("UwbHostDevice")).Start();
+            }
         }
 
         static void ProcessDeviceRemoveComplete(IntPtr eventData)

@@ -134,6 +134,7 @@ namespace UwbControl
                 Exception error = Win32Methods.OpenDeviceInterface(GUID_DEVINTERFACE_UWBCTRL, out hDevice);
                 if (error != null)
                     return error;
+                _ = Win32Methods.UnregisterDeviceInterface(HostDeviceEventNotification);
                 HostDeviceEventNotification = Win32Methods.RegisterDeviceHandle(serviceHandle, hDevice);
                 HostDeviceHandle = hDevice;
                 HostUninitializedEvent.Reset();
@@ -157,7 +158,9 @@ namespace UwbControl
 
         /// <summary>
         /// Closes the control interface; removed says the device is already gone, so nothing is
-        /// sent to it. HostUninitializedEvent is set once the host is closed.
+        /// sent to it. HostUninitializedEvent is set once the host is closed. The notification on
+        /// the handle stays until the next open replaces it, so that a query-remove called off
+        /// still reaches the service.
         /// </summary>
         public static Exception CloseHostDevice(bool removed)
         {
@@ -166,10 +169,8 @@ namespace UwbControl
                 Exception error = null;
                 if (HostDeviceHandle != IntPtr.Zero)
                 {
-                    _ = Win32Methods.UnregisterDeviceInterface(HostDeviceEventNotification);
                     if (!Win32Methods.CloseHandle(HostDeviceHandle))
                         error = new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
-                    HostDeviceEventNotification = IntPtr.Zero;
                     HostDeviceHandle = IntPtr.Zero;
                 }
                 HostDeviceInitialized = false;

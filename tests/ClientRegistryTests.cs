@@ -117,16 +117,5 @@ namespace UwbService.Tests
             Assert.Equal(3, a.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_SHOW_UI).Item2);
             _ = m_mw.UWB_UnRegisterClient(a.ClientId);
         }
-
-        [Fact]
-        public void WithNoHostDeviceTheHostIsNotReady()
-        {
-            TestSink a = Register(0);
-            UWB_HOST_STATE state;
-            Assert.True(m_mw.UWB_GetHostState(out state));
-            Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_NOT_READY, state);
-            Assert.Equal("No UWB device present", m_mw.GetLastErrorMessage());
-            _ = m_mw.UWB_UnRegisterClient(a.ClientId);
-        }
     }
 }

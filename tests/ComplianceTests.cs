@@ -88,7 +88,10 @@ namespace UwbService.Tests
                 Assert.Equal("UWB device refused UWB_CMD_SETADDR_COMPLETE", host.Client.GetLastErrorMessage());
 
                 Assert.True(c.IOCTL_ResetHostDevice());
+                int channel;
                 Assert.True(c.IOCTL_SetChannel(13));
+                Assert.True(host.Client.UWB_GetChannel(out channel, false));
+                Assert.Equal(13, channel);
                 Assert.True(c.IOCTL_Scan(10, UWB_MW_SCAN_TYPE.ScanOutsideBP));
                 Assert.False(c.IOCTL_Scan(40, UWB_MW_SCAN_TYPE.ScanOnly));
                 Assert.True(c.IOCTL_SetBeaconFilter(new byte[] { 1, 2, 3, 4, 5, 6 }, true));
@@ -109,7 +112,10 @@ namespace UwbService.Tests
                 Assert.True(c.IOCTL_Sleep(5));
                 Assert.False(c.IOCTL_Sleep(0));
                 Assert.True(c.IOCTL_StartBeaconing(11, 7));
+                Assert.True(host.Client.UWB_GetChannel(out channel, false));
+                Assert.Equal(11, channel);
                 Assert.True(c.IOCTL_StopBeaconing());
+                Assert.True(host.Client.UWB_SetRadioStatus(UWB_RADIO_STATE.ENABLED));
                 Assert.True(c.IOCTL_VendorCommand(UwbCmdEvtType.UWBCMD_EVT_CHIP, VendorCtrlCmdsEvents.UWB_VNDR_CMD, new byte[] { 9, 8, 7 }));
 
                 string[] log = host.Log;
@@ -118,7 +124,7 @@ namespace UwbService.Tests
                     "RC beacon filter slots=010203040506 enable=1", "RC set IEs f003010203f10109 result=0",
                     "RC set DRP IEs: [id=9 control=0x0001 target=0x0002 allocs=ffff:000f]", "RC notification filter 0x0001 on result=0",
                     "RC notification filter 0x0001 off result=0", "RC set tx power 3 result=0", "RC sleep count=1 duration=5 enable=1 result=0",
-                    "RC start beacon channel=11 bpst=7 result=0", "RC stop beacon", "RC vendor type=0 command=0x0101 data=090807" })
+                    "RC start beacon channel=11 bpst=7 result=0", "RC stop beacon", "RC start beacon channel=11 bpst=0 result=0", "RC vendor type=0 command=0x0101 data=090807" })
                     Assert.Contains(line, log);
                 Assert.Equal(2, log.Count(l => l == "RC reset"));
             }

@@ -162,10 +162,10 @@ namespace UwbService.Tests
                 Assert.True(ServiceHost.Until(() => host.Client.UWB_GetComputerStatus(out computer) && computer == COMPUTER_STATUS.WOKEN, 5000));
 
                 host.World("battery", "power 10");
-                Assert.True(host.WaitLog("RC set DRP IEs: [id=9 control=0x0209 target=0xffff allocs=8000:0001]"));
+                Assert.True(host.WaitLog("RC set DRP IEs: [id=9 control=0x0609 target=0xffff allocs=8000:0001]"));
                 Assert.True(host.WaitLog("RC notification filter 0x0001 on result=0"));
                 host.World("mains", "power 10");
-                Assert.True(host.WaitLog("RC set DRP IEs: [id=9 control=0x0209 target=0xffff allocs=fffe:00ff]"));
+                Assert.True(host.WaitLog("RC set DRP IEs: [id=9 control=0x0609 target=0xffff allocs=fffe:00ff]"));
                 Assert.True(host.WaitLog("RC notification filter 0x0001 off result=0"));
             }
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
 using UwbInterface;
@@ -13,7 +14,8 @@ namespace UwbService.Tests
 {
     /// <summary>
     /// UWBService started as the README says (mono-service) on a stand-in directory of its own,
-    /// with a client of it over the IPC channel, the one that takes the clients' sinks.
+    /// with a client of it over the IPC channel, the one that takes the clients' sinks, and a
+    /// client channel for its TCP one.
     /// </summary>
     public sealed class ServiceHost : IDisposable
     {
@@ -29,6 +31,7 @@ namespace UwbService.Tests
             IDictionary properties = new Hashtable();
             properties["portName"] = "uwbtest" + Process.GetCurrentProcess().Id;
             ChannelServices.RegisterChannel(new IpcChannel(properties, new BinaryClientFormatterSinkProvider(), server), false);
+            ChannelServices.RegisterChannel(new TcpClientChannel(), false);
         }
 
         public ServiceHost(params string[] devices)

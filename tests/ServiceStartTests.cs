@@ -22,6 +22,11 @@ namespace UwbService.Tests
                     Assert.Contains("RegisterDeviceNotification interface " + d, log);
                 Assert.Contains("RegisterDeviceNotification handle ctrl", log);
                 Assert.Contains("RC reset", log);
+
+                IUWBClientMW tcp = (IUWBClientMW)Activator.GetObject(typeof(IUWBClientMW), "tcp://localhost:9002/UWBExecRemoteObjX");
+                UWB_HOST_STATE state;
+                Assert.True(tcp.UWB_GetHostState(out state));
+                Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED, state);
             }
         }
 

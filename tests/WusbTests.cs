@@ -32,8 +32,12 @@ namespace UwbService.Tests
 
                 host.Unplug("hwa");
                 Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_WUSBHWA_REMOVED));
+                Assert.True(host.Client.UWB_GetTransportMode(out transport));
+                Assert.Equal(Transports.IP, transport);
                 host.Plug("hwa");
                 Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_WUSBHWA_PRESENT));
+                Assert.True(host.Client.UWB_GetTransportMode(out transport));
+                Assert.Equal(Transports.IP_WUSB, transport);
                 Assert.Equal(2, host.Log.Count(l => l.StartsWith("hwa start client")));
                 host.Unplug("ndis");
                 Assert.NotNull(sink.WaitFor(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_UWBIP_REMOVED));

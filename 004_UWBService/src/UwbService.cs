@@ -1034,6 +1034,7 @@ namespace UWBService
                         break;
                     case "d4528dff-7345-4e23-b828-753879c881b5":
                         // HWA DEVICE REMOVED
+                        UwbDevice.WusbDisable();
                         _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_WUSBHWA_REMOVED, dbdiHdr.dbcc_name);
                         break;
 

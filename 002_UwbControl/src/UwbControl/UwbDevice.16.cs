@@ -57,7 +57,6 @@ namespace UwbControl
             Exception error = ioctlSetChannel((uint)channel);
             if (error != null)
                 return new Exception(string.Format("Cant set UWB channel {0}: {1}", channel, error.Message));
-            s_channel = channel;
             if (LocalProperties.Channel != channel)
             {
                 LocalProperties.Channel = channel;
@@ -188,7 +187,7 @@ namespace UwbControl
             ie.bElementID = 9;
             ie.bLength = (byte)(4 + 4 * drpAllocs.Length);
             // DRP control: a hard reservation, owner, status accepted; target: broadcast.
-            ie.SetBytes(2, 4, new byte[] { 0x09, 0x02, 0xFF, 0xFF });
+            ie.SetBytes(2, 4, new byte[] { 0x09, 0x06, 0xFF, 0xFF });
             for (int i = 0; i < drpAllocs.Length; i++)
             {
                 ie.SetBytes(6 + 4 * i, 2, BitConverter.GetBytes(drpAllocs[i].ZoneBitmap));

@@ -37,7 +37,10 @@ namespace UwbControl
             SEND_RC_COMMAND_CHANNEL_CHANGE cmd = new SEND_RC_COMMAND_CHANNEL_CHANGE();
             cmd.bCountdown = 0;
             cmd.bChannelNumber = (byte)channel;
-            return SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_CHAN_CHANGE_COMPLETE);
+            Exception error = SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_CHAN_CHANGE_COMPLETE);
+            if (error == null)
+                s_channel = (int)channel;
+            return error;
         }
 
         /// <summary>
@@ -150,7 +153,10 @@ namespace UwbControl
             SEND_RC_COMMAND_START_BEACON cmd = new SEND_RC_COMMAND_START_BEACON();
             cmd.bChannelNumber = (byte)channel;
             cmd.wBPSTOffset = bpstOffset;
-            return SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_START_BEACON_COMPLETE);
+            Exception error = SendRcCommand(cmd, UwbCtrlCmdsEvents.UWB_CMD_START_BEACON_COMPLETE);
+            if (error == null)
+                s_channel = channel;
+            return error;
         }
 
         public static Exception ioctlStopBeaconing()

@@ -58,9 +58,8 @@ namespace UwbControl
         {
             lock (s_devices)
             {
-                CloseClient(ref s_hwaHandle, ref s_hwaClient);
+                WusbDisable();
                 _ = Win32Methods.UnregisterDeviceInterface(s_hwaEventNotification);
-                s_hwaEnabled = false;
                 Exception error = StartClient(GUID_DEVINTERFACE_UWBHWA, out s_hwaHandle, out s_hwaClient);
                 if (error != null)
                     return error;
@@ -100,6 +99,18 @@ namespace UwbControl
         public static Exception EnableNdis_AfterHostInitialized()
         {
             return AfterHostInitialized(EnableNdis);
+        }
+
+        /// <summary>
+        /// Lets the HWA driver go: its client is closed.
+        /// </summary>
+        public static void WusbDisable()
+        {
+            lock (s_devices)
+            {
+                CloseClient(ref s_hwaHandle, ref s_hwaClient);
+                s_hwaEnabled = false;
+            }
         }
 
         /// <summary>

@@ -839,7 +839,7 @@ static int remote_link(uint8_t *buf, int size)
 }
 
 /* The cable-association driver and the cable device behind it. Its buffers: Status, dataLen,
- * then the parameters at 10 (out) or an index byte at 10 and the parameters at 11 (in). */
+ * then the parameters at 6 (out) or an index byte at 6 and the parameters at 7 (in). */
 #define CABLE_GET_ASSOC_INFO 1
 #define CABLE_SET_ASSOC_RESPONSE 2
 #define CABLE_GET_ASSOC_REQUEST 3
@@ -858,22 +858,22 @@ static int cable(const char *name, int function, uint8_t *buf, int size)
     switch (function) {
     case CABLE_GET_ASSOC_INFO: {
         /* ASSOCIATION_INFORMATION: length, one request (index 0, cable type 1, 120 bytes) */
-        if (size < 10 + 15)
+        if (size < 6 + 15)
             return ERROR_INVALID_FUNCTION;
         uint16_t length = 15, type = 1;
         uint32_t info_size = 120;
-        memset(buf + 10, 0, 15);
-        memcpy(buf + 10, &length, 2);
-        buf[12] = 1;
-        memcpy(buf + 17, &type, 2);
-        memcpy(buf + 21, &info_size, 4);
+        memset(buf + 6, 0, 15);
+        memcpy(buf + 6, &length, 2);
+        buf[8] = 1;
+        memcpy(buf + 13, &type, 2);
+        memcpy(buf + 17, &info_size, 4);
         logf_("cable %s association info", name);
         return 0;
     }
     case CABLE_GET_ASSOC_REQUEST: {
         /* DEVICE_INFO: the CDID at 24, the name's length at 54 and its UTF-16 at 56 */
-        uint8_t *d = buf + 10;
-        if (size < 10 + 120 || !parse_guid(cdid_text, d + 24))
+        uint8_t *d = buf + 6;
+        if (size < 6 + 120 || !parse_guid(cdid_text, d + 24))
             return ERROR_INVALID_FUNCTION;
         uint16_t n = (uint16_t)(2 * strlen(device_name) > 64 ? 64 : 2 * strlen(device_name));
         memcpy(d + 54, &n, 2);
@@ -886,13 +886,13 @@ static int cable(const char *name, int function, uint8_t *buf, int size)
     }
     case CABLE_SET_ASSOC_RESPONSE: {
         /* HOST_INFO: the CHID at 16, the name's length at 40 and its UTF-16 at 42 */
-        const uint8_t *h = buf + 11;
+        const uint8_t *h = buf + 7;
         char host[40] = "";
-        if (size < 11 + 42)
+        if (size < 7 + 42)
             return ERROR_INVALID_FUNCTION;
         uint16_t n;
         memcpy(&n, h + 40, 2);
-        for (int i = 0; i < n / 2 && i < 32 && 11 + 42 + 2 * i < size; i++)
+        for (int i = 0; i < n / 2 && i < 32 && 7 + 42 + 2 * i < size; i++)
             host[i] = (char)h[42 + 2 * i];
         guid_text(h + 16, chid);
         logf_("cable %s host chid=%s name=%s", name, chid, host);
@@ -900,8 +900,8 @@ static int cable(const char *name, int function, uint8_t *buf, int size)
     }
     case CABLE_SET_CC_DATA_SUCCESS: {
         /* CC_DATA_SUCCESS: the connection context (CHID, CDID, CK) at 24 */
-        const uint8_t *c = buf + 11 + 24;
-        if (size < 11 + 72)
+        const uint8_t *c = buf + 7 + 24;
+        if (size < 7 + 72)
             return ERROR_INVALID_FUNCTION;
         guid_text(c, chid);
         guid_text(c + 16, cdid);

@@ -14,12 +14,13 @@ namespace UwbService.Tests
         const UWB_CLIENT_NOTIFY_EVENT Cable = UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_PRESENT | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATE_DEVICE |
             UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATION_COMPLETE | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEASSOCIATIONFAILED | UWB_CLIENT_NOTIFY_EVENT.UWB_NOTIFY_CABLEDEVICE_REMOVED;
         static readonly Guid Chid = new Guid("a0a1a2a3-a4a5-a6a7-a8a9-aaabacadaeaf");
+        const string HostName = "ABCDEFGHIJKLMNOPQRSTUVWXYZ012345"; // the most HOST_INFO takes
 
         static ServiceHost Host(int timeoutMsec)
         {
             ServiceHost host = new ServiceHost("ctrl");
             host.Settings(s => s.CableAssociationTimeoutMsec = timeoutMsec);
-            Assert.True(host.Client.UWB_SetLocalDeviceParameters(new LocalDeviceParameters { CHID = Chid, DeviceName = "desk" }));
+            Assert.True(host.Client.UWB_SetLocalDeviceParameters(new LocalDeviceParameters { CHID = Chid, DeviceName = HostName }));
             return host;
         }
 
@@ -46,7 +47,7 @@ namespace UwbService.Tests
 
                 WUSB_DEVICE_PARAMETERS device = Listed(host, offered.CDID);
                 Assert.Equal("my camera", device.DeviceName);
-                Assert.Contains("cable cable host chid=" + Chid + " name=desk", host.Log);
+                Assert.Contains("cable cable host chid=" + Chid + " name=" + HostName, host.Log);
                 Assert.Contains(string.Format("cable cable CC chid={0} cdid={1} ck={2}", Chid, offered.CDID, device.CK), host.Log);
             }
         }

@@ -238,7 +238,7 @@ namespace UwbControl
 
             public new static int SStructSize { get { return 1; } } // sizeof(assocDataIndex) = 1
             public new int StructSize { get { return SStructSize + base.StructSize + new CABLE_SET_ASSOC_RESPONSE_PARMS(IntPtr.Zero).StructSize; } }
-            public new int offset { get { return base.StructSize + base.offset; } }
+            public new int offset { get { return UWBCable_Base.SStructSize + base.offset; } }
 
             /// <summary>
             /// The parameter block begins one byte past offset, just after assocDataIndex.
@@ -270,7 +270,7 @@ namespace UwbControl
             public new static int SStructSize { get { return 0; } }
             public new int StructSize { get { return SStructSize + base.StructSize + Math.Max(new CABLE_GET_ASSOC_INFO_PARMS(IntPtr.Zero).StructSize,
                                                          new CABLE_GET_ASSOC_REQUEST_PARMS(IntPtr.Zero).StructSize); } }
-            public new int offset { get { return base.StructSize + base.offset; } }
+            public new int offset { get { return UWBCable_Base.SStructSize + base.offset; } }
 
             /// <summary>
             /// With SStructSize at 0, the parameter block begins directly after dataLen.

@@ -266,8 +266,9 @@ static void device_path(const char *name, char16 *out)
     out[i] = 0;
 }
 
-/* Queues a call of the HandlerEx (or of the console handler) for the dispatcher thread. The
- * data are never freed: the service reads some of them on threads of its own afterwards. */
+/* Queues a call of the HandlerEx (or of the console handler) for the dispatcher thread. As on
+ * Windows, a broadcast is the sender's only while the handler runs: once it returns, the
+ * dispatcher wipes and frees it. */
 static void enqueue(uint32_t control, uint32_t event_type, void *data, int console)
 {
     struct delivery *d = calloc(1, sizeof *d);
@@ -302,6 +303,10 @@ static void *dispatcher(void *arg)
                 cfn(d->event_type);
         } else if (fn) {
             fn(d->control, d->event_type, d->data, handler_context);
+        }
+        if (d->data) {
+            memset(d->data, 0, *(uint32_t *)d->data);
+            free(d->data);
         }
         free(d);
         pthread_mutex_lock(&lock);

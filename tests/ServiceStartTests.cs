@@ -27,6 +27,8 @@ namespace UwbService.Tests
                 UWB_HOST_STATE state;
                 Assert.True(tcp.UWB_GetHostState(out state));
                 Assert.Equal(UWB_HOST_STATE.UWB_HOST_STATE_INITIALIZED, state);
+                // Another address of this machine than loopback's own is refused, as a network host would be.
+                Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.2", 9002));
             }
         }
 

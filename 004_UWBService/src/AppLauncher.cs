@@ -47,7 +47,8 @@ namespace UWBService
                 startInfo.WorkingDirectory = Application.StartupPath;
                 startInfo.WindowStyle = ProcessWindowStyle.Normal;
                 startInfo.Arguments = args;
-                // A second launch overwrites this reference without closing the earlier process.
+                // A second launch releases the earlier process's handle without ending it.
+                s_appProcess?.Dispose();
                 s_appProcess = Process.Start(startInfo);
             }
             catch (Exception exc)
@@ -78,6 +79,7 @@ namespace UWBService
                     // Ends the process at once, without asking it to close.
                     s_appProcess.Kill();
                 }
+                s_appProcess.Dispose();
                 // Cleared even if the process had already exited, so a repeated CloseApp does
                 // nothing.
                 s_appProcess = null;

@@ -82,8 +82,13 @@ namespace UWBService
 
         static void PendingRefreshTimer_Tick(object state)
         {
-            s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
-            ReportServiceStatus();
+            lock (s_pendingRefreshTimer)
+            {
+                if (s_ss.dwCurrentState == (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED)
+                    return;
+                s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
+                ReportServiceStatus();
+            }
         }
 
         public UwbService()
@@ -157,7 +162,7 @@ namespace UWBService
 
                             case Win32Methods.DEVICE_TYPES.DBT_DEVTYP_DEVICEINTERFACE:
                             {
-                                new Thread(parms => ProcessDeviceArrival((IntPtr)parms)).Start(lpEventData);
+                                new Thread(parms => { ProcessDeviceArrival((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
                             }
                             break;
                             }
@@ -165,7 +170,7 @@ namespace UWBService
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEQUERYREMOVE:
                         {
-                            new Thread(parms => ProcessDeviceQueryRemove((IntPtr)parms)).Start(lpEventData);
+                            new Thread(parms => { ProcessDeviceQueryRemove((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
                         }
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEQUERYREMOVEFAILED:
@@ -175,7 +180,7 @@ namespace UWBService
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEREMOVECOMPLETE:
                         {
-                            new Thread(parms => ProcessDeviceRemoveComplete((IntPtr)parms)).Start(lpEventData);
+                            new Thread(parms => { ProcessDeviceRemoveComplete((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
                         }
                         break;
                         }
@@ -196,8 +201,11 @@ namespace UWBService
                         s_pendingRefreshTimer.Change(1000, 1000);
                         ProcessStop();
                         s_pendingRefreshTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                        s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
-                        ReportServiceStatus();
+                        lock (s_pendingRefreshTimer)
+                        {
+                            s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
+                            ReportServiceStatus();
+                        }
                         callBackResult = Win32Methods.WIN32_ERROR.NO_ERROR;
                     }
                     break;
@@ -236,6 +244,16 @@ namespace UWBService
             return result;
         }
 
+        // The sender's broadcast is valid only while EventHandlerEx runs: a thread gets a copy
+        // of its own, which it frees.
+        static IntPtr CopyEventData(IntPtr lpEventData)
+        {
+            byte[] data = Conversions.GetBytes(lpEventData, 0, Marshal.ReadInt32(lpEventData));
+            IntPtr copy = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, copy, data.Length);
+            return copy;
+        }
+
         static Exception InitIPC()
         {
             if (s_ipcChannel != null)
@@ -262,6 +280,7 @@ namespace UWBService
 
                 properties1["name"] = "UWBtcp";
                 properties1["port"] = "9002";
+                properties1["rejectRemoteRequests"] = "true";
 
                 s_tcpChannel = new TcpChannel(properties1, null, null);
 
@@ -768,14 +787,17 @@ namespace UWBService
         {
             UwbDevice.SECURE_CONNECT_THREAD_PARMS secure_connect_parms = (UwbDevice.SECURE_CONNECT_THREAD_PARMS)Marshal.PtrToStructure(hdb.dbch_data, typeof(UwbDevice.SECURE_CONNECT_THREAD_PARMS));
             Guid uUniqueRemoteAddr = new Guid(secure_connect_parms.connectParms.uUniqueRemoteAddr);
-            if (s_devicesUnderHandshake.Contains(uUniqueRemoteAddr))
-            {
-                return;
-            }
             lock (s_devicesUnderHandshake)
             {
+                if (s_devicesUnderHandshake.Contains(uUniqueRemoteAddr))
+                {
+                    return;
+                }
                 s_devicesUnderHandshake.Add(uUniqueRemoteAddr);
-                _ = UwbDevice.DoFourWayHandShake(secure_connect_parms.connectParms.usRemoteID, secure_connect_parms.hdr.Device, uUniqueRemoteAddr);
+            }
+            _ = UwbDevice.DoFourWayHandShake(secure_connect_parms.connectParms.usRemoteID, secure_connect_parms.hdr.Device, uUniqueRemoteAddr);
+            lock (s_devicesUnderHandshake)
+            {
                 _ = s_devicesUnderHandshake.Remove(uUniqueRemoteAddr);
             }
         }
@@ -913,6 +935,7 @@ namespace UWBService
             error = cableDevice.DoCableAssociationRequestDevice(out Guid cdid, out Guid baddr);
             if (error != null)
             {
+                _ = cableDevice.CloseDevice();
                 return new Exception("Cant request device from UWB Cable Association Driver: " + error.Message);
             }
 
@@ -1336,8 +1359,8 @@ namespace UWBService
             try
             {
                 var str = Environment.OSVersion;
-                if (str.Version.Major < 6)
-                    EventLog.Delete("Application");
+                if (str.Version.Major < 6 && EventLog.SourceExists("UWBService"))
+                    EventLog.DeleteEventSource("UWBService");
 
                 EventLog.WriteEntry("UWBService", "OnStart() Called");
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Xunit;
 using UwbControl;
 
@@ -36,6 +37,34 @@ namespace UwbService.Tests
             small.vIe = ies;
             Assert.Equal(5, small.wIeLength);
             Assert.Single(small.vIe);
+        }
+
+        [Fact]
+        public void CommandFieldsLieInTheBytesSentAndDescriptorsReadTheirOwnSize()
+        {
+            UwbDevice.SEND_RC_COMMAND_SET_RADIO_POWERSTATE power = new UwbDevice.SEND_RC_COMMAND_SET_RADIO_POWERSTATE();
+            power.bPowerState = 3;
+            Assert.Equal(power.offset + 1, power.Size);
+            Assert.Equal(new byte[] { 3 }, power.GetBytes(power.offset, 1));
+
+            UwbDevice.SEND_RC_COMMAND_MODIFY_LOCAL_KEYSTORE keystore = new UwbDevice.SEND_RC_COMMAND_MODIFY_LOCAL_KEYSTORE();
+            keystore.iaKey = new uint[] { 1, 2, 3, 4, 5, 6, 7, 0x08070605 };
+            keystore.baOldTKID = new byte[] { 0xA1, 0xA2, 0xA3 };
+            Assert.Equal(keystore.offset + 48, keystore.Size);
+            Assert.Equal(new uint[] { 1, 2, 3, 4, 5, 6, 7, 0x08070605 }, keystore.iaKey);
+            Assert.Equal(new byte[] { 5, 6, 7, 8 }, keystore.GetBytes(keystore.offset + 10 + 28, 4));
+            Assert.Equal(new byte[] { 0xA1, 0xA2, 0xA3 }, keystore.GetBytes(keystore.offset + 44, 3));
+
+            UwbDevice.SEND_RC_COMMAND_READ_STATISTICS statistics = new UwbDevice.SEND_RC_COMMAND_READ_STATISTICS();
+            statistics.wDevID = 0x1234;
+            Assert.Equal(statistics.offset + 7, statistics.Size);
+
+            byte[] descriptor = { 9, 0x24, 0, 0, 0, 0xEF, 3, 1, 5 };
+            GCHandle pin = GCHandle.Alloc(descriptor, GCHandleType.Pinned);
+            UwbDevice.CBAF_ASSOCIATION_INTERFACE_DESCRIPTOR d = (UwbDevice.CBAF_ASSOCIATION_INTERFACE_DESCRIPTOR)Marshal.PtrToStructure(pin.AddrOfPinnedObject(), typeof(UwbDevice.CBAF_ASSOCIATION_INTERFACE_DESCRIPTOR));
+            pin.Free();
+            Assert.Equal(9, Marshal.SizeOf(d));
+            Assert.Equal(5, d.iInterface);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace UwbControl
         public struct ASSOCIATION_REQUEST
         {
             public byte associationDataIndex;
-            public byte reserved; // __u8     bReserved[2];
+            public byte reserved; // __u8     bReserved;
             public ushort associationTypeId; // __u16
             public ushort associationSubTypeId;// __u16
             public uint associationTypeInfoSize;// __u32
@@ -615,8 +615,7 @@ namespace UwbControl
         public struct CBAF_ASSOCIATION_INTERFACE_DESCRIPTOR
         {
             /// <summary>
-            /// The eight one-byte fields come first, and the uint index follows at byte 8, for 12
-            /// bytes in all.
+            /// Nine one-byte fields, the string index iInterface last at byte 8, for 9 bytes in all.
             /// </summary>
             public byte blength;			// length of this descriptor
             public byte bDescriptorType;	// This is the 0x24 code for this command class descriptor
@@ -626,7 +625,7 @@ namespace UwbControl
             public byte bInterfaceClass;	// Base class of this interface
             public byte bInterfaceSubClass;	// sub-class of this interface
             public byte bInterfaceProtocol;	// protocol of this interface
-            public uint iInterface;		// index value into device-info string array
+            public byte iInterface;		// index value into device-info string array
         };
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct CLIENT_DATA_PARMS

@@ -12,10 +12,10 @@ namespace UwbControl
             #region Constructors
 
             /// <summary>
-            /// Five parameter bytes: type, device count, a 2-byte reserved word and a reserved
-            /// byte.
+            /// Seven parameter bytes: type, device count, a 2-byte reserved word, a reserved byte
+            /// and the 2-byte device ID.
             /// </summary>
-            public static new int SStructSize { get { return 5; } }
+            public static new int SStructSize { get { return 7; } }
             public new int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
             /// <summary>
             /// This is a fixed-size command with no variable payload.
@@ -41,7 +41,7 @@ namespace UwbControl
             }
 
             /// <summary>
-            /// These are reserved bytes within the fixed 5-byte body.
+            /// These are reserved bytes within the fixed 7-byte body.
             /// </summary>
             public UInt16 wResvd
             {

@@ -657,7 +657,15 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_SET_RADIO_POWERSTATE : SEND_RC_COMMAND_BASE
 		{
-			public Byte bPowerState;
+			public static int SStructSize { get { return 1; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_SET_RADIO_POWERSTATE() : base(SStructSize) { }
+			public Byte bPowerState
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset); }
+				set { Marshal.WriteByte(this.PBuffer, offset, value); }
+			}
 		}
 		/// ============================================================
 		/// HCI Embedded inteface uwb SET_SECURITYMODE
@@ -665,7 +673,15 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_SET_SECURITYMODE : SEND_RC_COMMAND_BASE
 		{
-			public Byte bSecurityMode;
+			public static int SStructSize { get { return 1; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_SET_SECURITYMODE() : base(SStructSize) { }
+			public Byte bSecurityMode
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset); }
+				set { Marshal.WriteByte(this.PBuffer, offset, value); }
+			}
 		}
 		/// ============================================================
 		/// HCI Embedded inteface uwb MODIFY_LOCAL_KEYSTORE
@@ -673,23 +689,55 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_MODIFY_LOCAL_KEYSTORE : SEND_RC_COMMAND_BASE
 		{
-			public UInt16 wKeyIndex;
-			public UInt16 wDevAddress;
-			public UInt16 wReserved;
+			public static int SStructSize { get { return 48; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
 
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 3)]
-			public String baTKID;
-
-			public Byte bReserved;
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8, ArraySubType = UnmanagedType.U4)]
-			public uint iaKey;
-
-			public UInt16 wOldDevAddress;
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
-			public String baOldTKID;
-
-			public Byte bReserved2;
-
+			public SEND_RC_COMMAND_MODIFY_LOCAL_KEYSTORE() : base(SStructSize) { }
+			public UInt16 wKeyIndex
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset); }
+				set { Marshal.WriteInt16(this.PBuffer, offset, (short)value); }
+			}
+			public UInt16 wDevAddress
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset + 2); }
+				set { Marshal.WriteInt16(this.PBuffer, offset + 2, (short)value); }
+			}
+			public UInt16 wReserved
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset + 4); }
+				set { Marshal.WriteInt16(this.PBuffer, offset + 4, (short)value); }
+			}
+			public byte[] baTKID
+			{
+				get { return GetBytes(offset + 6, 3); }
+				set { SetBytes(offset + 6, 3, value); }
+			}
+			public Byte bReserved
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset + 9); }
+				set { Marshal.WriteByte(this.PBuffer, offset + 9, value); }
+			}
+			public uint[] iaKey
+			{
+				get { uint[] key = new uint[8]; Buffer.BlockCopy(GetBytes(offset + 10, 32), 0, key, 0, 32); return key; }
+				set { byte[] key = new byte[32]; Buffer.BlockCopy(value, 0, key, 0, 32); SetBytes(offset + 10, 32, key); }
+			}
+			public UInt16 wOldDevAddress
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset + 42); }
+				set { Marshal.WriteInt16(this.PBuffer, offset + 42, (short)value); }
+			}
+			public byte[] baOldTKID
+			{
+				get { return GetBytes(offset + 44, 3); }
+				set { SetBytes(offset + 44, 3, value); }
+			}
+			public Byte bReserved2
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset + 47); }
+				set { Marshal.WriteByte(this.PBuffer, offset + 47, value); }
+			}
 		};
 		/// ============================================================
 		/// HCI Embedded inteface uwb radio
@@ -704,7 +752,15 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_SET_TIMESTAMPFLAG : SEND_RC_COMMAND_BASE
 		{
-			public byte bTimestampFlag;
+			public static int SStructSize { get { return 1; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_SET_TIMESTAMPFLAG() : base(SStructSize) { }
+			public byte bTimestampFlag
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset); }
+				set { Marshal.WriteByte(this.PBuffer, offset, value); }
+			}
 		}
 		/// ============================================================
 		/// HCI Embedded inteface uwb Get Current beacon info
@@ -719,8 +775,20 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_MODIFY_MULTICAST_ADDRESS_RECEIVE_TABLE : SEND_RC_COMMAND_BASE
 		{
-			public UInt16 wMulticastTableIndex;
-			public UInt16 wDevAddress;
+			public static int SStructSize { get { return 4; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_MODIFY_MULTICAST_ADDRESS_RECEIVE_TABLE() : base(SStructSize) { }
+			public UInt16 wMulticastTableIndex
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset); }
+				set { Marshal.WriteInt16(this.PBuffer, offset, (short)value); }
+			}
+			public UInt16 wDevAddress
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset + 2); }
+				set { Marshal.WriteInt16(this.PBuffer, offset + 2, (short)value); }
+			}
 		};
 		/// ============================================================
 		/// HCI Embedded inteface uwb SET_DEVICE_FRAGMENT_SIZE
@@ -728,8 +796,20 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_SET_DEVICE_FRAGMENT_SIZE : SEND_RC_COMMAND_BASE
 		{
-			public UInt16 wDevAddress;
-			public UInt16 wFragmentSize;
+			public static int SStructSize { get { return 4; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_SET_DEVICE_FRAGMENT_SIZE() : base(SStructSize) { }
+			public UInt16 wDevAddress
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset); }
+				set { Marshal.WriteInt16(this.PBuffer, offset, (short)value); }
+			}
+			public UInt16 wFragmentSize
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset + 2); }
+				set { Marshal.WriteInt16(this.PBuffer, offset + 2, (short)value); }
+			}
 		}
 		/// ============================================================
 		/// HCI Embedded inteface uwb SET_DEVICE_PHY_DATARATE
@@ -737,8 +817,20 @@ namespace UwbControl
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public class SEND_RC_COMMAND_SET_DEVICE_PHY_DATARATE : SEND_RC_COMMAND_BASE
 		{
-			public UInt16 wDevAddress;
-			public Byte bPhyDatarate;
+			public static int SStructSize { get { return 3; } }
+			public int offset { get { return SEND_RC_COMMAND_BASE.SStructSize + base.offset; } }
+
+			public SEND_RC_COMMAND_SET_DEVICE_PHY_DATARATE() : base(SStructSize) { }
+			public UInt16 wDevAddress
+			{
+				get { return (ushort)Marshal.ReadInt16(this.PBuffer, offset); }
+				set { Marshal.WriteInt16(this.PBuffer, offset, (short)value); }
+			}
+			public Byte bPhyDatarate
+			{
+				get { return Marshal.ReadByte(this.PBuffer, offset + 2); }
+				set { Marshal.WriteByte(this.PBuffer, offset + 2, value); }
+			}
 		}
 		/// ============================================================
 		/// HCI Embedded inteface uwb STARTBEACON

@@ -162,7 +162,7 @@ namespace UWBService
 
                             case Win32Methods.DEVICE_TYPES.DBT_DEVTYP_DEVICEINTERFACE:
                             {
-                                new Thread(parms => { ProcessDeviceArrival((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
+                                StartWithCopy(ProcessDeviceArrival, lpEventData);
                             }
                             break;
                             }
@@ -170,7 +170,7 @@ namespace UWBService
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEQUERYREMOVE:
                         {
-                            new Thread(parms => { ProcessDeviceQueryRemove((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
+                            StartWithCopy(ProcessDeviceQueryRemove, lpEventData);
                         }
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEQUERYREMOVEFAILED:
@@ -180,7 +180,7 @@ namespace UWBService
                         break;
                         case (uint)Win32Methods.DBT_EVENT.DBT_DEVICEREMOVECOMPLETE:
                         {
-                            new Thread(parms => { ProcessDeviceRemoveComplete((IntPtr)parms); Marshal.FreeHGlobal((IntPtr)parms); }).Start(CopyEventData(lpEventData));
+                            StartWithCopy(ProcessDeviceRemoveComplete, lpEventData);
                         }
                         break;
                         }
@@ -244,14 +244,14 @@ namespace UWBService
             return result;
         }
 
-        // The sender's broadcast is valid only while EventHandlerEx runs: a thread gets a copy
-        // of its own, which it frees.
-        static IntPtr CopyEventData(IntPtr lpEventData)
+        // The sender's broadcast is valid only while EventHandlerEx runs: the thread that
+        // processes it gets a copy of its own, freed once it is done.
+        static void StartWithCopy(Action<IntPtr> process, IntPtr lpEventData)
         {
             byte[] data = Conversions.GetBytes(lpEventData, 0, Marshal.ReadInt32(lpEventData));
             IntPtr copy = Marshal.AllocHGlobal(data.Length);
             Marshal.Copy(data, 0, copy, data.Length);
-            return copy;
+            new Thread(() => { process(copy); Marshal.FreeHGlobal(copy); }).Start();
         }
 
         static Exception InitIPC()

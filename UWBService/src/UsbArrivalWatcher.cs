@@ -36,7 +36,6 @@ namespace UWBService
         {
             // Returns a scope on root\CIMV2 with privileges enabled; the constructors pass only
             // the query to the base watcher.
-            ManagementOperationObserver observer = new ManagementOperationObserver();
             ManagementScope managementScope = new ManagementScope("root\\CIMV2");
             managementScope.Options.EnablePrivileges = true;
             return managementScope;

@@ -60,7 +60,7 @@ namespace UWBService
 #pragma warning restore
         static Win32Methods.HandlerEx s_eventHandler = EventHandlerEx;
 
-        #endregion // Fileds
+        #endregion // Fields
 
         #region Methods
 
@@ -239,9 +239,7 @@ namespace UWBService
 
         static bool ReportServiceStatus()
         {
-            bool result = Win32Methods.SetServiceStatus(s_this.ServiceHandle, s_ss);
-
-            return result;
+            return Win32Methods.SetServiceStatus(s_this.ServiceHandle, s_ss);
         }
 
         // The sender's broadcast is valid only while EventHandlerEx runs: the thread that
@@ -258,8 +256,6 @@ namespace UWBService
         {
             if (s_ipcChannel != null)
                 return null;
-
-            Exception error = null;
 
             try
             {
@@ -293,7 +289,7 @@ namespace UWBService
                 return ex;
             }
 
-            return error;
+            return null;
         }
 
         static Exception CloseIpc()
@@ -395,8 +391,7 @@ namespace UWBService
                 return Win32Methods.SERVICE_STATE.SERVICE_RUNNING;
 
             case PowerBroadcastStatus.PowerStatusChange:
-                Thread threadPwerStatusChange = new Thread(new ThreadStart(ProcessPowerStatusChange));
-                threadPwerStatusChange.Start();
+                new Thread(new ThreadStart(ProcessPowerStatusChange)).Start();
 
                 return Win32Methods.SERVICE_STATE.SERVICE_RUNNING;
 
@@ -428,8 +423,7 @@ namespace UWBService
             int pos = -1;
             if ((pos = error.Message.IndexOf("UWB channel is busy")) != -1)
             {
-                int chanNum = -1;
-                chanNum = int.Parse(error.Message.Substring(pos + "UWB channel is busy".Length + 2));
+                int chanNum = int.Parse(error.Message.Substring(pos + "UWB channel is busy".Length + 2));
 
                 _ = UwbClientManager.UwbClientManager.NotifyClients(UWB_CLIENT_NOTIFY_EVENT.UWB_CLIENT_NOTIFY_CHANNEL_IS_BUSY, chanNum);
                 return true;
@@ -919,8 +913,7 @@ namespace UWBService
             {
                 if (s_devicesUnderAssociation.Count > 0)
                 {
-                    Exception exc = new Exception("Cant associate WUSB device while another one is under association");
-                    return exc;
+                    return new Exception("Cant associate WUSB device while another one is under association");
                 }
             }
 
@@ -967,8 +960,7 @@ namespace UWBService
             }
             _ = cableDevice.CloseDevice();
 
-            int pp = UwbDevice.AdvancedSettings.CableAssociationTimeoutMsec;
-            Thread.Sleep(pp);
+            Thread.Sleep(UwbDevice.AdvancedSettings.CableAssociationTimeoutMsec);
 
             lock (s_devicesUnderAssociation)
             {
@@ -1358,8 +1350,7 @@ namespace UWBService
         {
             try
             {
-                var str = Environment.OSVersion;
-                if (str.Version.Major < 6 && EventLog.SourceExists("UWBService"))
+                if (Environment.OSVersion.Version.Major < 6 && EventLog.SourceExists("UWBService"))
                     EventLog.DeleteEventSource("UWBService");
 
                 EventLog.WriteEntry("UWBService", "OnStart() Called");

@@ -21,12 +21,10 @@ namespace UwbClientManager
 
         public UwbClient(Object client)
         {
-            IUwbClientSink x = client as IUwbClientSink;
-            m_iUwbClientSink = x;
+            m_iUwbClientSink = client as IUwbClientSink;
             // The radio sink is optional: a client that does not implement IUwbRadioEventsSink
             // leaves this null.
-            IUwbRadioEventsSink x1   = client as IUwbRadioEventsSink;
-            m_iUwbRadioEventsSink    = x1;
+            m_iUwbRadioEventsSink = client as IUwbRadioEventsSink;
             // The client object must implement IUwbClientSink; otherwise the cast above yields
             // null and this line throws, so construction fails.
             m_clientId = m_iUwbClientSink.ClientId;

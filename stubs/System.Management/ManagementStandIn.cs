@@ -85,10 +85,6 @@ namespace System.Management
         }
     }
 
-    public class ManagementOperationObserver
-    {
-    }
-
     public enum ImpersonationLevel
     {
         Default,

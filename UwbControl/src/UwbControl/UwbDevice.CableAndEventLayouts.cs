@@ -123,7 +123,7 @@ namespace UwbControl
             /// IntPtr1 is recalculated from PBuffer on each call, so the view it yields follows the
             /// buffer it was made from.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             /// <summary>
             /// Each read returns a new view over the same memory, not a copy, so writes through it
             /// change this buffer.
@@ -144,7 +144,7 @@ namespace UwbControl
 
             public CABLE_SET_ASSOC_RESPONSE_PARMS () : base(SStructSize) { }
             public CABLE_SET_ASSOC_RESPONSE_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtr1 { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             public HOST_INFO hostInfo { get { return new HOST_INFO(IntPtr1); } }
         }
 
@@ -160,7 +160,7 @@ namespace UwbControl
 
             public CABLE_GET_ASSOC_REQUEST_PARMS () : base(SStructSize) { }
             public CABLE_GET_ASSOC_REQUEST_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtr1 { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             public DEVICE_INFO deviceInfo { get { return new DEVICE_INFO(IntPtr1); } }
         }
 
@@ -176,7 +176,7 @@ namespace UwbControl
 
             public CABLE_SET_CC_DATA_SUCCESS_PARMS () : base(SStructSize) { }
             public CABLE_SET_CC_DATA_SUCCESS_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtrCC_DATA_SUCCESS { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtrCC_DATA_SUCCESS { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             public CC_DATA_SUCCESS ccDataSucess { get { return new CC_DATA_SUCCESS(IntPtrCC_DATA_SUCCESS); } }
         }
 
@@ -192,7 +192,7 @@ namespace UwbControl
 
             public CABLE_SET_CC_DATA_FAILURE_PARMS () : base(SStructSize) { }
             public CABLE_SET_CC_DATA_FAILURE_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtrCC_DATA_FAILURE { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtrCC_DATA_FAILURE { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             public CC_DATA_FAILURE ccDataFailure { get { return new CC_DATA_FAILURE(IntPtrCC_DATA_FAILURE); } }
         }
 
@@ -243,7 +243,7 @@ namespace UwbControl
             /// <summary>
             /// The parameter block begins one byte past offset, just after assocDataIndex.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
 
             public byte assocDataIndex { get { return Marshal.ReadByte(PBuffer, offset); }
                 set { Marshal.WriteByte(PBuffer, offset, value); } }
@@ -275,7 +275,7 @@ namespace UwbControl
             /// <summary>
             /// With SStructSize at 0, the parameter block begins directly after dataLen.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(((IntPtr)PBuffer).ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             /// <summary>
             /// Both views share one address. Which one is valid depends on the command the driver
             /// answered.

@@ -51,7 +51,7 @@ namespace UwbControl
                     List<DRP_IE> retList = new List<DRP_IE>();
                     IntPtr p = IntPtrDRP_IE;
                     int len = 0;
-                    int max = (int)vDrpIeLength;
+                    int max = vDrpIeLength;
                     // Each step advances by the current entry's own StructSize until the declared
                     // byte length is used up. A length of zero gives an empty list.
                     while (len < max)

@@ -45,13 +45,13 @@ namespace UwbControl
             public byte[] vIeData
             {
                 // Only as many bytes as wIeLength declares are returned, not the whole allocation.
-                get { return GetBytes(offset + SStructSize, (int)wIeLength); }
+                get { return GetBytes(offset + SStructSize, wIeLength); }
                 set 
                 {
                     // The length is clamped to the space left after the header. For a larger array
                     // only the leading bytes are stored, and wIeLength records the stored count.
                     wIeLength = (UInt16)(Math.Min(value.Length, this.Size - this.offset - SStructSize));
-                    SetBytes(offset + SStructSize, (int)wIeLength, value); 
+                    SetBytes(offset + SStructSize, wIeLength, value); 
                 }
             }
 
@@ -62,7 +62,7 @@ namespace UwbControl
                     List<MBOA_BEACON_IE> retList = new List<MBOA_BEACON_IE>();
                     IntPtr p = IntPtr_IE;
                     int len = 0;
-                    int max = (int)wIeLength;
+                    int max = wIeLength;
                     // The walk goes element by element, using each element's own StructSize, until
                     // wIeLength bytes are used. A zero length yields an empty list.
                     while (len < max)

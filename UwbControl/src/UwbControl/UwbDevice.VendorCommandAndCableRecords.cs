@@ -44,7 +44,7 @@ namespace UwbControl
                 get { return GetBytes(offset + SStructSize, wDataSize); }
                 // An array longer than wDataSize is ignored entirely, with nothing written. A
                 // shorter one overwrites only its own length.
-                set { if (value.Length <= wDataSize) { SetBytes(offset + SStructSize, Math.Min((int)wDataSize, value.Length), value); } }
+                set { if (value.Length <= wDataSize) { SetBytes(offset + SStructSize, Math.Min(wDataSize, value.Length), value); } }
             }
             #endregion
         }
@@ -167,7 +167,7 @@ namespace UwbControl
             }
             public Guid CHID
             {
-                get { return new Guid((int)Marshal.ReadInt32(PBuffer, offset + 14 + 2), (Int16)Marshal.ReadInt16(PBuffer, offset + 16 + 4), (Int16)Marshal.ReadInt16(PBuffer, offset + 20 + 2), GetBytes(offset + 22 + 2, 8)); }
+                get { return new Guid(Marshal.ReadInt32(PBuffer, offset + 14 + 2), Marshal.ReadInt16(PBuffer, offset + 16 + 4), Marshal.ReadInt16(PBuffer, offset + 20 + 2), GetBytes(offset + 22 + 2, 8)); }
                 // The text form of the Guid is split on '-'. The first three groups are parsed as
                 // hex into the 4-byte and two 2-byte fields at 16, 20 and 22. The last 8 bytes are
                 // taken from index 8 of ToByteArray and written at 24.
@@ -215,8 +215,8 @@ namespace UwbControl
             /// </summary>
             public string hostFriendlyName
             {
-                get { return Encoding.Unicode.GetString(GetBytes(offset + 40 + 2, (int)hostFriendlyNameLength)); }
-                set { SetBytes(offset + 40 + 2, (int)hostFriendlyNameLength, Encoding.Unicode.GetBytes(value)); }
+                get { return Encoding.Unicode.GetString(GetBytes(offset + 40 + 2, hostFriendlyNameLength)); }
+                set { SetBytes(offset + 40 + 2, hostFriendlyNameLength, Encoding.Unicode.GetBytes(value)); }
             }
             #endregion
         }

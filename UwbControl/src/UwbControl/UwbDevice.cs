@@ -117,7 +117,7 @@ namespace UwbControl
 			{
 				// The DRP_IE array starts right after the fixed part: Size, hClient, 32 MAS slot
 				// bytes and LenDrpIe.
-				get { return new IntPtr(((IntPtr)this.PBuffer).ToInt64() + this.offset + SStructSize); }
+				get { return new IntPtr(this.PBuffer.ToInt64() + this.offset + SStructSize); }
 			}
 			public int Size
 			{
@@ -163,7 +163,7 @@ namespace UwbControl
 						IntPtr tstItr = new IntPtr(itr.ToInt64() + drp_ie.StructSize);
 						// Stops before stepping past the allocated buffer; the IE just added may
 						// still run up to the end of the allocation.
-						if (tstItr.ToInt64() - ((IntPtr)this.PBuffer).ToInt64() > this.AllocatedSize)
+						if (tstItr.ToInt64() - this.PBuffer.ToInt64() > this.AllocatedSize)
 							break;
 
 						itr = tstItr;                                   // forward interator
@@ -184,7 +184,7 @@ namespace UwbControl
 						// copied.
 						DRP_IE drp_ie = new DRP_IE(ie.NAllocs, itr);
 						IntPtr tstItr = new IntPtr(itr.ToInt64() + ie.StructSize);	// ie.size is allocated size
-						if (tstItr.ToInt64() - ((IntPtr)this.PBuffer).ToInt64() > this.AllocatedSize)
+						if (tstItr.ToInt64() - this.PBuffer.ToInt64() > this.AllocatedSize)
 							break;
 
 						drp_ie.SetBytes(0, ie.StructSize, ie.GetBytes(ie.StructSize));
@@ -389,7 +389,7 @@ namespace UwbControl
 					UWB_VERSIONS_PARMS[] vParm = new UWB_VERSIONS_PARMS[this.usNumClients];
 					for (int i = 0; i < vParm.Length; i++)
 						vParm[i] = new UWB_VERSIONS_PARMS
-							(new IntPtr(((IntPtr)this.PBuffer).ToInt64()
+							(new IntPtr(this.PBuffer.ToInt64()
 								+ offset
 								+ SStructSize
 								+ i * UWB_VERSIONS_PARMS.SStructSize));
@@ -553,7 +553,7 @@ namespace UwbControl
 			{
 				// The payload follows the fixed part with no padding, so it starts right after
 				// usRemoteID.
-				get { return new IntPtr(((IntPtr)this.PBuffer).ToInt64() + this.offset + SStructSize); }
+				get { return new IntPtr(this.PBuffer.ToInt64() + this.offset + SStructSize); }
 			}
 
 

@@ -121,7 +121,7 @@ namespace Utility.Handshake
                 /*Set up the B[0] Input to the CBC-MAC*/
                 /*First byte is 0101 for MIC and 14 for the code*/
                 /*0x59 is a magic number*/
-                B[0, 0] = (byte)0x59;
+                B[0, 0] = 0x59;
 
                 /*Next is the nonce*/
                 for (i = 0; i < 13; i++)
@@ -156,7 +156,7 @@ namespace Utility.Handshake
                 {
                     for (i = 0; i < MesLen; i++)
                     {
-                        B[2, i] = (byte)pbMesage[i];
+                        B[2, i] = pbMesage[i];
                     }
                 }
                 else if (MesLen <= 32)
@@ -164,12 +164,12 @@ namespace Utility.Handshake
                     /*Load the first block*/
                     for (i = 0; i < 16; i++)
                     {
-                        B[2, i] = (byte)pbMesage[i];
+                        B[2, i] = pbMesage[i];
                     }
 
                     for (i = 16; i < MesLen; i++)
                     {
-                        B[3, i - 16] = (byte)pbMesage[i];
+                        B[3, i - 16] = pbMesage[i];
                     }
                 }
                 else
@@ -177,17 +177,17 @@ namespace Utility.Handshake
                     /*Load the first two blocks*/
                     for (i = 0; i < 16; i++)
                     {
-                        B[2, i] = (byte)pbMesage[i];
+                        B[2, i] = pbMesage[i];
                     }
 
                     for (i = 16; i < 32; i++)
                     {
-                        B[3, i - 16] = (byte)pbMesage[i];
+                        B[3, i - 16] = pbMesage[i];
                     }
 
                     for (i = 32; i < MesLen; i++)
                     {
-                        B[4, i - 32] = (byte)pbMesage[i];
+                        B[4, i - 32] = pbMesage[i];
                     }
                 }
 

@@ -46,7 +46,7 @@ namespace UWBService
         #region Fields
 
         static UwbService s_this = null;
-        static Win32Methods.SERVICE_STATUS s_ss = new Win32Methods.SERVICE_STATUS();
+        static Win32Methods.SERVICE_STATUS s_serviceStatus = new Win32Methods.SERVICE_STATUS();
         static Dictionary<string, UwbCableDevice> s_devicesUnderAssociation = new Dictionary<string, UwbCableDevice>();
         static List<Guid> s_devicesUnderHandshake = new List<Guid>();
         static string s_cableDeviceName = null;
@@ -84,9 +84,9 @@ namespace UWBService
         {
             lock (s_pendingRefreshTimer)
             {
-                if (s_ss.dwCurrentState == (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED)
+                if (s_serviceStatus.dwCurrentState == (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED)
                     return;
-                s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
+                s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
                 ReportServiceStatus();
             }
         }
@@ -124,11 +124,11 @@ namespace UWBService
         {
             Win32Methods.WIN32_ERROR callBackResult = Win32Methods.WIN32_ERROR.ERROR_CALL_NOT_IMPLEMENTED;
 
-            Monitor.Enter(s_ss);
+            Monitor.Enter(s_serviceStatus);
             try
             {
-                s_ss.dwServiceType = (uint)Win32Methods.SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS;
-                s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_RUNNING;
+                s_serviceStatus.dwServiceType = (uint)Win32Methods.SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS;
+                s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_RUNNING;
 
                 try
                 {
@@ -189,21 +189,21 @@ namespace UWBService
                     case (uint)Win32Methods.SERVICE_CONTROLS.SERVICE_CONTROL_POWEREVENT:
                     {
                         Win32Methods.SERVICE_STATE state = ProcessPowerEvent((Win32Methods.WM_POWERBROADCAST)dwEventType, out callBackResult);
-                        s_ss.dwCurrentState = (uint)state;
+                        s_serviceStatus.dwCurrentState = (uint)state;
                         ReportServiceStatus();
                         callBackResult = Win32Methods.WIN32_ERROR.NO_ERROR;
                     }
                     break;
                     case (uint)Win32Methods.SERVICE_CONTROLS.SERVICE_CONTROL_STOP:
                     {
-                        s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
+                        s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
                         ReportServiceStatus();
                         s_pendingRefreshTimer.Change(1000, 1000);
                         ProcessStop();
                         s_pendingRefreshTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         lock (s_pendingRefreshTimer)
                         {
-                            s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
+                            s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
                             ReportServiceStatus();
                         }
                         callBackResult = Win32Methods.WIN32_ERROR.NO_ERROR;
@@ -216,10 +216,10 @@ namespace UWBService
                         break;
                     case (uint)Win32Methods.SERVICE_CONTROLS.SERVICE_CONTROL_SHUTDOWN:
                     {
-                        s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
+                        s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOP_PENDING;
                         ReportServiceStatus();
                         ProcessShutdown(dwEventType);
-                        s_ss.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
+                        s_serviceStatus.dwCurrentState = (uint)Win32Methods.SERVICE_STATE.SERVICE_STOPPED;
                         ReportServiceStatus();
                         callBackResult = Win32Methods.WIN32_ERROR.NO_ERROR;
                     }
@@ -232,14 +232,14 @@ namespace UWBService
             }
             finally
             {
-                Monitor.Exit(s_ss);
+                Monitor.Exit(s_serviceStatus);
             }
             return (uint)callBackResult;
         }
 
         static bool ReportServiceStatus()
         {
-            return Win32Methods.SetServiceStatus(s_this.ServiceHandle, s_ss);
+            return Win32Methods.SetServiceStatus(s_this.ServiceHandle, s_serviceStatus);
         }
 
         // The sender's broadcast is valid only while EventHandlerEx runs: the thread that
@@ -272,13 +272,13 @@ namespace UWBService
 
                 ChannelServices.RegisterChannel(s_ipcChannel, false);
 
-                IDictionary properties1 = new Hashtable();
+                IDictionary tcpProperties = new Hashtable();
 
-                properties1["name"] = "UWBtcp";
-                properties1["port"] = "9002";
-                properties1["rejectRemoteRequests"] = "true";
+                tcpProperties["name"] = "UWBtcp";
+                tcpProperties["port"] = "9002";
+                tcpProperties["rejectRemoteRequests"] = "true";
 
-                s_tcpChannel = new TcpChannel(properties1, null, null);
+                s_tcpChannel = new TcpChannel(tcpProperties, null, null);
 
                 ChannelServices.RegisterChannel(s_tcpChannel, false);
 
@@ -925,7 +925,7 @@ namespace UWBService
             }
 
             // CDRQ: COMPLETE
-            error = cableDevice.DoCableAssociationRequestDevice(out Guid cdid, out Guid baddr);
+            error = cableDevice.DoCableAssociationRequestDevice(out Guid cdid, out Guid connectionKey);
             if (error != null)
             {
                 _ = cableDevice.CloseDevice();
@@ -948,7 +948,7 @@ namespace UWBService
             }
 
             // CDUP: COMPLETE
-            error = cableDevice.DoCableAssociationUpdateDevice(cdid, baddr);
+            error = cableDevice.DoCableAssociationUpdateDevice(cdid, connectionKey);
             if (error != null)
             {
                 _ = cableDevice.CloseDevice();

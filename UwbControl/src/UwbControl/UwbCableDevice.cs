@@ -37,12 +37,12 @@ namespace UwbControl
 
         /// <summary>
         /// Reads the device's association request and answers it with the host's information;
-        /// cdid is the device's, baddr the connection key made for it.
+        /// cdid is the device's, connectionKey the one made for it.
         /// </summary>
-        public Exception DoCableAssociationRequestDevice(out Guid cdid, out Guid baddr)
+        public Exception DoCableAssociationRequestDevice(out Guid cdid, out Guid connectionKey)
         {
             cdid = Guid.Empty;
-            baddr = Guid.Empty;
+            connectionKey = Guid.Empty;
             UwbDevice.UWBCable_OUT info = new UwbDevice.UWBCable_OUT();
             Exception error = Ioctl(UwbDevice.UWB_CABLE_CODES.GetAssocInfo, info);
             if (error != null)
@@ -83,14 +83,14 @@ namespace UwbControl
             if (error != null)
                 return error;
             cdid = m_deviceParameters.CDID;
-            baddr = m_deviceParameters.CK;
+            connectionKey = m_deviceParameters.CK;
             return null;
         }
 
         /// <summary>
         /// Gives the device its connection context, then stores the association.
         /// </summary>
-        public Exception DoCableAssociationUpdateDevice(Guid cdid, Guid baddr)
+        public Exception DoCableAssociationUpdateDevice(Guid cdid, Guid connectionKey)
         {
             UwbDevice.UWBCable_IN cc = new UwbDevice.UWBCable_IN();
             UwbDevice.CC_DATA_SUCCESS data = cc.cableSetCCDataSuccessParms.ccDataSucess;
@@ -108,7 +108,7 @@ namespace UwbControl
             byte[] context = new byte[48];
             UwbDevice.LocalDeviceParameters.CHID.ToByteArray().CopyTo(context, 0);
             cdid.ToByteArray().CopyTo(context, 16);
-            baddr.ToByteArray().CopyTo(context, 32);
+            connectionKey.ToByteArray().CopyTo(context, 32);
             data.connectionContext = context;
             data.bandGroupId = 0x0004;
             data.bandGroupLength = 2;
@@ -116,7 +116,7 @@ namespace UwbControl
             Exception error = Ioctl(UwbDevice.UWB_CABLE_CODES.SetCCDataSuccess, cc);
             if (error != null)
                 return error;
-            return UwbDevice.UWBAssociateDevice(cdid, baddr, m_deviceParameters.DeviceName);
+            return UwbDevice.UWBAssociateDevice(cdid, connectionKey, m_deviceParameters.DeviceName);
         }
 
         public Exception CloseDevice()

@@ -120,15 +120,15 @@ namespace UwbControl
             public CABLE_GET_ASSOC_INFO_PARMS () : base(SStructSize) { }
             public CABLE_GET_ASSOC_INFO_PARMS (IntPtr pBuffer) : base(pBuffer) { }
             /// <summary>
-            /// IntPtr1 is recalculated from PBuffer on each call, so the view it yields follows the
+            /// IntPtrASSOCIATION_INFORMATION is recalculated from PBuffer on each call, so the view it yields follows the
             /// buffer it was made from.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtrASSOCIATION_INFORMATION { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             /// <summary>
             /// Each read returns a new view over the same memory, not a copy, so writes through it
             /// change this buffer.
             /// </summary>
-            public ASSOCIATION_INFORMATION assocInfo { get { return new ASSOCIATION_INFORMATION(IntPtr1); } }
+            public ASSOCIATION_INFORMATION assocInfo { get { return new ASSOCIATION_INFORMATION(IntPtrASSOCIATION_INFORMATION); } }
         }
 
         /// <summary>
@@ -144,8 +144,8 @@ namespace UwbControl
 
             public CABLE_SET_ASSOC_RESPONSE_PARMS () : base(SStructSize) { }
             public CABLE_SET_ASSOC_RESPONSE_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
-            public HOST_INFO hostInfo { get { return new HOST_INFO(IntPtr1); } }
+            internal IntPtr IntPtrHOST_INFO { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
+            public HOST_INFO hostInfo { get { return new HOST_INFO(IntPtrHOST_INFO); } }
         }
 
         /// <summary>
@@ -160,8 +160,8 @@ namespace UwbControl
 
             public CABLE_GET_ASSOC_REQUEST_PARMS () : base(SStructSize) { }
             public CABLE_GET_ASSOC_REQUEST_PARMS (IntPtr pBuffer) : base(pBuffer) { }
-            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
-            public DEVICE_INFO deviceInfo { get { return new DEVICE_INFO(IntPtr1); } }
+            internal IntPtr IntPtrDEVICE_INFO { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
+            public DEVICE_INFO deviceInfo { get { return new DEVICE_INFO(IntPtrDEVICE_INFO); } }
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace UwbControl
             /// <summary>
             /// The parameter block begins one byte past offset, just after assocDataIndex.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtrParms { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
 
             public byte assocDataIndex { get { return Marshal.ReadByte(PBuffer, offset); }
                 set { Marshal.WriteByte(PBuffer, offset, value); } }
@@ -251,9 +251,9 @@ namespace UwbControl
             /// The three properties below all return views on the same address. They overlap like a
             /// union, so only the one matching the command being sent holds meaningful data.
             /// </summary>
-            public CABLE_SET_ASSOC_RESPONSE_PARMS cableSetAssocResponseParms { get { return new CABLE_SET_ASSOC_RESPONSE_PARMS(IntPtr1); } }
-            public CABLE_SET_CC_DATA_SUCCESS_PARMS cableSetCCDataSuccessParms { get { return new CABLE_SET_CC_DATA_SUCCESS_PARMS(IntPtr1); } }
-            public CABLE_SET_CC_DATA_FAILURE_PARMS cableSetCCDataFailureParms { get { return new CABLE_SET_CC_DATA_FAILURE_PARMS(IntPtr1); } }
+            public CABLE_SET_ASSOC_RESPONSE_PARMS cableSetAssocResponseParms { get { return new CABLE_SET_ASSOC_RESPONSE_PARMS(IntPtrParms); } }
+            public CABLE_SET_CC_DATA_SUCCESS_PARMS cableSetCCDataSuccessParms { get { return new CABLE_SET_CC_DATA_SUCCESS_PARMS(IntPtrParms); } }
+            public CABLE_SET_CC_DATA_FAILURE_PARMS cableSetCCDataFailureParms { get { return new CABLE_SET_CC_DATA_FAILURE_PARMS(IntPtrParms); } }
         };
 
         [StructLayout(LayoutKind.Explicit, Pack = 1)]
@@ -275,13 +275,13 @@ namespace UwbControl
             /// <summary>
             /// With SStructSize at 0, the parameter block begins directly after dataLen.
             /// </summary>
-            internal IntPtr IntPtr1 { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
+            internal IntPtr IntPtrParms { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             /// <summary>
             /// Both views share one address. Which one is valid depends on the command the driver
             /// answered.
             /// </summary>
-            public CABLE_GET_ASSOC_INFO_PARMS cableGetAssocInfoParms { get { return new CABLE_GET_ASSOC_INFO_PARMS(IntPtr1); } }
-            public CABLE_GET_ASSOC_REQUEST_PARMS cableGetAssocRequestParms { get { return new CABLE_GET_ASSOC_REQUEST_PARMS(IntPtr1); } }
+            public CABLE_GET_ASSOC_INFO_PARMS cableGetAssocInfoParms { get { return new CABLE_GET_ASSOC_INFO_PARMS(IntPtrParms); } }
+            public CABLE_GET_ASSOC_REQUEST_PARMS cableGetAssocRequestParms { get { return new CABLE_GET_ASSOC_REQUEST_PARMS(IntPtrParms); } }
         };
 
 

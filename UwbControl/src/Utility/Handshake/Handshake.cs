@@ -233,15 +233,15 @@ namespace Utility.Handshake
         /// </summary>
         private static byte[] Encrypt(byte[] DataToEncrypt, byte[] Key)
         {
-            byte[] DataToEncrypt1 = new byte[256];
-            Array.Copy(DataToEncrypt, DataToEncrypt1, 16);
+            byte[] encryptedBuffer = new byte[256];
+            Array.Copy(DataToEncrypt, encryptedBuffer, 16);
             SymmetricAlgorithm cipher = new RijndaelManaged();
 
             cipher.Mode = CipherMode.ECB;
             // Key must be 16, 24 or 32 bytes.
             cipher.Key = Key;
 
-            MemoryStream encryptionstream = new MemoryStream(DataToEncrypt1);
+            MemoryStream encryptionstream = new MemoryStream(encryptedBuffer);
             CryptoStream encrypt = new CryptoStream(encryptionstream, cipher.CreateEncryptor(), CryptoStreamMode.Write);
             encrypt.Write(DataToEncrypt, 0, 16);
             encrypt.FlushFinalBlock();

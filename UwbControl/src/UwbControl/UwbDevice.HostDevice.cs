@@ -11,11 +11,6 @@ namespace UwbControl
 {
     public partial class UwbDevice
     {
-        /// <summary>
-        /// Used as a byte offset by the cable records (HOST_INFO, CC_DATA_SUCCESS).
-        /// </summary>
-        public const int UWB_NO_MORE_DEVICES = 10;
-
         public static readonly Guid GUID_DEVINTERFACE_UWBCTRL = new Guid("30710ab0-923d-4e43-b1fb-082776bbb9f5");
         public static readonly Guid GUID_DEVINTERFACE_UWBHWA = new Guid("d4528dff-7345-4e23-b828-753879c881b5");
         public static readonly Guid GUID_DEVINTERFACE_UWBIP = new Guid("0e188d3e-76d7-464d-b931-0972bd443a56");

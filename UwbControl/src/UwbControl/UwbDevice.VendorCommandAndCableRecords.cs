@@ -157,8 +157,8 @@ namespace UwbControl
             }
             public UInt16 childTypeId
             {
-                get { return (UInt16)Marshal.ReadInt16(PBuffer, offset + UwbDevice.UWB_NO_MORE_DEVICES + 2); }
-                set { Marshal.WriteInt16(PBuffer, offset + UwbDevice.UWB_NO_MORE_DEVICES + 2, (Int16)value); }
+                get { return (UInt16)Marshal.ReadInt16(PBuffer, offset + 10 + 2); }
+                set { Marshal.WriteInt16(PBuffer, offset + 10 + 2, (Int16)value); }
             }
             public UInt16 childTypeLength
             {
@@ -271,8 +271,8 @@ namespace UwbControl
             }
             public UInt16 lengthId
             {
-                get { return (UInt16)Marshal.ReadInt16(PBuffer, offset + UwbDevice.UWB_NO_MORE_DEVICES + 2); }
-                set { Marshal.WriteInt16(PBuffer, offset + UwbDevice.UWB_NO_MORE_DEVICES + 2, (Int16)value); }
+                get { return (UInt16)Marshal.ReadInt16(PBuffer, offset + 10 + 2); }
+                set { Marshal.WriteInt16(PBuffer, offset + 10 + 2, (Int16)value); }
             }
             public UInt16 lengthLength
             {

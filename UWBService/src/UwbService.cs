@@ -246,9 +246,9 @@ namespace UWBService
         // processes it gets a copy of its own, freed once it is done.
         static void StartWithCopy(Action<IntPtr> process, IntPtr lpEventData)
         {
-            byte[] data = Conversions.GetBytes(lpEventData, 0, Marshal.ReadInt32(lpEventData));
-            IntPtr copy = Marshal.AllocHGlobal(data.Length);
-            Marshal.Copy(data, 0, copy, data.Length);
+            int size = Marshal.ReadInt32(lpEventData);
+            IntPtr copy = Marshal.AllocHGlobal(size);
+            Conversions.CopyBytes(lpEventData, 0, copy, 0, size);
             new Thread(() => { process(copy); Marshal.FreeHGlobal(copy); }).Start();
         }
 

@@ -120,8 +120,8 @@ namespace UwbControl
             public CABLE_GET_ASSOC_INFO_PARMS () : base(SStructSize) { }
             public CABLE_GET_ASSOC_INFO_PARMS (IntPtr pBuffer) : base(pBuffer) { }
             /// <summary>
-            /// IntPtrASSOCIATION_INFORMATION is recalculated from PBuffer on each call, so the view it yields follows the
-            /// buffer it was made from.
+            /// IntPtrASSOCIATION_INFORMATION is recalculated from PBuffer on each call, so the view
+            /// it yields follows the buffer it was made from.
             /// </summary>
             internal IntPtr IntPtrASSOCIATION_INFORMATION { get { return new IntPtr(PBuffer.ToInt64() + offset + SStructSize); } }
             /// <summary>
